@@ -53,6 +53,9 @@ namespace DriverSetup.App
 
         public static string Current { get { return _current.Code; } }
 
+        /// <summary>True while the current language is written right to left (Arabic).</summary>
+        public static bool IsArabic { get { return _current.Code == "ar"; } }
+
         public static void Init()
         {
             string saved = null;

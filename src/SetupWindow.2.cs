@@ -120,7 +120,7 @@ namespace DriverSetup.App
             // start even if _folder changes meanwhile.
             var localTask = Task.Run(() => LocalDriverScan.Scan(folder, Environment.Is64BitOperatingSystem));
             var idsTask = _handlers.ReadPrinterHardwareIdsAsync();
-            var healthTask = ReadHealthAsync();
+            var healthTask = ReadHealthAsync(false);
             var datesTask = _handlers.ReadUsbPrinterInstallDatesAsync();
             // A quick rescan reuses the previous network result instead of sweeping again, but
             // only once a full scan has stored one in _lastLan.
@@ -369,7 +369,7 @@ namespace DriverSetup.App
             // A private address outside every own subnet may be an installed printer that is now
             // out of reach. In that case the early "already installed" message is skipped, and
             // reachability decides what happens next.
-            bool outside = PosNetSet.IsPrivate(address) && !PosNetSet.OnOwnSubnet(address, OwnAddresses());
+            bool outside = PosNetSet.IsPrivate(address) && !PosNetSet.OnOwnSubnet(address, OwnAddresses(null));
             if (used.Contains(address) && !outside) { Inform(L.F("may-tinh-da-co-may-in", address), null); return; }
 
             _activity.Title = L.F("dang-thu-ket-noi-may-in", address);

@@ -44,12 +44,12 @@ async Task AddFoundAsync(LanFound found, List<string> used)
 
             _plan = await ReplanAsync();
             // With the list hidden, the new printer is installed at once only if the plan marks it
-            // WillInstall; otherwise the window returns to idle.
+            // Ready; otherwise the window returns to idle.
             if (!_listPanel.Visible)
             {
                 // Danh sách chưa hiện: cài luôn máy vừa tìm thấy nếu cài được.
                 var only = _plan.FirstOrDefault(p => p.PrinterName == name);
-                if (only != null && only.State == SetupState.WillInstall)
+                if (only != null && only.State == SetupState.Ready)
                     await InstallListAsync(new List<SetupProposal> { only });
                 else
                     ShowIdle();
@@ -63,7 +63,7 @@ async Task AddFoundAsync(LanFound found, List<string> used)
             {
                 _list.Items[at].Selected = true;
                 _list.Items[at].EnsureVisible();
-                if (_plan[at].State == SetupState.WillInstall) _list.Items[at].Checked = true;
+                if (_plan[at].State == SetupState.Ready) _list.Items[at].Checked = true;
             }
         }
 
@@ -303,7 +303,7 @@ async Task SearchOffSubnetAsync(WiredAdapter wired,
                 {
                     Inform(L.F("da-chuyen-may-in-va-tro-hang-in",
                         moveTo, string.Join(", ", repointed.Select(q => "\"" + q + "\""))));
-                    await RefreshInstalledAsync(restoreSelection: null);
+                    await RefreshInstalledAsync();
                     return;
                 }
                 Inform(L.F("da-chuyen-may-in-sang-ip", moveTo));

@@ -14,7 +14,7 @@ namespace DriverSetup.App
         void RecordOutcome(SetupProposal proposal, bool? installOk)
         {
             // Onboard, unidentified and non-printer candidates never produce an outcome event.
-            if (proposal.Onboard || proposal.Unidentified || proposal.Kind != CandidateKind.RealPrinter) return;
+            if (proposal.Onboard || proposal.Unidentified || proposal.Kind != SetupKind.Printer) return;
             // HashSet.Add returns false for a name already recorded, so each printer reports at
             // most one outcome per window, including the pass from RecordFunnelClose.
             if (!_outcomeSent.Add(proposal.PrinterName)) return;     // một máy, một lần

@@ -106,7 +106,7 @@ namespace DriverSetup.App
                         token = null;
                         break;
                     }
-                    await PaperHelpAsync(printer, _paperDriver, L.T("flow.to-mau-chua-ra"));
+                    await PaperHelpAsync(printer, _paperDriver, L.T("flow.to-mau-chua-ra"), false);
                     choice++;
                 }
             }
@@ -504,7 +504,7 @@ namespace DriverSetup.App
         /// ringing USB office printer must not wait for an ASK the customer would have to answer mechanically.</summary>
         private static bool IsAuto(SetupProposal p)
         {
-            if (p.State != SetupState.NotInstalled || p.Onboard) return false;
+            if (p.State != SetupState.Ready || p.Onboard) return false;
 
             if (p.Kind == SetupKind.SerialDriver) { return p.Preselected; }
             if (p.Kind != SetupKind.Printer) { return false; }

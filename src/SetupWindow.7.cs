@@ -34,8 +34,8 @@ namespace DriverSetup.App
             // get a card of their own here.
             foreach (var p in _plan.Where(p => (!p.Onboard || _showOnboard) && !p.Unidentified))
             {
-                var kind = p.Kind == SetupKind.SerialDriver ? CardKind.Serial :
-                           p.Kind == SetupKind.VendorInstaller ? CardKind.Vendor :
+                var kind = p.Kind == SetupKind.SerialDriver ? CardKind.Cable :
+                           p.Kind == SetupKind.VendorInstaller ? CardKind.Installer :
                                                  KindOf(p.PrinterName, p.Driver?.Driver);
                 string chip, actionText = null; CardTone tone; Func<Task> action = null;
                 var subtitle = Where(p);
@@ -154,7 +154,7 @@ namespace DriverSetup.App
 
         /// <summary>Mọi hành động mở từ thẻ.</summary>
         private PrinterCard NewCard(CardKind kind, string title, string subtitle, string chip, CardTone tone,
-                                    string actionText, Func<Task> action, Func<Task> open = null)
+                                    string actionText = null, Func<Task> action = null, Func<Task> open = null)
         {
             var openAction = open == null ? null : (Func<Task>)(async () =>
             {

@@ -69,6 +69,7 @@ namespace DriverSetup.App
         public SetupWindow(string updatedTo = null, bool preview = false)
         {
             _preview = preview;
+            _updatedTo = updatedTo;
             Text = Brand + "  ·  " + SelfUpdate.CurrentVersion;
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = UiTheme.Canvas;
@@ -111,7 +112,7 @@ namespace DriverSetup.App
                 flag.Click += delegate
                 {
                     if (code == L.Current) return;
-                    L.Apply(code);
+                    L.Set(code);
                     // Flags are compared by their Tag against the language code, which assumes
                     // FlagButton stores the code in Tag.
                     foreach (var other in _flags) other.Selected = other.Tag == (object)code;
@@ -165,10 +166,10 @@ namespace DriverSetup.App
                 button.Margin = new Padding(S(10), 0, 0, 0);
                 buttonBar.Controls.Add(button);
             }
-            _primary.Click += async delegate { await _primaryAction(); };
-            _second.Click += async delegate { if (_secondAction != null) await _secondAction(); };
-            _third.Click += async delegate { if (_thirdAction != null) await _thirdAction(); };
-            _fourth.Click += async delegate { if (_fourthAction != null) await _fourthAction(); };
+            _primary.Click += async delegate { await _onPrimary(); };
+            _second.Click += async delegate { if (_onSecond != null) await _onSecond(); };
+            _third.Click += async delegate { if (_onThird != null) await _onThird(); };
+            _fourth.Click += async delegate { if (_onFourth != null) await _onFourth(); };
 
             var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(S(28), S(10), S(28), S(2)) };
 
@@ -223,9 +224,9 @@ namespace DriverSetup.App
             };
             _list.DoubleClick += delegate
             {
-                if (_secondAction == null) return;
+                if (_onSecond == null) return;
                 Log("Thấy sồ trong danh sách → mở chọn lại.");
-                _secondAction();
+                _onSecond();
             };
             var listHolder = new Panel { Dock = DockStyle.Fill, Padding = new Padding(1), BackColor = UiTheme.Line };
             listHolder.Controls.Add(_list);
@@ -259,12 +260,15 @@ namespace DriverSetup.App
                 _primary.Text = L.T("quet-may-in");
                 _list.RightToLeftLayout = L.IsArabic;
                 _watchBox.Text = L.T("watch.o-tick");
+                // The open screen is drawn again in the new language.
+                _redraw?.Invoke();
             };
 
             FormClosing += delegate
             {
                 // The telemetry key includes the open time, so each window session sends a
                 // separate close record. Preview windows send nothing.
+                if (!_preview) RecordFunnelClose();
                 if (!_preview) Telemetry.TrySend("close-" + _openedAt.ToUnixMilliseconds(), new JObject
                 {
                     ["openedMs"] = (long)(DateTime.UtcNow - _openedAt).TotalMilliseconds,

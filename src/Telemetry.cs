@@ -115,6 +115,29 @@ namespace DriverSetup.App
             }
         }
 
+        /// <summary>
+        /// Sends one event now, best-effort, with whatever else is queued; what cannot go now is kept
+        /// for the next launch. The key travels with the event, so a resent copy is recognisable.
+        /// </summary>
+        public static void TrySend(string key, JObject data)
+        {
+            if (!_enabled) return;
+            int dash = key.IndexOf('-');
+            var ev = new JObject
+            {
+                ["kind"] = dash > 0 ? key.Substring(0, dash) : key,
+                ["key"] = key,
+                ["at"] = DateTime.UtcNow.ToString("o"),
+                ["data"] = data ?? new JObject()
+            };
+            lock (Gate)
+            {
+                Pending.Add(ev);
+                if (Pending.Count > MaxPending) Pending.RemoveRange(0, Pending.Count - MaxPending);
+            }
+            FlushBeforeExit(3000);
+        }
+
         /// <summary>Sends the queue in the background; never blocks, never throws.</summary>
         public static void FlushSoon() { var ignored = FlushAsync(10000); }
 

@@ -1,0 +1,8 @@
+#!/usr/bin/env bash
+# Installs what is missing, builds, and runs the tests under Xvfb; exits with the tests' code.
+set -euo pipefail
+cd "$(dirname "$0")"
+stubs/setup
+export MONO_IOMAP=all
+dotnet build tests/CaiMayIn.Tests -nologo -v q
+xvfb-run -a dotnet test tests/CaiMayIn.Tests --no-build -nologo
