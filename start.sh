@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 stubs/setup
-export MONO_IOMAP=all
+source stubs/env
 dotnet build src -nologo -v q
 exe=src/bin/Debug/net48/CaiMayIn.exe
 if [ -n "${DISPLAY:-}" ]; then

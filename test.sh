@@ -3,6 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 stubs/setup
-export MONO_IOMAP=all
+source stubs/env
 dotnet build tests/CaiMayIn.Tests -nologo -v q
 xvfb-run -a dotnet test tests/CaiMayIn.Tests --no-build -nologo

@@ -1,7 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace SupportAgent.Core
@@ -23,18 +30,106 @@ namespace SupportAgent.Core
         public string ErrorCode { get; }
     }
 
-    /// <summary>Runs PowerShell script texts and reads their JSON answer.</summary>
+    /// <summary>
+    /// Runs a PowerShell script text with the executable the setting CAIMAYIN_POWERSHELL names (default
+    /// powershell.exe) and reads its answer as JSON from standard output. Values go to the script as data
+    /// (JSON in the environment variable CAIMAYIN_ARGS, read into <c>$a</c>), never spliced into its text.
+    /// </summary>
     public sealed class PowerShellRunner
     {
+        private const string Prologue =
+            "$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'\n" +
+            "[Console]::OutputEncoding = [Text.Encoding]::UTF8\n" +
+            "$a = if ($env:CAIMAYIN_ARGS) { $env:CAIMAYIN_ARGS | ConvertFrom-Json } else { $null }\n" +
+            "try {\n";
+        // A failure is written to standard error as one JSON line the caller can read.
+        private const string Epilogue =
+            "\n} catch {\n" +
+            "  [Console]::Error.WriteLine((@{ error = $_.Exception.Message; category = [string]$_.CategoryInfo.Category } | ConvertTo-Json -Compress))\n" +
+            "  exit 1\n}\n";
+
+        private static string Executable
+        {
+            get { return Environment.GetEnvironmentVariable("CAIMAYIN_POWERSHELL") ?? "powershell.exe"; }
+        }
+
+        /// <summary>
+        /// Runs the script with its arguments; returns the JSON it printed, or null when it printed nothing.
+        /// A failure throws CommandException: <paramref name="notFoundCode"/> when what the script acts on
+        /// does not exist, ACCESS_DENIED, POWERSHELL_FAILED, POWERSHELL_MISSING, POWERSHELL_TIMEOUT or BAD_OUTPUT.
+        /// </summary>
+        public async Task<JToken> RunAsync(string script, object args = null, string notFoundCode = "POWERSHELL_FAILED",
+                                           int timeoutMs = 60000)
+        {
+            var start = new ProcessStartInfo
+            {
+                FileName = Executable,
+                // The script goes as UTF-16LE Base64, the form -EncodedCommand takes, so no quoting can break it.
+                Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand "
+                            + Convert.ToBase64String(Encoding.Unicode.GetBytes(Prologue + script + Epilogue)),
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
+            };
+            start.EnvironmentVariables["CAIMAYIN_ARGS"] = JsonConvert.SerializeObject(args ?? new object());
+            Process process;
+            try { process = Process.Start(start); }
+            catch (Win32Exception ex) { throw new CommandException(Executable + ": " + ex.Message, "POWERSHELL_MISSING"); }
+            using (process)
+            {
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                Task<string> errors = process.StandardError.ReadToEndAsync();
+                bool exited = await Task.Run(() => process.WaitForExit(timeoutMs)).ConfigureAwait(false);
+                if (!exited)
+                {
+                    try { process.Kill(); } catch (InvalidOperationException) { }
+                    throw new CommandException("PowerShell ran longer than " + timeoutMs / 1000 + " s and was stopped.", "POWERSHELL_TIMEOUT");
+                }
+                string text = (await output.ConfigureAwait(false)).Trim();
+                string error = (await errors.ConfigureAwait(false)).Trim();
+                if (process.ExitCode != 0) throw Failure(error, notFoundCode);
+                if (text.Length == 0) return null;
+                try { return JToken.Parse(text); }
+                catch (JsonException) { throw new CommandException("PowerShell answered: " + text, "BAD_OUTPUT"); }
+            }
+        }
+
+        private static CommandException Failure(string error, string notFoundCode)
+        {
+            // The last line is the epilogue's JSON; anything else is PowerShell's own complaint.
+            string line = error.Split('\n').Last().Trim();
+            try
+            {
+                var record = JObject.Parse(line);
+                string category = record["category"]?.ToString();
+                string code = category == "ObjectNotFound" ? notFoundCode
+                            : category == "PermissionDenied" ? "ACCESS_DENIED" : "POWERSHELL_FAILED";
+                return new CommandException(record["error"]?.ToString(), code);
+            }
+            catch (JsonException)
+            {
+                return new CommandException(error.Length > 0 ? error : "PowerShell failed.", "POWERSHELL_FAILED");
+            }
+        }
     }
 
-    /// <summary>A serial (COM) device Windows knows.</summary>
+    /// <summary>A serial device: a COM port, or a USB-serial cable (working or still without its driver).</summary>
     public sealed class SerialDevice
     {
         public string Name { get; set; }
+        /// <summary>The COM port ("COM3") when the device has one working.</summary>
+        public string Port { get; set; }
+        public List<string> HardwareIds { get; set; } = new List<string>();
+        /// <summary>A COM port on the board rather than a cable.</summary>
+        public bool Onboard { get; set; }
+        /// <summary>False when Windows has no working driver for it.</summary>
+        public bool Working { get; set; }
     }
 
-    /// <summary>Hardware IDs of the present USB printer devices, by port.</summary>
+    /// <summary>Hardware IDs of the present USB printer devices, by the USB port they sit on.</summary>
     public sealed class HardwareIdMap : Dictionary<string, List<string>>
     {
         public HardwareIdMap() : base(StringComparer.OrdinalIgnoreCase)
@@ -42,9 +137,28 @@ namespace SupportAgent.Core
         }
     }
 
-    /// <summary>Every operation the program does to Windows, each a short script of Windows' own cmdlets.</summary>
+    /// <summary>
+    /// Every operation the program does to Windows: each a short script of Windows' own cmdlets
+    /// (PrintManagement, PnpDevice, CIM, services), plus the reading of its answer.
+    /// </summary>
     public sealed class CommandHandlers
     {
+        // The present USB printer devices: the name the device reports (null when none), the USB port
+        // it sits on, its hardware IDs and when it was first installed.
+        private const string UsbPrintersScript =
+            "$usb = @(Get-PnpDevice -PresentOnly -Class Printer | Where-Object { $_.InstanceId -like 'USBPRINT\\*' } | ForEach-Object {\n" +
+            "  [pscustomobject]@{ source = 'usb'; device = $_.InstanceId; hardwareIds = @($_.HardwareID)\n" +
+            "    name = (Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_BusReportedDeviceDesc').Data\n" +
+            "    port = (Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_LocationInfo').Data\n" +
+            "    installed = [string](Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_FirstInstallDate').Data } })\n";
+
+        // The present serial ports and the USB devices that have no working driver and are no printers
+        // (a USB-serial cable before its driver is installed).
+        private const string SerialScript =
+            "$serial = @(Get-PnpDevice -PresentOnly | Where-Object { $_.Class -eq 'Ports' -or ($_.Status -ne 'OK' -and $_.InstanceId -like 'USB\\*' -and @($_.CompatibleID) -notcontains 'USB\\Class_07') } | ForEach-Object {\n" +
+            "  $port = if ($_.FriendlyName -match '\\((COM\\d+)\\)') { $Matches[1] } else { $null }\n" +
+            "  [pscustomobject]@{ name = $_.FriendlyName; port = $port; hardwareIds = @($_.HardwareID); onboard = ($_.InstanceId -like 'ACPI\\*'); working = ($_.Status -eq 'OK' -and $port -ne $null) } })\n";
+
         private readonly PowerShellRunner _runner;
 
         public CommandHandlers(PowerShellRunner runner)
@@ -55,29 +169,229 @@ namespace SupportAgent.Core
         /// <summary>Who signed each driver package installed in this run.</summary>
         public List<string> PublisherNotes { get; } = new List<string>();
 
-        public static Task<bool> CanConnectAsync(string host, int port, int timeoutMs) => throw new NotImplementedException("host");
+        /// <summary>True when a TCP connection to host:port opens within the time.</summary>
+        public static async Task<bool> CanConnectAsync(string host, int port, int timeoutMs)
+        {
+            using (var client = new TcpClient())
+            {
+                try
+                {
+                    Task connect = client.ConnectAsync(host, port);
+                    return await Task.WhenAny(connect, Task.Delay(timeoutMs)).ConfigureAwait(false) == connect
+                           && !connect.IsFaulted && client.Connected;
+                }
+                catch (Exception) { return false; }
+            }
+        }
 
-        public Task<JObject> DetectPrintersAsync() => throw new NotImplementedException("host");
-        public Task<JObject> DiscoverPrintersAsync() => throw new NotImplementedException("host");
-        public Task<List<SerialDevice>> ListSerialDevicesAsync() => throw new NotImplementedException("host");
-        public Task<HardwareIdMap> ReadPrinterHardwareIdsAsync() => throw new NotImplementedException("host");
-        public Task<Dictionary<string, DateTime>> ReadUsbPrinterInstallDatesAsync() => throw new NotImplementedException("host");
-        public Task<HealthFacts> ReadPrinterHealthAsync(bool withWifi) => throw new NotImplementedException("host");
-        public Task<string> ReadDefaultPrinterAsync() => throw new NotImplementedException("host");
-        public Task SetDefaultPrinterAsync(string queue) => throw new NotImplementedException("host");
-        public Task EnsureComPortAsync(string port) => throw new NotImplementedException("host");
-        public Task ChangePrinterPortAsync(string queue, string port) => throw new NotImplementedException("host");
-        public Task SetPrinterOnlineAsync(string queue) => throw new NotImplementedException("host");
-        public Task ClearPrintQueueAsync(string queue) => throw new NotImplementedException("host");
-        public Task StartSpoolerAsync() => throw new NotImplementedException("host");
-        public Task RestartSpoolerAsync() => throw new NotImplementedException("host");
-        public Task RestartDeviceAsync(string target) => throw new NotImplementedException("host");
-        public Task ChangePrinterDriverAsync(string queue, string driverName) => throw new NotImplementedException("host");
-        public Task RemovePrinterAsync(string queue) => throw new NotImplementedException("host");
-        public Task RenamePrinterAsync(string queue, string newName) => throw new NotImplementedException("host");
-        public Task DuplicatePrinterAsync(string queue, string copyName) => throw new NotImplementedException("host");
-        public Task<JObject> AddPrinterAsync(string name, string port, string driverName, string portAddress) => throw new NotImplementedException("host");
-        public Task<JObject> AddIppPrinterAsync(string name, string portName) => throw new NotImplementedException("host");
+        /// <summary>The installed queues: <c>{"printers":[{Name, DriverName, PortName, PrinterStatus, JobCount}]}</c>.</summary>
+        public async Task<JObject> DetectPrintersAsync()
+        {
+            var rows = await RunAsync(
+                "ConvertTo-Json -Depth 3 -Compress -InputObject @(Get-Printer | ForEach-Object { [pscustomobject]@{ Name = $_.Name; DriverName = $_.DriverName; PortName = $_.PortName; PrinterStatus = [int]$_.PrinterStatus; JobCount = [int]$_.JobCount } })").ConfigureAwait(false);
+            return new JObject { ["printers"] = rows ?? new JArray() };
+        }
+
+        /// <summary>
+        /// The survey of printers that could be installed: <c>{"candidates":[…]}</c>, one row per present USB
+        /// printer device — <c>source</c> "usb", <c>name</c> (the model the device reports, null when it reports
+        /// none), <c>port</c> (its USB port, e.g. "USB002"), <c>hardwareIds</c>, <c>device</c> (the PnP instance) —
+        /// and one per serial port — <c>source</c> "com", <c>name</c>, <c>port</c> ("COM1"), <c>hardwareIds</c>,
+        /// <c>onboard</c> (true for a COM port on the board). Network candidates are added later (AddLanPrinters).
+        /// </summary>
+        public async Task<JObject> DiscoverPrintersAsync()
+        {
+            var rows = (JArray)await RunAsync(UsbPrintersScript + SerialScript +
+                "ConvertTo-Json -Depth 4 -Compress -InputObject (@($usb | Select-Object source, name, port, hardwareIds, device) + @($serial | Where-Object port | ForEach-Object { [pscustomobject]@{ source = 'com'; name = $_.name; port = $_.port; hardwareIds = $_.hardwareIds; onboard = $_.onboard } }))").ConfigureAwait(false);
+            return new JObject { ["candidates"] = rows ?? new JArray() };
+        }
+
+        /// <summary>The serial ports and the USB-serial cables, working or still without a driver.</summary>
+        public async Task<List<SerialDevice>> ListSerialDevicesAsync()
+        {
+            var rows = await RunAsync(SerialScript + "ConvertTo-Json -Depth 3 -Compress -InputObject $serial").ConfigureAwait(false);
+            return (rows ?? new JArray()).Select(r => r.ToObject<SerialDevice>()).ToList();
+        }
+
+        /// <summary>The hardware IDs of the present USB printers, by their USB port.</summary>
+        public async Task<HardwareIdMap> ReadPrinterHardwareIdsAsync()
+        {
+            var map = new HardwareIdMap();
+            foreach (JToken row in await UsbPrintersAsync().ConfigureAwait(false))
+                if (row["port"]?.Type == JTokenType.String) map[(string)row["port"]] = row["hardwareIds"].ToObject<List<string>>();
+            return map;
+        }
+
+        /// <summary>When each present USB printer (by the name it reports) was first installed.</summary>
+        public async Task<Dictionary<string, DateTime>> ReadUsbPrinterInstallDatesAsync()
+        {
+            var dates = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+            foreach (JToken row in await UsbPrintersAsync().ConfigureAwait(false))
+                if (row["name"]?.Type == JTokenType.String && DateTime.TryParse((string)row["installed"], CultureInfo.InvariantCulture,
+                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime at))
+                    dates[(string)row["name"]] = at;
+            return dates;
+        }
+
+        private async Task<JArray> UsbPrintersAsync()
+        {
+            return (JArray)await RunAsync(UsbPrintersScript + "ConvertTo-Json -Depth 3 -Compress -InputObject $usb").ConfigureAwait(false) ?? new JArray();
+        }
+
+        /// <summary>
+        /// What Windows says about the printers now: the spooler, each queue (port, status bits, offline,
+        /// jobs), each port (its host, whether a device is present on it), the present USB printers by port and
+        /// the present COM ports. With <paramref name="withWifi"/> also whether the PC is on a network at all.
+        /// </summary>
+        public async Task<HealthFacts> ReadPrinterHealthAsync(bool withWifi)
+        {
+            var answer = (JObject)await RunAsync(UsbPrintersScript + SerialScript +
+                "$spooler = [string](Get-Service -Name Spooler).Status\n" +
+                "$queues = @(); $ports = @()\n" +
+                "if ($spooler -eq 'Running') {\n" +
+                "  $offline = @{}; Get-CimInstance -ClassName Win32_Printer | ForEach-Object { $offline[$_.Name] = [bool]$_.WorkOffline }\n" +
+                "  $queues = @(Get-Printer | ForEach-Object { [pscustomobject]@{ name = $_.Name; port = $_.PortName; driver = $_.DriverName; status = [int]$_.PrinterStatus; jobs = [int]$_.JobCount; offline = [bool]$offline[$_.Name] } })\n" +
+                "  $ports = @(Get-PrinterPort | ForEach-Object { [pscustomobject]@{ name = $_.Name; host = $_.PrinterHostAddress } })\n" +
+                "}\n" +
+                "$network = if ($a.withWifi) { [bool](@(Get-NetAdapter -Physical | Where-Object Status -eq 'Up').Count) } else { $null }\n" +
+                "@{ spooler = $spooler; queues = $queues; ports = $ports; usb = $usb; serial = $serial; network = $network } | ConvertTo-Json -Depth 4 -Compress",
+                new { withWifi }).ConfigureAwait(false);
+            var facts = new HealthFacts
+            {
+                SpoolerRunning = (string)answer["spooler"] == "Running",
+                NetworkUp = (bool?)answer["network"],
+                Queues = answer["queues"].Select(q => new HealthQueue
+                {
+                    Name = (string)q["name"], Port = (string)q["port"], Driver = (string)q["driver"],
+                    Status = (int?)q["status"], Jobs = (int)q["jobs"], Offline = (bool)q["offline"]
+                }).ToList(),
+            };
+            foreach (JToken usb in answer["usb"])
+                if (usb["port"]?.Type == JTokenType.String) facts.UsbPrinters[(string)usb["port"]] = usb["hardwareIds"].ToObject<List<string>>();
+            foreach (JToken serial in answer["serial"])
+                if (serial["port"]?.Type == JTokenType.String && (bool)serial["working"]) facts.ComPorts.Add((string)serial["port"]);
+            foreach (JToken port in answer["ports"])
+            {
+                string name = (string)port["name"];
+                string com = name.TrimEnd(':');
+                facts.Ports[name] = new HealthPort
+                {
+                    Host = string.IsNullOrEmpty((string)port["host"]) ? null : (string)port["host"],
+                    DevicePresent = facts.UsbPrinters.ContainsKey(name) || facts.ComPorts.Contains(com, StringComparer.OrdinalIgnoreCase)
+                };
+            }
+            return facts;
+        }
+
+        /// <summary>The default printer's name; null when there is none.</summary>
+        public async Task<string> ReadDefaultPrinterAsync()
+        {
+            return (string)await RunAsync(
+                "@(Get-CimInstance -ClassName Win32_Printer | Where-Object Default | ForEach-Object Name) | Select-Object -First 1 | ConvertTo-Json -Compress").ConfigureAwait(false);
+        }
+
+        public Task SetDefaultPrinterAsync(string queue)
+        {
+            return RunAsync(
+                "$p = @(Get-CimInstance -ClassName Win32_Printer | Where-Object Name -eq $a.queue)\n" +
+                "if ($p.Count -eq 0) { Write-Error -Message ('No printer ' + $a.queue) -Category ObjectNotFound }\n" +
+                "$p | Invoke-CimMethod -MethodName SetDefaultPrinter | Out-Null", new { queue }, "PRINTER_NOT_FOUND");
+        }
+
+        /// <summary>Makes the COM port a printer port when Windows has none of that name yet.</summary>
+        public Task EnsureComPortAsync(string port)
+        {
+            return RunAsync("if (-not (Get-PrinterPort -Name $a.port -ErrorAction SilentlyContinue)) { Add-PrinterPort -Name $a.port }", new { port });
+        }
+
+        public Task ChangePrinterPortAsync(string queue, string port)
+        {
+            return RunAsync("Set-Printer -Name $a.queue -PortName $a.port", new { queue, port }, "PRINTER_NOT_FOUND");
+        }
+
+        /// <summary>Takes the queue out of "use offline" and resumes it.</summary>
+        public Task SetPrinterOnlineAsync(string queue)
+        {
+            return RunAsync(
+                "$p = @(Get-CimInstance -ClassName Win32_Printer | Where-Object Name -eq $a.queue)\n" +
+                "if ($p.Count -eq 0) { Write-Error -Message ('No printer ' + $a.queue) -Category ObjectNotFound }\n" +
+                "$p | Set-CimInstance -Property @{ WorkOffline = $false }\n" +
+                "$p | Invoke-CimMethod -MethodName Resume | Out-Null", new { queue }, "PRINTER_NOT_FOUND");
+        }
+
+        public Task ClearPrintQueueAsync(string queue)
+        {
+            return RunAsync("Get-PrintJob -PrinterName $a.queue | Remove-PrintJob", new { queue }, "PRINTER_NOT_FOUND");
+        }
+
+        public Task StartSpoolerAsync()
+        {
+            return RunAsync("Start-Service -Name Spooler");
+        }
+
+        public Task RestartSpoolerAsync()
+        {
+            return RunAsync("Restart-Service -Name Spooler -Force");
+        }
+
+        /// <summary>Turns the PnP device off and on again.</summary>
+        public Task RestartDeviceAsync(string target)
+        {
+            return RunAsync(
+                "Disable-PnpDevice -InstanceId $a.target -Confirm:$false\nEnable-PnpDevice -InstanceId $a.target -Confirm:$false",
+                new { target }, "DEVICE_NOT_FOUND");
+        }
+
+        public Task ChangePrinterDriverAsync(string queue, string driverName)
+        {
+            return RunAsync("Set-Printer -Name $a.queue -DriverName $a.driver", new { queue, driver = driverName }, "DRIVER_NOT_FOUND");
+        }
+
+        public Task RemovePrinterAsync(string queue)
+        {
+            return RunAsync("Remove-Printer -Name $a.queue", new { queue }, "PRINTER_NOT_FOUND");
+        }
+
+        public Task RenamePrinterAsync(string queue, string newName)
+        {
+            return RunAsync("Rename-Printer -Name $a.queue -NewName $a.newName", new { queue, newName }, "PRINTER_NOT_FOUND");
+        }
+
+        /// <summary>A second queue on the same driver and port.</summary>
+        public Task DuplicatePrinterAsync(string queue, string copyName)
+        {
+            return RunAsync(
+                "$p = Get-Printer -Name $a.queue\nAdd-Printer -Name $a.copyName -DriverName $p.DriverName -PortName $p.PortName",
+                new { queue, copyName }, "PRINTER_NOT_FOUND");
+        }
+
+        /// <summary>
+        /// Adds the queue; first the TCP/IP port when given a <paramref name="portAddress"/>.
+        /// <c>alreadyPresent</c> is true when a queue of that name existed, which is left as it is.
+        /// </summary>
+        public async Task<JObject> AddPrinterAsync(string name, string port, string driverName, string portAddress)
+        {
+            var answer = await RunAsync(
+                "if ($a.portAddress -and -not (Get-PrinterPort -Name $a.port -ErrorAction SilentlyContinue)) { Add-PrinterPort -Name $a.port -PrinterHostAddress $a.portAddress }\n" +
+                "if (Get-Printer -Name $a.name -ErrorAction SilentlyContinue) { @{ alreadyPresent = $true } | ConvertTo-Json -Compress; return }\n" +
+                "Add-Printer -Name $a.name -DriverName $a.driver -PortName $a.port\n" +
+                "@{ alreadyPresent = $false } | ConvertTo-Json -Compress",
+                new { name, port, driver = driverName, portAddress }, "DRIVER_NOT_FOUND").ConfigureAwait(false);
+            return (JObject)answer;
+        }
+
+        /// <summary>Adds a queue for an IPP printer at its URI; <c>driver</c> is the driver Windows chose.</summary>
+        public async Task<JObject> AddIppPrinterAsync(string name, string portName)
+        {
+            return (JObject)await RunAsync(
+                "Add-Printer -Name $a.name -IppURL $a.url\n@{ driver = (Get-Printer -Name $a.name).DriverName } | ConvertTo-Json -Compress",
+                new { name, url = portName }).ConfigureAwait(false);
+        }
+
+        private Task<JToken> RunAsync(string script, object args = null, string notFoundCode = "POWERSHELL_FAILED")
+        {
+            return _runner.RunAsync(script, args, notFoundCode);
+        }
 
         public Task<List<string>> ReadArpHostsAsync() => throw new NotImplementedException("lan");
         public Task<WiredAdapter> ReadWiredAdapterAsync() => throw new NotImplementedException("lan");

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace SupportAgent.Core
@@ -34,6 +36,13 @@ namespace SupportAgent.Core
     /// <summary>What Windows says about the printers at one moment: spooler, queues, ports, devices.</summary>
     public sealed class HealthFacts
     {
+        public bool SpoolerRunning { get; set; }
+        /// <summary>Whether any network adapter is up; null when not read.</summary>
+        public bool? NetworkUp { get; set; }
+        /// <summary>Hardware IDs of the present USB printer devices, by USB port.</summary>
+        public Dictionary<string, List<string>> UsbPrinters { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The working COM ports present ("COM1").</summary>
+        public List<string> ComPorts { get; } = new List<string>();
         public List<HealthQueue> Queues { get; set; } = new List<HealthQueue>();
         public Dictionary<string, HealthPort> Ports { get; set; } = new Dictionary<string, HealthPort>(StringComparer.OrdinalIgnoreCase);
         public List<LanPrinter> Lan { get; set; } = new List<LanPrinter>();
@@ -48,7 +57,11 @@ namespace SupportAgent.Core
     public sealed class HealthQueue
     {
         public string Name { get; set; }
+        public string Port { get; set; }
+        public string Driver { get; set; }
         public int Jobs { get; set; }
+        /// <summary>Set to "use printer offline", or reported offline.</summary>
+        public bool Offline { get; set; }
         /// <summary>The queue's status bits as Windows reports them.</summary>
         public int? Status { get; set; }
     }
@@ -57,6 +70,8 @@ namespace SupportAgent.Core
     {
         /// <summary>The address of a network port, else null.</summary>
         public string Host { get; set; }
+        /// <summary>A USB printer or COM device is present on this port.</summary>
+        public bool DevicePresent { get; set; }
     }
 
     /// <summary>A printer that answered on the network.</summary>
@@ -88,9 +103,74 @@ namespace SupportAgent.Core
 
     public static class InstalledPrinters
     {
-        public static List<InstalledPrinter> From(JToken printers) => throw new NotImplementedException("host");
+        // PRINTER_STATUS bits as Get-Printer reports them, with the names the log shows.
+        private static readonly (int Bit, string Name)[] StatusBits =
+        {
+            (0x1, "Paused"), (0x2, "Error"), (0x8, "PaperJam"), (0x10, "PaperOut"), (0x40, "PaperProblem"),
+            (0x80, "Offline"), (0x1000, "NotAvailable"), (0x400000, "DoorOpen")
+        };
 
-        public static string PortText(string port) => throw new NotImplementedException("host");
+        /// <summary>
+        /// The installed queues (DetectPrintersAsync rows) as printers: the two queues that
+        /// PrintSetup.DualQueueNames makes for one printer, on one port, are one dual printer.
+        /// </summary>
+        public static List<InstalledPrinter> From(JToken printers)
+        {
+            var rows = (printers as JArray ?? new JArray()).OfType<JObject>()
+                .Where(r => r["Name"]?.Type == JTokenType.String).ToList();
+            var result = new List<InstalledPrinter>();
+            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (JObject row in rows)
+            {
+                string name = (string)row["Name"];
+                if (taken.Contains(name)) continue;
+                string port = (string)row["PortName"];
+                var printer = new InstalledPrinter
+                {
+                    Name = name, MainQueue = name, Queues = new List<string> { name },
+                    Driver = (string)row["DriverName"], Port = port, StatusText = StatusOf(row["PrinterStatus"])
+                };
+                // A label queue whose receipt twin sits on the same port makes the pair.
+                string baseName = PrintSetup.DualBaseName(name);
+                var (label, receipt) = PrintSetup.DualQueueNames(baseName);
+                JObject twin = rows.FirstOrDefault(r => string.Equals((string)r["Name"], receipt, StringComparison.OrdinalIgnoreCase)
+                                                        && string.Equals((string)r["PortName"], port, StringComparison.OrdinalIgnoreCase));
+                if (string.Equals(name, label, StringComparison.OrdinalIgnoreCase) && twin != null)
+                {
+                    printer.Name = baseName;
+                    printer.IsDualPair = true;
+                    printer.LabelQueue = name;
+                    printer.ReceiptQueue = (string)twin["Name"];
+                    printer.Queues.Add(printer.ReceiptQueue);
+                    taken.Add(printer.ReceiptQueue);
+                }
+                taken.Add(name);
+                result.Add(printer);
+            }
+            // A receipt queue listed before its label twin was added alone above; the pair replaces it.
+            result.RemoveAll(p => !p.IsDualPair && result.Any(d => d.IsDualPair && d.Queues.Contains(p.Name, StringComparer.OrdinalIgnoreCase)));
+            return result;
+        }
+
+        /// <summary>A port as a person reads it: "USB", "COM3", "LAN 192.168.1.50", …</summary>
+        public static string PortText(string port)
+        {
+            string p = (port ?? string.Empty).Trim();
+            if (p.StartsWith("USB", StringComparison.OrdinalIgnoreCase)) return "USB";
+            if (p.StartsWith("COM", StringComparison.OrdinalIgnoreCase)) return p.TrimEnd(':').ToUpperInvariant();
+            if (p.StartsWith("IP_", StringComparison.OrdinalIgnoreCase)) return "LAN " + p.Substring(3);
+            if (Uri.TryCreate(p, UriKind.Absolute, out Uri uri) && uri.Host.Length > 0) return "LAN " + uri.Host;
+            if (Regex.IsMatch(p, @"^\d{1,3}(\.\d{1,3}){3}")) return "LAN " + p;
+            if (p.StartsWith("WSD", StringComparison.OrdinalIgnoreCase)) return "LAN (WSD)";
+            return p;
+        }
+
+        private static string StatusOf(JToken status)
+        {
+            int bits = status?.Type == JTokenType.Integer ? (int)status : 0;
+            var names = StatusBits.Where(s => (bits & s.Bit) != 0).Select(s => s.Name).ToList();
+            return names.Count == 0 ? "Normal" : string.Join("+", names);
+        }
     }
 
     /// <summary>Finds what is wrong with a printer and what fixes it.</summary>

@@ -49,7 +49,23 @@ namespace SupportAgent.Core
 
         public static bool IsDual(string nameAndDriver, PrinterExtent extent) => throw new NotImplementedException("paper");
 
-        public static (string, string) DualQueueNames(string printer) => throw new NotImplementedException("paper");
+        private const string LabelSuffix = " (Tem)";
+        private const string ReceiptSuffix = " (Bill)";
+
+        /// <summary>The label queue and the receipt queue a dual printer is split into.</summary>
+        public static (string, string) DualQueueNames(string printer)
+        {
+            string name = DualBaseName(printer);
+            return (name + LabelSuffix, name + ReceiptSuffix);
+        }
+
+        /// <summary>The printer's name without the suffix of a dual queue.</summary>
+        internal static string DualBaseName(string queue)
+        {
+            foreach (string suffix in new[] { LabelSuffix, ReceiptSuffix })
+                if (queue.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return queue.Substring(0, queue.Length - suffix.Length);
+            return queue;
+        }
 
         public static IEnumerable<LabelLayout> LabelLayouts => throw new NotImplementedException("paper");
 

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+
+namespace CaiMayIn.Tests
+{
+    /// <summary>Points the program's Windows commands at the Windows stand-in, on a fresh copy of its seed.</summary>
+    internal static class StandIn
+    {
+        public static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "src", "CaiMayIn.csproj"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        /// <summary>A fresh machine state from the seed; returns its path.</summary>
+        public static string FreshMachine()
+        {
+            if (Environment.GetEnvironmentVariable("CAIMAYIN_POWERSHELL") == null)
+            {
+                Environment.SetEnvironmentVariable("CAIMAYIN_POWERSHELL", Path.Combine(Root, ".tools", "pwsh"));
+                Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs", "windows", "Modules"));
+            }
+            string path = Path.Combine(Path.GetTempPath(), "caimayin-test-machine.json");
+            File.Copy(Path.Combine(Root, "stubs", "windows", "machine.json"), path, true);
+            Environment.SetEnvironmentVariable("CAIMAYIN_STUB_MACHINE", path);
+            return path;
+        }
+    }
+}
