@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json;
 using SupportAgent.Core;
 
 namespace DriverSetup.App
@@ -35,7 +37,17 @@ namespace DriverSetup.App
         public static string DefaultPath { get { return Store.PathOf("huong-in.json"); } }
 
         /// <summary>The remembered orientation, or null.</summary>
-        public string Get(string printer) => throw new NotImplementedException("paper");
+        public string Get(string printer)
+        {
+            return Store.Read<Dictionary<string, string>>(_path).TryGetValue(printer, out string orientation) ? orientation : null;
+        }
+
+        public void Remember(string printer, string orientation)
+        {
+            var all = Store.Read<Dictionary<string, string>>(_path);
+            all[printer] = orientation;
+            Store.Write(_path, all);
+        }
     }
 
     /// <summary>The dual label/receipt printers whose use the user has already chosen.</summary>
@@ -50,13 +62,34 @@ namespace DriverSetup.App
 
         public static string DefaultPath { get { return Store.PathOf("may-hai-viec.json"); } }
 
-        public void Add(IEnumerable<string> printers) => throw new NotImplementedException("paper");
+        public void Add(IEnumerable<string> printers)
+        {
+            var all = All();
+            all.UnionWith(printers);
+            Store.Write(_path, all);
+        }
 
-        public HashSet<string> All() => throw new NotImplementedException("paper");
+        public HashSet<string> All()
+        {
+            return new HashSet<string>(Store.Read<List<string>>(_path), StringComparer.OrdinalIgnoreCase);
+        }
 
-        public static bool NeedsUse(InstalledPrinter printer, HashSet<string> decided) => throw new NotImplementedException("paper");
+        /// <summary>A printer that prints labels and receipts, not split yet, whose use nobody chose.</summary>
+        public static bool NeedsUse(InstalledPrinter printer, HashSet<string> decided)
+        {
+            return !printer.IsDualPair && PrintSetup.UseOf(printer.Name, printer.Driver) == PrinterUse.Dual && !Decided(printer, decided);
+        }
 
-        public static bool PaperUnset(InstalledPrinter printer, HashSet<string> decided) => throw new NotImplementedException("paper");
+        /// <summary>A receipt or label printer whose paper the app has not set yet.</summary>
+        public static bool PaperUnset(InstalledPrinter printer, HashSet<string> decided)
+        {
+            return PrintSetup.UseOf(printer.Name, printer.Driver) != PrinterUse.Office && !Decided(printer, decided);
+        }
+
+        private static bool Decided(InstalledPrinter printer, HashSet<string> decided)
+        {
+            return decided.Contains(printer.Name) || printer.Queues.Any(decided.Contains);
+        }
     }
 
     /// <summary>Which Bluetooth device each Bluetooth queue prints to.</summary>
@@ -100,6 +133,19 @@ namespace DriverSetup.App
         public static string PathOf(string name)
         {
             return Path.Combine(Folder, name);
+        }
+
+        /// <summary>The JSON in the file, or a new value when there is none or it cannot be read.</summary>
+        public static T Read<T>(string path) where T : new()
+        {
+            try { return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) ?? new T() : new T(); }
+            catch (Exception) { return new T(); }
+        }
+
+        public static void Write(string path, object value)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonConvert.SerializeObject(value, Formatting.Indented));
         }
     }
 

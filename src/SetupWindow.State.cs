@@ -88,12 +88,6 @@ namespace DriverSetup.App
 
         private void RecordInstall(SetupProposal proposal, bool ok, string errorCode, TimeSpan took) => throw new NotImplementedException("plan");
 
-        /// <summary>Prints what this printer's use calls for; returns the sentence for the report.</summary>
-        private Task<string> PrintCheckAsync(string queue, string driverName) => throw new NotImplementedException("paper");
-
-        /// <summary>The options of an installed printer's card.</summary>
-        private Task ManagePrinterAsync(InstalledPrinter printer) => throw new NotImplementedException("paper");
-
         private void RecordFix(InstalledPrinter printer, IEnumerable<string> codes, IEnumerable<string> fixedCodes,
                                IEnumerable<string> failedCodes, bool? printOk, bool general) => throw new NotImplementedException("watch");
 

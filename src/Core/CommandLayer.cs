@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -17,6 +18,12 @@ namespace SupportAgent.Core
     public static class CoreText
     {
         public static Func<string, string> Translate { get; set; } = key => null;
+
+        /// <summary>The text of <paramref name="key"/> with its placeholders filled; the key itself when it has no text.</summary>
+        public static string Format(string key, params object[] args)
+        {
+            return string.Format(CultureInfo.InvariantCulture, Translate(key) ?? key, args);
+        }
     }
 
     /// <summary>An expected failure of a Windows command, with a code the window can translate.</summary>
@@ -403,12 +410,116 @@ namespace SupportAgent.Core
         public Task<JObject> InstallPrinterDriverFromPackageAsync(string displayName, string url, string sha256, long sizeBytes, CancellationToken cancellationToken, string infName) => throw new NotImplementedException("catalog");
         public Task<JObject> InstallPrinterDriverFromServerAsync(string displayName, string packageId, string grant, string baseUrl, CancellationToken cancellationToken) => throw new NotImplementedException("catalog");
 
-        public Task<JObject> ListPaperSizesAsync(string printer) => throw new NotImplementedException("paper");
-        public Task<JObject> SetPaperSizeAsync(string printer, string token, string feed = null, bool setMedia = false, double? margin = null, string orientation = null) => throw new NotImplementedException("paper");
-        public Task<(double WidthMm, double HeightMm)?> ReadCurrentPageMmAsync(string printer) => throw new NotImplementedException("paper");
-        public Task<JObject> ReadOrientationAsync(string printer) => throw new NotImplementedException("paper");
-        public Task<JObject> SetOrientationAsync(string printer, string orientation) => throw new NotImplementedException("paper");
-        public Task PrintTestPageAsync(string printer) => throw new NotImplementedException("paper");
-        public Task PrintSampleAsync(string printer, string kind, int count, string title = null) => throw new NotImplementedException("paper");
+        // Reading and writing the print ticket (Get/Set-PrintConfiguration) in Print Schema XML.
+        private const string TicketScript =
+            "$ns = @{ psf = 'http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework'; psk = 'http://schemas.microsoft.com/windows/2003/08/printing/printschemakeywords' }\n" +
+            "function Nodes($xml, $path) { @(Select-Xml -Xml $xml -XPath $path -Namespace $ns | ForEach-Object { $_.Node }) }\n" +
+            "function First($xml, $path) { Select-Xml -Xml $xml -XPath $path -Namespace $ns | Select-Object -First 1 | ForEach-Object { $_.Node } }\n" +
+            "function Mm($option, $name) { $v = First $option \"psf:ScoredProperty[@name='psk:$name']/psf:Value\"; if ($v) { [double]$v.InnerText / 1000 } }\n" +
+            "function Options($xml, $feature) { @(Nodes $xml \"//psf:Feature[@name='psk:$feature']/psf:Option\" | ForEach-Object { $_.GetAttribute('name') -replace '^psk:', '' }) }\n" +
+            "function Page($xml) { $o = First $xml \"//psf:Feature[@name='psk:PageMediaSize']/psf:Option\"; if ($o) { [pscustomobject]@{ w = (Mm $o 'MediaSizeWidth'); h = (Mm $o 'MediaSizeHeight') } } }\n" +
+            "function Margins($xml) { @(Nodes $xml \"//psf:ParameterInit[starts-with(@name, 'psk:PageMargin')]\") }\n" +
+            "$config = Get-PrintConfiguration -PrinterName $a.printer\n" +
+            "$ticket = [xml]$config.PrintTicketXML\n" +
+            "$caps = [xml]$config.PrintCapabilitiesXML\n";
+
+        /// <summary>The paper sizes the driver offers (<c>sizes</c>: name, widthMm, heightMm) and the <c>extent</c> they imply (<c>maxWidthMm</c>).</summary>
+        public async Task<JObject> ListPaperSizesAsync(string printer)
+        {
+            var answer = (JObject)await RunAsync(TicketScript +
+                "$sizes = @(Nodes $caps \"//psf:Feature[@name='psk:PageMediaSize']/psf:Option[psf:ScoredProperty]\" | ForEach-Object { [pscustomobject]@{ name = $_.GetAttribute('name'); widthMm = (Mm $_ 'MediaSizeWidth'); heightMm = (Mm $_ 'MediaSizeHeight') } })\n" +
+                "ConvertTo-Json -Depth 4 -Compress -InputObject @{ sizes = $sizes }", new { printer }, "PRINTER_NOT_FOUND").ConfigureAwait(false);
+            var widths = answer["sizes"].Select(z => (double?)z["widthMm"]).Where(w => w.HasValue).ToList();
+            answer["extent"] = new JObject { ["maxWidthMm"] = widths.Count > 0 ? widths.Max() : null };
+            return answer;
+        }
+
+        /// <summary>
+        /// Sets the page to the paper <paramref name="token"/> names ("label:WxH" a label row, "roll:W" a roll that
+        /// follows the bill); with <paramref name="setMedia"/> also the media type of <paramref name="feed"/> ("gaps"
+        /// labels, "variable" continuous), the margins (mm) and the orientation when given. The answer says what the
+        /// driver kept: <c>mediaApplied</c>, <c>marginsApplied</c> (sides), <c>ticketError</c>.
+        /// </summary>
+        public async Task<JObject> SetPaperSizeAsync(string printer, string token, string feed = null, bool setMedia = false,
+                                                     double? margin = null, string orientation = null)
+        {
+            var m = Regex.Match(token ?? string.Empty, @"^(label|roll):(\d+(?:\.\d+)?)(?:x(\d+(?:\.\d+)?))?$");
+            if (!m.Success) throw new CommandException("Unknown paper size " + token + ".", "POWERSHELL_FAILED");
+            double width = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+            // A roll has no page length of its own: the driver's longest page, ended where the bill ends.
+            double height = m.Groups[3].Success ? double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : 297;
+            string media = !setMedia ? null : feed == "gaps" ? "Label" : feed == "variable" ? "Continuous" : null;
+            var answer = (JObject)await RunAsync(TicketScript +
+                "$turn = if ($a.orientation) { $a.orientation } else { @(Options $ticket 'PageOrientation')[0] }\n" +
+                "$media = if ($a.media) { $a.media } else { @(Options $ticket 'PageMediaType')[0] }\n" +
+                "$xml = \"<psf:PrintTicket xmlns:psf='$($ns.psf)' xmlns:psk='$($ns.psk)' version='1'><psf:Feature name='psk:PageMediaSize'><psf:Option name='psk:CustomMediaSize'>\" +\n" +
+                "  \"<psf:ScoredProperty name='psk:MediaSizeWidth'><psf:Value>$([int]($a.width * 1000))</psf:Value></psf:ScoredProperty>\" +\n" +
+                "  \"<psf:ScoredProperty name='psk:MediaSizeHeight'><psf:Value>$([int]($a.height * 1000))</psf:Value></psf:ScoredProperty></psf:Option></psf:Feature>\"\n" +
+                "if ($turn) { $xml += \"<psf:Feature name='psk:PageOrientation'><psf:Option name='psk:$turn'/></psf:Feature>\" }\n" +
+                "if ($media) { $xml += \"<psf:Feature name='psk:PageMediaType'><psf:Option name='psk:$media'/></psf:Feature>\" }\n" +
+                "$sides = 'Left', 'Top', 'Right', 'Bottom'\n" +
+                "if ($a.margin -ne $null) { foreach ($side in $sides) { $xml += \"<psf:ParameterInit name='psk:PageMargin$side'><psf:Value>$([int]($a.margin * 1000))</psf:Value></psf:ParameterInit>\" } }\n" +
+                "$xml += '</psf:PrintTicket>'\n" +
+                "$problem = $null\n" +
+                "try { Set-PrintConfiguration -PrinterName $a.printer -PrintTicketXml $xml } catch { $problem = $_.Exception.Message }\n" +
+                "$after = [xml](Get-PrintConfiguration -PrinterName $a.printer).PrintTicketXML\n" +
+                "$page = Page $after\n" +
+                "$applied = $page -and [math]::Abs($page.w - $a.width) -lt 0.5 -and [math]::Abs($page.h - $a.height) -lt 0.5 -and (-not $a.media -or @(Options $after 'PageMediaType') -contains $a.media)\n" +
+                "$kept = if ($a.margin -ne $null) { @(Margins $after | Where-Object { [double]$_.InnerText -eq [int]($a.margin * 1000) }).Count } else { $null }\n" +
+                "ConvertTo-Json -Compress -InputObject @{ mediaApplied = [bool]$applied; marginsApplied = $kept; ticketError = $problem }",
+                new { printer, width, height, media, margin, orientation = PrintOrientation.Parse(orientation) }, "PRINTER_NOT_FOUND").ConfigureAwait(false);
+            return answer;
+        }
+
+        /// <summary>The page size the queue prints on now; null when the ticket names none.</summary>
+        public async Task<(double WidthMm, double HeightMm)?> ReadCurrentPageMmAsync(string printer)
+        {
+            var page = await RunAsync(TicketScript + "ConvertTo-Json -Compress -InputObject (Page $ticket)", new { printer }, "PRINTER_NOT_FOUND").ConfigureAwait(false);
+            return page?["w"] == null || page["w"].Type == JTokenType.Null ? null : ((double WidthMm, double HeightMm)?)((double)page["w"], (double)page["h"]);
+        }
+
+        /// <summary>The orientations the driver offers (<c>options</c>) and the one in use (<c>current</c>).</summary>
+        public async Task<JObject> ReadOrientationAsync(string printer)
+        {
+            return (JObject)await RunAsync(TicketScript +
+                "ConvertTo-Json -Compress -InputObject @{ options = @(Options $caps 'PageOrientation'); current = @(Options $ticket 'PageOrientation')[0] }",
+                new { printer }, "PRINTER_NOT_FOUND").ConfigureAwait(false);
+        }
+
+        /// <summary>Turns the page; <c>error</c> is what the driver said when it refused.</summary>
+        public async Task<JObject> SetOrientationAsync(string printer, string orientation)
+        {
+            return (JObject)await RunAsync(TicketScript +
+                "foreach ($f in Nodes $ticket \"//psf:Feature[@name='psk:PageOrientation']\") { $null = $f.ParentNode.RemoveChild($f) }\n" +
+                "$f = $ticket.CreateElement('psf', 'Feature', $ns.psf); $f.SetAttribute('name', 'psk:PageOrientation')\n" +
+                "$o = $ticket.CreateElement('psf', 'Option', $ns.psf); $o.SetAttribute('name', 'psk:' + $a.orientation)\n" +
+                "$null = $f.AppendChild($o); $null = $ticket.DocumentElement.AppendChild($f)\n" +
+                "$problem = $null\n" +
+                "try { Set-PrintConfiguration -PrinterName $a.printer -PrintTicketXml $ticket.OuterXml } catch { $problem = $_.Exception.Message }\n" +
+                "ConvertTo-Json -Compress -InputObject @{ error = $problem }",
+                new { printer, orientation = PrintOrientation.Parse(orientation) ?? orientation }, "PRINTER_NOT_FOUND").ConfigureAwait(false);
+        }
+
+        /// <summary>Windows' own test page.</summary>
+        public Task PrintTestPageAsync(string printer)
+        {
+            return RunAsync(
+                "$p = @(Get-CimInstance -ClassName Win32_Printer | Where-Object Name -eq $a.printer)\n" +
+                "if ($p.Count -eq 0) { Write-Error -Message ('No printer ' + $a.printer) -Category ObjectNotFound }\n" +
+                "$p | Invoke-CimMethod -MethodName PrintTestPage | Out-Null", new { printer }, "PRINTER_NOT_FOUND");
+        }
+
+        /// <summary>
+        /// A sample: <paramref name="kind"/> "receipt" prints <paramref name="count"/> sample bills (headed by
+        /// <paramref name="title"/> when given), "label" one row of <paramref name="count"/> sample labels.
+        /// </summary>
+        public Task PrintSampleAsync(string printer, string kind, int count, string title = null)
+        {
+            var pages = kind == "label"
+                ? new[] { string.Join("   ", Enumerable.Range(1, count).Select(i => CoreText.Format("mau.tem", i))) }
+                : Enumerable.Repeat(CoreText.Format("mau.hoa-don", title ?? CoreText.Format("mau.cua-hang"),
+                                                    DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)), count).ToArray();
+            return RunAsync("foreach ($page in $a.pages) { $page | Out-Printer -Name $a.printer }", new { printer, pages }, "PRINTER_NOT_FOUND");
+        }
     }
 }

@@ -245,6 +245,7 @@ function Invoke-CimMethod {
             switch ($MethodName) {
                 'SetDefaultPrinter' { $m.defaultPrinter = $q.name }
                 'Resume' { $q.status = [int]$q.status -band -bnot 0x1 }
+                'PrintTestPage' { Send-Page $m $q 'Windows test page' }
                 default { Fail "No method '$MethodName'." 'InvalidOperation' }
             }
             [pscustomobject]@{ ReturnValue = 0 }
@@ -259,4 +260,93 @@ function Get-NetAdapter {
         if ($l.ifname -eq 'lo') { continue }
         [pscustomobject]@{ Name = $l.ifname; ifIndex = $l.ifindex; Status = $(if ($l.operstate -eq 'UP' -or $l.flags -contains 'UP') { 'Up' } else { 'Disconnected' }); MacAddress = $l.address }
     }
+}
+
+$script:Psf = 'http://schemas.microsoft.com/windows/2003/08/printing/printschemaframework'
+$script:Psk = 'http://schemas.microsoft.com/windows/2003/08/printing/printschemakeywords'
+
+function Find-Driver($m, [string]$Name) {
+    $d = @($m.drivers | Where-Object { $_.name -eq $Name })
+    if ($d.Count -eq 0) { Fail "The driver '$Name' is not installed." }
+    $d[0]
+}
+
+function Get-Ticket($q) {
+    # A queue that was never set prints on its driver's first paper size, upright.
+    if (-not $q.ticket) { $q.ticket = @{ w = $null; h = $null; orientation = 'Portrait'; media = $null; margins = $null } }
+    $q.ticket
+}
+
+function Send-Page($m, $q, [string]$Text) {
+    # A queue that is offline or out of paper keeps the job; otherwise the page lands in printed.txt beside the state.
+    if ($q.offline -or ([int]$q.status -band 0x10)) { $q.jobs = @($q.jobs) + @{ id = [int](@($q.jobs | ForEach-Object id | Measure-Object -Maximum).Maximum) + 1; document = $Text.Split("`n")[0] }; return }
+    $t = Get-Ticket $q
+    $d = Find-Driver $m $q.driver
+    $w = if ($t.w) { $t.w } else { $d.paperSizes[0].w }
+    $h = if ($t.h) { $t.h } else { $d.paperSizes[0].h }
+    $head = "==== $(Get-Date -Format 'yyyy-MM-dd HH:mm:ss') · $($q.name) · $w x $h mm · $($t.orientation) · $(if ($t.media) { $t.media } else { 'driver media' }) ===="
+    Add-Content -LiteralPath (Join-Path (Split-Path $env:CAIMAYIN_STUB_MACHINE) 'printed.txt') -Value ($head, $Text, '') -Encoding utf8
+}
+
+function Get-PrintConfiguration {
+    [CmdletBinding()] param([string]$PrinterName)
+    Use-Machine {
+        param($m)
+        Need-Spooler $m
+        $q = Find-Queue $m $PrinterName
+        $d = Find-Driver $m $q.driver
+        $t = Get-Ticket $q
+        $w = if ($t.w) { $t.w } else { $d.paperSizes[0].w }
+        $h = if ($t.h) { $t.h } else { $d.paperSizes[0].h }
+        $size = { param($n, $w, $h) "<psf:Option name='$n'><psf:ScoredProperty name='psk:MediaSizeWidth'><psf:Value>$([int]($w * 1000))</psf:Value></psf:ScoredProperty><psf:ScoredProperty name='psk:MediaSizeHeight'><psf:Value>$([int]($h * 1000))</psf:Value></psf:ScoredProperty></psf:Option>" }
+        $ticket = "<psf:PrintTicket xmlns:psf='$script:Psf' xmlns:psk='$script:Psk' version='1'><psf:Feature name='psk:PageMediaSize'>$(& $size 'psk:CustomMediaSize' $w $h)</psf:Feature>" +
+            "<psf:Feature name='psk:PageOrientation'><psf:Option name='psk:$($t.orientation)'/></psf:Feature>" +
+            $(if ($t.media) { "<psf:Feature name='psk:PageMediaType'><psf:Option name='psk:$($t.media)'/></psf:Feature>" }) +
+            ((@($t.margins | Where-Object { $_ }) | ForEach-Object { "<psf:ParameterInit name='psk:PageMargin$($_.side)'><psf:Value>$($_.value)</psf:Value></psf:ParameterInit>" }) -join '') +
+            '</psf:PrintTicket>'
+        $caps = "<psf:PrintCapabilities xmlns:psf='$script:Psf' xmlns:psk='$script:Psk' version='1'><psf:Feature name='psk:PageMediaSize'>" +
+            (@($d.paperSizes | ForEach-Object { & $size "ns0000:$($_.name)" $_.w $_.h }) -join '') + '</psf:Feature>' +
+            "<psf:Feature name='psk:PageOrientation'>" + (@($d.orientations | ForEach-Object { "<psf:Option name='psk:$_'/>" }) -join '') + '</psf:Feature>' +
+            "<psf:Feature name='psk:PageMediaType'>" + (@($d.mediaTypes | ForEach-Object { "<psf:Option name='psk:$_'/>" }) -join '') + '</psf:Feature></psf:PrintCapabilities>'
+        [pscustomobject]@{ PrinterName = $q.name; PrintTicketXML = $ticket; PrintCapabilitiesXML = $caps }
+    }
+}
+
+function Set-PrintConfiguration {
+    [CmdletBinding()] param([string]$PrinterName, [string]$PrintTicketXml)
+    # The driver keeps what it supports: a size it offers (or any size when it takes custom sizes), its
+    # orientations and media types, margins when it has them; anything else is refused with an error.
+    Use-Machine -Save {
+        param($m)
+        Need-Spooler $m
+        $q = Find-Queue $m $PrinterName
+        $d = Find-Driver $m $q.driver
+        $t = Get-Ticket $q
+        $ns = @{ psf = $script:Psf; psk = $script:Psk }
+        $x = [xml]$PrintTicketXml
+        $value = { param($path) $n = Select-Xml -Xml $x -XPath $path -Namespace $ns | Select-Object -First 1; if ($n) { $n.Node.InnerText } }
+        $option = { param($feature) $n = Select-Xml -Xml $x -XPath "//psf:Feature[@name='psk:$feature']/psf:Option" -Namespace $ns | Select-Object -First 1; if ($n) { $n.Node.GetAttribute('name') -replace '^psk:', '' } }
+        $refused = @()
+        $w = & $value "//psf:ScoredProperty[@name='psk:MediaSizeWidth']/psf:Value"
+        $h = & $value "//psf:ScoredProperty[@name='psk:MediaSizeHeight']/psf:Value"
+        if ($w) {
+            $w = [double]$w / 1000; $h = [double]$h / 1000
+            if ($d.customSizes -or @($d.paperSizes | Where-Object { $_.w -eq $w -and $_.h -eq $h }).Count) { $t.w = $w; $t.h = $h } else { $refused += "size $w x $h mm" }
+        }
+        $turn = & $option 'PageOrientation'
+        if ($turn) { if (@($d.orientations) -contains $turn) { $t.orientation = $turn } else { $refused += "orientation $turn" } }
+        $media = & $option 'PageMediaType'
+        if ($media) { if (@($d.mediaTypes) -contains $media) { $t.media = $media } else { $refused += "media $media" } }
+        $margins = @(Select-Xml -Xml $x -XPath "//psf:ParameterInit[starts-with(@name, 'psk:PageMargin')]" -Namespace $ns | ForEach-Object { @{ side = $_.Node.GetAttribute('name').Substring(14); value = $_.Node.InnerText } })
+        if ($margins.Count) { if ($d.margins) { $t.margins = $margins } else { $refused += 'margins' } }
+        if ($refused.Count) { $script:Refused = 'The driver does not support: ' + ($refused -join ', ') }
+    }
+    if ($script:Refused) { $message = $script:Refused; $script:Refused = $null; Write-Error -Message $message -Category InvalidArgument }
+}
+
+function Out-Printer {
+    [CmdletBinding()] param([Parameter(ValueFromPipeline)]$InputObject, [string]$Name)
+    begin { $lines = @() }
+    process { $lines += [string]$InputObject }
+    end { Use-Machine -Save { param($m) Need-Spooler $m; Send-Page $m (Find-Queue $m $Name) ($lines -join "`n") } }
 }
