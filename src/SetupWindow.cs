@@ -253,13 +253,19 @@ namespace DriverSetup.App
             Controls.Add(footer);
             Controls.Add(header);
 
-            ShowHero(L.T("dang-tim-may-in"), L.T("hay-bat-may-in-va-cam"));
-            SetButtons(L.T("quet-va-cai-may-in"), () => FindAndInstallAsync(), null, null, null, null, null, null);
+            _redraw = delegate
+            {
+                ShowHero(L.T("dang-tim-may-in"), L.T("hay-bat-may-in-va-cam"));
+                SetButtons(L.T("quet-va-cai-may-in"), () => FindAndInstallAsync(), null, null, null, null, null, null);
+            };
+            _redraw();
             L.Changed += delegate
             {
                 _primary.Text = L.T("quet-may-in");
                 _list.RightToLeftLayout = L.IsArabic;
                 _watchBox.Text = L.T("watch.o-tick");
+                header.Subtitle = L.T("app-subtitle");
+                header.Invalidate();
                 // The open screen is drawn again in the new language.
                 _redraw?.Invoke();
             };

@@ -10,8 +10,8 @@ namespace CaiMayIn.Tests
     public class LanguageFileTests
     {
         /// <summary>
-        /// Every literal key of an L.T / L.F call in src/ has a text in Vietnamese and in English, and
-        /// an L.F text uses exactly the placeholders {0}..{n-1} for the n arguments its callers pass.
+        /// Every literal key of an L.T / L.F / CoreText.Format call in src/ has a text in Vietnamese and in English, and
+        /// an L.F or CoreText.Format text uses exactly the placeholders {0}..{n-1} for the n arguments its callers pass.
         /// </summary>
         [Fact]
         public void EveryKeyTheCodeUsesHasItsTextInBothLanguages()
@@ -29,12 +29,12 @@ namespace CaiMayIn.Tests
             {
                 string code = File.ReadAllText(file);
                 // The key must be a whole literal: "error." + code is a dynamic key and is left out.
-                foreach (Match call in Regex.Matches(code, @"\bL\.([TF])\(\s*""([^""\\]*)""\s*[,)]"))
+                foreach (Match call in Regex.Matches(code, @"\b(L\.T|L\.F|CoreText\.Format)\(\s*""([^""\\]*)""\s*[,)]"))
                 {
                     string key = call.Groups[2].Value;
                     if (key.Length == 0) continue;
                     calls++;
-                    int args = call.Groups[1].Value == "F" ? ArgumentCount(code, call.Index + 3) - 1 : -1;
+                    int args = call.Groups[1].Value != "L.T" ? ArgumentCount(code, call.Index + call.Groups[1].Length) - 1 : -1;
                     foreach (string language in new[] { "vi", "en" })
                     {
                         string text = L.Raw(language, key);

@@ -23,7 +23,10 @@ namespace CaiMayIn.Tests
                 Environment.SetEnvironmentVariable("CAIMAYIN_POWERSHELL", Path.Combine(Root, ".tools", "pwsh"));
                 Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs", "windows", "Modules"));
             }
-            string path = Path.Combine(Path.GetTempPath(), "caimayin-test-machine.json");
+            // One folder per test run, so runs side by side do not share a machine (or its printed pages).
+            string folder = Path.Combine(Path.GetTempPath(), "caimayin-test-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, "machine.json");
             File.Copy(Path.Combine(Root, "stubs", "windows", "machine.json"), path, true);
             Environment.SetEnvironmentVariable("CAIMAYIN_STUB_MACHINE", path);
             return path;
