@@ -105,17 +105,42 @@ namespace DriverSetup.App
         public static string DefaultPath { get { return Store.PathOf("bluetooth.json"); } }
 
         /// <summary>Queue → device address.</summary>
-        public Dictionary<string, string> Queues() => throw new NotImplementedException("bt");
+        public Dictionary<string, string> Queues()
+        {
+            return new Dictionary<string, string>(Store.Read<Dictionary<string, string>>(_path), StringComparer.OrdinalIgnoreCase);
+        }
 
-        public void RememberQueue(string queue, string address) => throw new NotImplementedException("bt");
+        public void RememberQueue(string queue, string address)
+        {
+            var all = Queues();
+            all[queue] = address;
+            Store.Write(_path, all);
+        }
     }
 
-    /// <summary>Counts USB printers coming and going, to tell a loose cable.</summary>
+    /// <summary>Counts USB printers coming and going between scans, to tell a loose cable.</summary>
     internal sealed class UsbFlapWatch
     {
-        public int RecentChanges => throw new NotImplementedException("plan");
+        private static readonly TimeSpan Window = TimeSpan.FromMinutes(10);
+        private readonly List<DateTime> _changes = new List<DateTime>();
+        private HashSet<string> _last;
+        private DateTime _lastAt;
 
-        public bool Record(DateTime nowUtc, IEnumerable<string> usbNames) => throw new NotImplementedException("plan");
+        /// <summary>How many times the set of USB printers changed in the last ten minutes.</summary>
+        public int RecentChanges
+        {
+            get { return _changes.Count(at => _lastAt - at <= Window); }
+        }
+
+        /// <summary>Records the USB printers one scan saw; true when they changed three times or more lately.</summary>
+        public bool Record(DateTime nowUtc, IEnumerable<string> usbNames)
+        {
+            var names = new HashSet<string>(usbNames, StringComparer.OrdinalIgnoreCase);
+            if (_last != null && !_last.SetEquals(names)) _changes.Add(nowUtc);
+            _last = names;
+            _lastAt = nowUtc;
+            return RecentChanges >= 3;
+        }
     }
 
     /// <summary>The program's shared data folder, the one L and Telemetry use.</summary>

@@ -156,7 +156,7 @@ namespace DriverSetup.App
             foreach (var p in SetupFunnel.Appeared(_queuesSeen, _installed, _queuesMadeByApp))
                 Telemetry.Record("appeared", new JObject
                 {
-                    ["driver"] = p.Driver, ["connection"] = SetupFunnel.Connection(p.Port)
+                    ["driver"] = p.Driver, ["connection"] = Telemetry.ConnectionOf(p.Port)
                 });
             // The queue names seen now become the baseline for the next scan, so Appeared above
             // reports only queues that showed up since the last one. This assignment must stay

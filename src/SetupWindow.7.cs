@@ -204,6 +204,12 @@ namespace DriverSetup.App
             // A typed model is trimmed and capped at 60 characters before it is sent to the
             // catalog, so "  TM-T82  " becomes "TM-T82".
             if (model.Length > 60) model = model.Substring(0, 60);
+            await InstallAsModelAsync(p, model);
+        }
+
+        /// <summary>Looks the model up in the catalogue and installs the printer at this port with what it finds.</summary>
+        private async Task InstallAsModelAsync(SetupProposal p, string model)
+        {
             SetBusy(true); Status(L.T("khong-ten.dang-tim"));
             CloudMatch cloud = null;
             try

@@ -73,29 +73,10 @@ namespace DriverSetup.App
         private UpdateDecision _pendingUpdate;
         private bool _askedWatchThisRun;
 
-        /// <summary>The first button: removes a temporary address an interrupted run left, then scans.</summary>
-        private Task FindAndInstallAsync() => throw new NotImplementedException("plan");
-
-        /// <summary>The cards view with its buttons.</summary>
-        private void ShowIdle() => throw new NotImplementedException("plan");
-
-        /// <summary>The detailed list: one row per plan entry, in plan order.</summary>
-        private void ShowPlan() => throw new NotImplementedException("plan");
-
-        private Task PickKindAsync(SetupProposal proposal) => throw new NotImplementedException("plan");
-
-        private Task ChangeModelForAsync(SetupProposal proposal) => throw new NotImplementedException("plan");
-
-        private void RecordInstall(SetupProposal proposal, bool ok, string errorCode, TimeSpan took) => throw new NotImplementedException("plan");
-
         private void RecordFix(InstalledPrinter printer, IEnumerable<string> codes, IEnumerable<string> fixedCodes,
                                IEnumerable<string> failedCodes, bool? printOk, bool general) => throw new NotImplementedException("watch");
 
         private void SetWatch(bool on) => throw new NotImplementedException("watch");
-
-        private void StartBluetooth(bool quick) => throw new NotImplementedException("bt");
-
-        private IEnumerable<SetupProposal> BluetoothProposals() => throw new NotImplementedException("bt");
 
         private Task BluetoothMenuAsync() => throw new NotImplementedException("bt");
 

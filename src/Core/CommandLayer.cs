@@ -154,7 +154,7 @@ namespace SupportAgent.Core
         // it sits on, its hardware IDs and when it was first installed.
         private const string UsbPrintersScript =
             "$usb = @(Get-PnpDevice -PresentOnly -Class Printer | Where-Object { $_.InstanceId -like 'USBPRINT\\*' } | ForEach-Object {\n" +
-            "  [pscustomobject]@{ source = 'usb'; device = $_.InstanceId; hardwareIds = @($_.HardwareID)\n" +
+            "  [pscustomobject]@{ source = 'usb'; device = $_.InstanceId; status = $_.Status; hardwareIds = @($_.HardwareID)\n" +
             "    name = (Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_BusReportedDeviceDesc').Data\n" +
             "    port = (Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_LocationInfo').Data\n" +
             "    installed = [string](Get-PnpDeviceProperty -InstanceId $_.InstanceId -KeyName 'DEVPKEY_Device_FirstInstallDate').Data } })\n";
@@ -274,7 +274,7 @@ namespace SupportAgent.Core
                 }).ToList(),
             };
             foreach (JToken usb in answer["usb"])
-                if (usb["port"]?.Type == JTokenType.String) facts.UsbPrinters[(string)usb["port"]] = usb["hardwareIds"].ToObject<List<string>>();
+                if (usb["port"]?.Type == JTokenType.String) facts.UsbPrinters[(string)usb["port"]] = usb.ToObject<UsbDevice>();
             foreach (JToken serial in answer["serial"])
                 if (serial["port"]?.Type == JTokenType.String && (bool)serial["working"]) facts.ComPorts.Add((string)serial["port"]);
             foreach (JToken port in answer["ports"])

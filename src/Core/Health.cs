@@ -39,8 +39,8 @@ namespace SupportAgent.Core
         public bool SpoolerRunning { get; set; }
         /// <summary>Whether any network adapter is up; null when not read.</summary>
         public bool? NetworkUp { get; set; }
-        /// <summary>Hardware IDs of the present USB printer devices, by USB port.</summary>
-        public Dictionary<string, List<string>> UsbPrinters { get; } = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The present USB printer devices, by USB port.</summary>
+        public Dictionary<string, UsbDevice> UsbPrinters { get; } = new Dictionary<string, UsbDevice>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The working COM ports present ("COM1").</summary>
         public List<string> ComPorts { get; } = new List<string>();
         public List<HealthQueue> Queues { get; set; } = new List<HealthQueue>();
@@ -64,6 +64,18 @@ namespace SupportAgent.Core
         public bool Offline { get; set; }
         /// <summary>The queue's status bits as Windows reports them.</summary>
         public int? Status { get; set; }
+    }
+
+    /// <summary>A present USB printer device.</summary>
+    public sealed class UsbDevice
+    {
+        /// <summary>The model the device reports; null when none.</summary>
+        public string Name { get; set; }
+        /// <summary>The PnP instance, which a restart acts on.</summary>
+        public string Device { get; set; }
+        /// <summary>"OK", or the problem Windows reports.</summary>
+        public string Status { get; set; }
+        public List<string> HardwareIds { get; set; } = new List<string>();
     }
 
     public sealed class HealthPort
@@ -173,20 +185,123 @@ namespace SupportAgent.Core
         }
     }
 
-    /// <summary>Finds what is wrong with a printer and what fixes it.</summary>
+    /// <summary>Finds what is wrong with a printer and what fixes it, from the health facts.</summary>
     public static class PrinterDoctor
     {
-        public static (string Host, int Port)? ReachTarget(InstalledPrinter printer, HealthFacts facts) => throw new NotImplementedException("watch");
+        // PRINTER_STATUS_ERROR: the driver or the printer reports a fault that nothing else explains.
+        private const int ErrorBit = 0x2;
 
-        public static (string Host, int Port)? NetworkTarget(InstalledPrinter printer, HealthFacts facts) => throw new NotImplementedException("watch");
+        /// <summary>The raw TCP/IP (port 9100) address the printer's queue prints to; null for other ports.</summary>
+        public static (string Host, int Port)? NetworkTarget(InstalledPrinter printer, HealthFacts facts)
+        {
+            string port = printer.Port ?? string.Empty;
+            string host = facts.Ports.TryGetValue(port, out HealthPort seen) ? seen.Host : null;
+            if (host == null && port.StartsWith("IP_", StringComparison.OrdinalIgnoreCase)) host = port.Substring(3);
+            return host == null ? null : ((string, int)?)(host, 9100);
+        }
 
-        public static string Key(string host, int port) => throw new NotImplementedException("watch");
+        /// <summary>Where to knock to know whether a network printer is there: its TCP/IP port, or its IPP address.</summary>
+        public static (string Host, int Port)? ReachTarget(InstalledPrinter printer, HealthFacts facts)
+        {
+            if (NetworkTarget(printer, facts) is (string, int) raw) return raw;
+            return Uri.TryCreate(printer.Port, UriKind.Absolute, out Uri uri) && uri.Host.Length > 0
+                ? ((string, int)?)(uri.Host, uri.Port > 0 ? uri.Port : 631) : null;
+        }
 
-        public static List<Finding> Diagnose(InstalledPrinter printer, HealthFacts facts) => throw new NotImplementedException("watch");
+        public static string Key(string host, int port)
+        {
+            return host + ":" + port;
+        }
 
-        public static string QuickStatus(InstalledPrinter printer, HealthFacts facts) => throw new NotImplementedException("watch");
+        /// <summary>Every problem found on the printer, most basic first, each with its fix (None when it needs a person).</summary>
+        public static List<Finding> Diagnose(InstalledPrinter printer, HealthFacts facts)
+        {
+            var found = new List<Finding>();
+            if (!facts.SpoolerRunning)
+            {
+                found.Add(Make("spooler-stopped", FixKind.StartSpooler, null));
+                return found;
+            }
+            var queues = facts.Queues.Where(q => printer.Queues.Contains(q.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+            string port = (printer.Port ?? string.Empty).TrimEnd(':');
+            bool deviceGone = false;
+            if (facts.BluetoothQueues.TryGetValue(printer.MainQueue ?? printer.Name, out string address))
+            {
+                // A Bluetooth printer prints through the COM port its pairing makes.
+                if (!facts.ComPorts.Contains(port, StringComparer.OrdinalIgnoreCase)) found.Add(Make("bt-gone", FixKind.PairBluetooth, address));
+            }
+            else if (port.StartsWith("USB", StringComparison.OrdinalIgnoreCase))
+            {
+                if (facts.UsbPrinters.TryGetValue(port, out UsbDevice device))
+                {
+                    if (device.Status != "OK") found.Add(Make("device-error", FixKind.RestartDevice, device.Device));
+                }
+                else
+                {
+                    string moved = MovedTo(printer, facts);
+                    deviceGone = moved == null;
+                    found.Add(moved != null ? Make("usb-moved", FixKind.MovePort, moved) : Make("usb-gone", FixKind.None, port));
+                }
+            }
+            else if (port.StartsWith("COM", StringComparison.OrdinalIgnoreCase) && !facts.ComPorts.Contains(port, StringComparer.OrdinalIgnoreCase))
+            {
+                // The one COM port that no queue uses is where the cable went.
+                var free = facts.ComPorts.Where(c => !facts.Queues.Any(q => string.Equals((q.Port ?? string.Empty).TrimEnd(':'), c, StringComparison.OrdinalIgnoreCase))).ToList();
+                deviceGone = free.Count != 1;
+                found.Add(free.Count == 1 ? Make("com-moved", FixKind.MovePort, free[0] + ":") : Make("com-gone", FixKind.None, port));
+            }
+            else if (NetworkTarget(printer, facts) is (string, int) target
+                     && facts.Reachable.TryGetValue(Key(target.Item1, target.Item2), out bool up) && !up)
+            {
+                // A printer that no longer answers at its address but does at another one, by its name.
+                LanPrinter elsewhere = facts.Lan.FirstOrDefault(l => l.Name != null && l.Address != target.Item1
+                    && (StandaloneSetup.NameScore(l.Name, printer.Name) >= 0.6 || StandaloneSetup.NameScore(l.Name, printer.Driver) >= 0.6));
+                deviceGone = elsewhere == null;
+                found.Add(elsewhere != null ? Make("lan-moved", FixKind.MoveToAddress, elsewhere.Address) : Make("lan-silent", FixKind.None, target.Item1));
+            }
+            if (queues.Any(q => q.Offline)) found.Add(Make("offline", FixKind.SetOnline, null));
+            if (queues.Any(q => q.Jobs > 0) && (deviceGone || found.Count > 0 || queues.Any(q => ((q.Status ?? 0) & ErrorBit) != 0)))
+                found.Add(Make("jobs-stuck", FixKind.ClearJobs, null));
+            if (found.Count == 0 && queues.Any(q => ((q.Status ?? 0) & ErrorBit) != 0))
+            {
+                var driver = Make("driver-error", FixKind.ReinstallDriver, printer.Driver);
+                driver.Guess = true;
+                found.Add(driver);
+            }
+            return found;
+        }
 
-        public static ICollection<string> MovedUsbTargets(List<InstalledPrinter> installed, HealthFacts facts) => throw new NotImplementedException("watch");
+        /// <summary>The printer's first problem in a few words; null when it is ready.</summary>
+        public static string QuickStatus(InstalledPrinter printer, HealthFacts facts)
+        {
+            return Diagnose(printer, facts).FirstOrDefault()?.Problem;
+        }
+
+        /// <summary>The USB ports that installed printers were plugged into since: no new printer is there.</summary>
+        public static ICollection<string> MovedUsbTargets(List<InstalledPrinter> installed, HealthFacts facts)
+        {
+            return installed.SelectMany(p => Diagnose(p, facts)).Where(f => f.Code == "usb-moved").Select(f => f.Target).ToList();
+        }
+
+        /// <summary>The USB port no queue uses where a device of this printer's name now sits.</summary>
+        private static string MovedTo(InstalledPrinter printer, HealthFacts facts)
+        {
+            return facts.UsbPrinters.Where(u => !facts.Queues.Any(q => string.Equals(q.Port, u.Key, StringComparison.OrdinalIgnoreCase))
+                                                && u.Value.Name != null
+                                                && (StandaloneSetup.NameScore(u.Value.Name, printer.Name) >= 0.6
+                                                    || StandaloneSetup.NameScore(u.Value.Name, printer.Driver) >= 0.6))
+                                    .Select(u => u.Key).FirstOrDefault();
+        }
+
+        private static Finding Make(string code, FixKind fix, string target)
+        {
+            return new Finding
+            {
+                Code = code, Fix = fix, Target = target,
+                Problem = CoreText.Format("doctor." + code, target),
+                FixText = fix == FixKind.None ? null : CoreText.Format("doctor." + code + ".fix", target)
+            };
+        }
     }
 
     public enum PrinterState

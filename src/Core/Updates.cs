@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -10,11 +11,29 @@ namespace SupportAgent.Core
     {
         public static string DownloadToken(string zoneIdentifier) => throw new NotImplementedException("update");
 
-        public static IEnumerable<InstalledPrinter> Appeared(List<string> seenBefore, List<InstalledPrinter> installed, List<string> madeByApp) => throw new NotImplementedException("plan");
+        /// <summary>
+        /// The printers that appeared since the last scan and that the app did not make: installed by hand or by
+        /// Windows meanwhile. The first scan has no baseline, so nothing has appeared yet.
+        /// </summary>
+        public static IEnumerable<InstalledPrinter> Appeared(List<string> seenBefore, List<InstalledPrinter> installed, List<string> madeByApp)
+        {
+            if (seenBefore.Count == 0) return new InstalledPrinter[0];
+            var known = new HashSet<string>(seenBefore.Concat(madeByApp), StringComparer.OrdinalIgnoreCase);
+            return installed.Where(p => !known.Contains(p.Name) && !p.Queues.Any(known.Contains)).ToList();
+        }
 
-        public static string Connection(string port) => throw new NotImplementedException("plan");
-
-        public static string OutcomeReason(SetupProposal proposal, bool? installOk) => throw new NotImplementedException("plan");
+        /// <summary>Why a plan row ended as it did: installed, failed, or the state it was left in.</summary>
+        public static string OutcomeReason(SetupProposal proposal, bool? installOk)
+        {
+            if (installOk.HasValue) return installOk.Value ? "installed" : "failed";
+            switch (proposal.State)
+            {
+                case SetupState.Ready: return "not-chosen";
+                case SetupState.Candidate: return "uncertain-driver";
+                case SetupState.NeedsPort: return "needs-port";
+                default: return "no-driver";
+            }
+        }
     }
 
     public enum UpdateAction
