@@ -21,6 +21,8 @@ namespace SupportAgent.App
         {
             _controls.Add(control);
             control.Disposed += delegate { _controls.Remove(control); };
+            // A control that starts moving later (a printer set to work, a panel shown) wakes the timer again.
+            control.Woken += delegate { if (control.Moving && !control.IsDisposed) _timer.Start(); };
             _timer.Start();
             return control;
         }
@@ -30,7 +32,7 @@ namespace SupportAgent.App
         internal void Step()
         {
             var moving = _controls.Where(c => !c.IsDisposed && c.Moving).ToList();
-            // With nothing moving (or every control gone with its form) the timer stops; Add starts it again.
+            // With nothing moving (or every control gone with its form) the timer stops; a Wake starts it again.
             if (moving.Count == 0)
             {
                 _timer.Stop();
