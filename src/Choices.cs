@@ -19,9 +19,19 @@ namespace DriverSetup.App
 
         public static string DefaultPath { get { return Store.PathOf("an-thiet-bi.json"); } }
 
-        public void Add(IEnumerable<string> addresses) => throw new NotImplementedException("lan");
+        public void Add(IEnumerable<string> addresses)
+        {
+            var all = new HashSet<string>(Store.Read<List<string>>(_path));
+            all.UnionWith(addresses.Select(a => NetworkAddress.Normalize(a) ?? a));
+            Store.Write(_path, all);
+        }
 
-        public List<LanFound> Visible(IEnumerable<LanFound> found) => throw new NotImplementedException("lan");
+        /// <summary>The devices found that the user has not hidden.</summary>
+        public List<LanFound> Visible(IEnumerable<LanFound> found)
+        {
+            var hidden = new HashSet<string>(Store.Read<List<string>>(_path));
+            return found.Where(f => !hidden.Contains(NetworkAddress.Normalize(f.Address) ?? f.Address)).ToList();
+        }
     }
 
     /// <summary>The print direction the user confirmed for each printer.</summary>

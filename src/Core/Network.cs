@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -8,8 +10,17 @@ namespace SupportAgent.Core
 {
     public static class NetworkAddress
     {
-        /// <summary>A typed IPv4 address made canonical; null when it is none.</summary>
-        public static string Normalize(string address) => throw new NotImplementedException("lan");
+        /// <summary>
+        /// A typed IPv4 address made canonical — spaces, leading zeros and a port dropped ("192.168.001.050:9100"
+        /// gives "192.168.1.50"); null when it is none.
+        /// </summary>
+        public static string Normalize(string address)
+        {
+            var m = Regex.Match((address ?? string.Empty).Replace(" ", string.Empty), @"^(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})(:\d{1,5})?$");
+            if (!m.Success) return null;
+            var parts = Enumerable.Range(1, 4).Select(i => int.Parse(m.Groups[i].Value)).ToList();
+            return parts.All(p => p <= 255) ? string.Join(".", parts) : null;
+        }
     }
 
     /// <summary>The PC's wired network adapter.</summary>

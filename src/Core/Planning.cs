@@ -125,7 +125,9 @@ namespace SupportAgent.Core
     /// <summary>Finds drivers (.inf) and makers' installers in the chosen folder and on removable drives.</summary>
     public static class LocalDriverScan
     {
-        private static readonly string[] InstallerNames = { "setup*.exe", "install*.exe", "*.msi" };
+        // File names are matched without regard to case, as Windows does.
+        private static readonly Regex InfName = new Regex(@"\.inf$", RegexOptions.IgnoreCase);
+        private static readonly Regex InstallerName = new Regex(@"^(setup|install).*\.exe$|\.msi$", RegexOptions.IgnoreCase);
 
         public static LocalScanResult Scan(string folder, bool is64Bit)
         {
@@ -137,13 +139,12 @@ namespace SupportAgent.Core
             foreach (var (root, source) in roots)
             {
                 result.Roots.Add(root);
-                foreach (string inf in Files(root, "*.inf", 4))
+                foreach (string inf in Files(root, InfName, 4))
                 {
                     result.InfFiles++;
                     result.Models.AddRange(InfModels(inf, is64Bit).Select(m => { m.Source = source; return m; }));
                 }
-                result.Installers.AddRange(InstallerNames.SelectMany(n => Files(root, n, 2))
-                    .Select(path => new LocalInstaller { Path = path, Source = source }));
+                result.Installers.AddRange(Files(root, InstallerName, 2).Select(path => new LocalInstaller { Path = path, Source = source }));
             }
             return result;
         }
@@ -193,10 +194,10 @@ namespace SupportAgent.Core
             return models;
         }
 
-        private static IEnumerable<string> Files(string root, string pattern, int depth)
+        private static IEnumerable<string> Files(string root, Regex name, int depth)
         {
             IEnumerable<string> here;
-            try { here = Directory.GetFiles(root, pattern).ToList(); }
+            try { here = Directory.GetFiles(root).Where(f => name.IsMatch(Path.GetFileName(f))).ToList(); }
             catch (Exception) { yield break; }
             foreach (string file in here) yield return file;
             if (depth <= 1) yield break;
@@ -204,7 +205,7 @@ namespace SupportAgent.Core
             try { folders = Directory.GetDirectories(root); }
             catch (Exception) { yield break; }
             foreach (string sub in folders)
-                foreach (string file in Files(sub, pattern, depth - 1)) yield return file;
+                foreach (string file in Files(sub, name, depth - 1)) yield return file;
         }
     }
 
@@ -262,7 +263,7 @@ namespace SupportAgent.Core
                 {
                     string address = (string)row["address"];
                     plan.Add(ForPrinter(NameOf(row), "lan", address, "IP_" + address, address, new List<string>(), inputs,
-                        row["name"]?.Type == JTokenType.String ? (SetupState?)null : SetupState.NeedsDriver));
+                        (string)row["name"] != null ? (SetupState?)null : SetupState.NeedsDriver));
                 }
             }
             foreach (SerialDevice cable in inputs.Serial.Where(d => !d.Working && !d.Onboard))
@@ -337,7 +338,7 @@ namespace SupportAgent.Core
                     if (port != null && hardwareIds != null && hardwareIds.TryGetValue(port, out var known)) ids = ids.Union(known).ToList();
                     queries.Add(new CloudQuery(NameOf(row), (string)row["name"], ids.ToArray(), "usb"));
                 }
-                else if (source == "lan" && row["name"]?.Type == JTokenType.String)
+                else if (source == "lan" && (string)row["name"] != null)
                 {
                     string name = (string)row["name"];
                     queries.Add(new CloudQuery(name, (bool?)row["escPos"] == true && name.StartsWith(GenericReceiptQueueName(80)) ? "ESC/POS receipt printer" : name,
@@ -380,7 +381,7 @@ namespace SupportAgent.Core
 
         private static string NameOf(JObject row)
         {
-            return row["name"]?.Type == JTokenType.String ? (string)row["name"] : "[" + ((string)row["port"] ?? (string)row["address"]) + "]";
+            return (string)row["name"] ?? "[" + ((string)row["port"] ?? (string)row["address"]) + "]";
         }
 
         /// <summary>How alike two model names are: the share of the shorter one's words (letters and digits) found in the other.</summary>
