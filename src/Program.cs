@@ -21,6 +21,7 @@ namespace DriverSetup.App
 
             string first = args.Length > 0 ? args[0] : null;
             if (first == FixHelper.Arg && args.Length > 1) return FixHelper.Run(args[1]);
+            if (first == AutoFixTask.Arg) return AutoFixTask.Run();
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

@@ -73,10 +73,32 @@ namespace DriverSetup.App
         private UpdateDecision _pendingUpdate;
         private bool _askedWatchThisRun;
 
+        /// <summary>Telemetry for one fix from a card; a fix that mended something counts for the close summary.</summary>
         private void RecordFix(InstalledPrinter printer, IEnumerable<string> codes, IEnumerable<string> fixedCodes,
-                               IEnumerable<string> failedCodes, bool? printOk, bool general) => throw new NotImplementedException("watch");
+                               IEnumerable<string> failedCodes, bool? printOk, bool general)
+        {
+            if (general ? printOk == true : fixedCodes.Any()) _fixesThisRun++;
+            Telemetry.Record("fix", new JObject
+            {
+                ["codes"] = new JArray(codes), ["fixed"] = new JArray(fixedCodes), ["failed"] = new JArray(failedCodes),
+                ["printOk"] = printOk, ["general"] = general, ["connection"] = Telemetry.ConnectionOf(printer.Port)
+            });
+        }
 
-        private void SetWatch(bool on) => throw new NotImplementedException("watch");
+        /// <summary>The footer checkbox: watching on (the tray starts with Windows) or off.</summary>
+        private void SetWatch(bool on)
+        {
+            if (on) WatchSetup.Enable(Log);
+            else
+            {
+                WatchSetup.Disable(Log);
+                Task.Run(() => AutoFixTask.Unregister(Log));
+            }
+            Telemetry.Record("watch", new JObject { ["on"] = on, ["choice"] = "box" });
+            _watchSetting = true;
+            _watchBox.Checked = WatchSetup.Enabled;
+            _watchSetting = false;
+        }
 
         private Task BluetoothMenuAsync() => throw new NotImplementedException("bt");
 

@@ -395,6 +395,26 @@ namespace SupportAgent.Core
                 new { name, url = portName }).ConfigureAwait(false);
         }
 
+        /// <summary>A scheduled task that runs <paramref name="program"/> with the highest rights, at no set time.</summary>
+        public Task RegisterTaskAsync(string name, string program, string arguments)
+        {
+            return RunAsync(
+                "$action = New-ScheduledTaskAction -Execute $a.program -Argument $a.arguments\n" +
+                "$principal = New-ScheduledTaskPrincipal -UserId 'SYSTEM' -RunLevel Highest\n" +
+                "Register-ScheduledTask -TaskName $a.name -Action $action -Principal $principal -Force | Out-Null",
+                new { name, program, arguments });
+        }
+
+        public Task UnregisterTaskAsync(string name)
+        {
+            return RunAsync("Unregister-ScheduledTask -TaskName $a.name -Confirm:$false -ErrorAction SilentlyContinue", new { name });
+        }
+
+        public Task StartTaskAsync(string name)
+        {
+            return RunAsync("Start-ScheduledTask -TaskName $a.name", new { name });
+        }
+
         private Task<JToken> RunAsync(string script, object args = null, string notFoundCode = "POWERSHELL_FAILED")
         {
             return _runner.RunAsync(script, args, notFoundCode);

@@ -327,9 +327,32 @@ namespace SupportAgent.Core
     /// <summary>Which notices the user has seen or put off, kept across checks.</summary>
     public sealed class WatchState
     {
-        public void Seen(string key) => throw new NotImplementedException("watch");
+        private readonly HashSet<string> _seen = new HashSet<string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, DateTime> _later = new Dictionary<string, DateTime>(StringComparer.Ordinal);
 
-        public void Later(string key, DateTime nowUtc) => throw new NotImplementedException("watch");
+        /// <summary>A notice that was shown does not pop up again while its problem lasts.</summary>
+        public void Seen(string key)
+        {
+            _seen.Add(key);
+        }
+
+        /// <summary>"Để sau": the notice keeps quiet for a while.</summary>
+        public void Later(string key, DateTime nowUtc)
+        {
+            _later[key] = nowUtc + PrinterWatch.LaterFor;
+        }
+
+        /// <summary>Whether the notice may pop up now; problems that are gone are forgotten, so they pop up when they come back.</summary>
+        internal bool MayShow(string key, DateTime nowUtc)
+        {
+            return !_seen.Contains(key) && !(_later.TryGetValue(key, out DateTime until) && nowUtc < until);
+        }
+
+        internal void KeepOnly(ICollection<string> keys)
+        {
+            _seen.RemoveWhere(k => !keys.Contains(k));
+            foreach (string gone in _later.Keys.Where(k => !keys.Contains(k)).ToList()) _later.Remove(gone);
+        }
     }
 
     /// <summary>The tray's rules: when to check, what to tell, what to fix by itself.</summary>
@@ -338,6 +361,10 @@ namespace SupportAgent.Core
         public static TimeSpan FirstUpdateCheck { get; } = TimeSpan.FromMinutes(10);
         public static TimeSpan UpdateEvery { get; } = TimeSpan.FromHours(6);
         public static TimeSpan NetworkCheck { get; } = TimeSpan.FromMinutes(3);
+        /// <summary>How long "để sau" keeps a notice quiet.</summary>
+        internal static TimeSpan LaterFor { get; } = TimeSpan.FromHours(2);
+        // Findings of a printer that is only switched off or unplugged: not a fault unless jobs wait for it.
+        private static readonly string[] OffCodes = { "usb-gone", "com-gone", "lan-silent" };
 
         /// <summary>The fixes the elevated helper (FixHelper) performs.</summary>
         public static bool FixableHere(FixKind fix)
@@ -346,16 +373,73 @@ namespace SupportAgent.Core
                 || fix == FixKind.ClearJobs || fix == FixKind.StartSpooler || fix == FixKind.RestartDevice;
         }
 
-        public static bool AutoFixable(Finding finding) => throw new NotImplementedException("watch");
+        /// <summary>The fixes the tray may make by itself once the user agreed: none that throws away jobs or restarts a device.</summary>
+        public static bool AutoFixable(Finding finding)
+        {
+            return FixableHere(finding.Fix) && finding.Fix != FixKind.ClearJobs && finding.Fix != FixKind.RestartDevice;
+        }
 
-        public static bool ShouldStayQuiet(TimeSpan idle, bool fullScreen) => throw new NotImplementedException("watch");
+        /// <summary>No box pops up over a full-screen program, nor in the first minutes after Windows starts (<paramref name="idle"/> is the time since).</summary>
+        public static bool ShouldStayQuiet(TimeSpan idle, bool fullScreen)
+        {
+            return fullScreen || idle < TimeSpan.FromMinutes(2);
+        }
 
-        public static List<(InstalledPrinter Printer, PrinterState State)> Overview(List<InstalledPrinter> printers, HealthFacts facts) => throw new NotImplementedException("watch");
+        public static List<(InstalledPrinter Printer, PrinterState State)> Overview(List<InstalledPrinter> printers, HealthFacts facts)
+        {
+            return printers.Select(p => (p, StateOf(p, facts))).ToList();
+        }
 
-        public static List<WatchNotice> Notices(List<InstalledPrinter> printers, HealthFacts facts, WatchState state, DateTime nowUtc) => throw new NotImplementedException("watch");
+        private static PrinterState StateOf(InstalledPrinter printer, HealthFacts facts)
+        {
+            var findings = PrinterDoctor.Diagnose(printer, facts);
+            if (findings.Any(f => f.Fix != FixKind.None)) return PrinterState.NeedsFix;
+            if (findings.Any(f => OffCodes.Contains(f.Code))) return PrinterState.Off;
+            // A network printer nobody knocked at yet is not known to be there.
+            return PrinterDoctor.ReachTarget(printer, facts) is (string, int) t && !facts.Reachable.ContainsKey(PrinterDoctor.Key(t.Item1, t.Item2))
+                ? PrinterState.Unknown : PrinterState.Ready;
+        }
 
-        public static JObject IncidentLine(WatchNotice notice, string choice, bool? fixedOk, bool? printOk, string detail, DateTime nowUtc) => throw new NotImplementedException("watch");
+        /// <summary>
+        /// The problems to tell the user about, one per printer and finding, that the state lets pop up: every
+        /// fixable one, and a switched-off printer only while jobs wait for it.
+        /// </summary>
+        public static List<WatchNotice> Notices(List<InstalledPrinter> printers, HealthFacts facts, WatchState state, DateTime nowUtc)
+        {
+            var all = new List<WatchNotice>();
+            foreach (var printer in printers)
+            {
+                int jobs = facts.Queues.Where(q => printer.Queues.Contains(q.Name, StringComparer.OrdinalIgnoreCase)).Sum(q => q.Jobs);
+                foreach (var finding in PrinterDoctor.Diagnose(printer, facts).Where(f => f.Fix != FixKind.None || jobs > 0))
+                    all.Add(new WatchNotice
+                    {
+                        Key = printer.MainQueue + "|" + finding.Code, Finding = finding, Printer = printer,
+                        WaitingJobs = jobs, FixHere = FixableHere(finding.Fix)
+                    });
+            }
+            state.KeepOnly(all.Select(n => n.Key).ToList());
+            return all.Where(n => state.MayShow(n.Key, nowUtc)).ToList();
+        }
 
-        public static JObject IncidentEvent(WatchNotice notice, string choice, bool? fixedOk, bool? printOk, double seconds, bool auto) => throw new NotImplementedException("watch");
-    }
+        /// <summary>One line of the incident log.</summary>
+        public static JObject IncidentLine(WatchNotice notice, string choice, bool? fixedOk, bool? printOk, string detail, DateTime nowUtc)
+        {
+            return new JObject
+            {
+                ["at"] = nowUtc.ToString("o"), ["printer"] = notice.Printer.Name, ["queue"] = notice.Printer.MainQueue,
+                ["code"] = notice.Finding.Code, ["problem"] = notice.Finding.Problem, ["choice"] = choice,
+                ["fixed"] = fixedOk, ["printOk"] = printOk, ["detail"] = detail
+            };
+        }
+
+        /// <summary>The usage event of an incident: no names, only what happened.</summary>
+        public static JObject IncidentEvent(WatchNotice notice, string choice, bool? fixedOk, bool? printOk, double seconds, bool auto)
+        {
+            return new JObject
+            {
+                ["code"] = notice.Finding.Code, ["fix"] = notice.Finding.Fix.ToString(), ["choice"] = choice, ["fixed"] = fixedOk,
+                ["printOk"] = printOk, ["seconds"] = Math.Round(seconds, 1), ["auto"] = auto, ["jobs"] = notice.WaitingJobs
+            };
+        }
+}
 }

@@ -350,3 +350,46 @@ function Out-Printer {
     process { $lines += [string]$InputObject }
     end { Use-Machine -Save { param($m) Need-Spooler $m; Send-Page $m (Find-Queue $m $Name) ($lines -join "`n") } }
 }
+
+function New-ScheduledTaskAction {
+    [CmdletBinding()] param([string]$Execute, [string]$Argument)
+    [pscustomobject]@{ Execute = $Execute; Arguments = $Argument }
+}
+
+function New-ScheduledTaskPrincipal {
+    [CmdletBinding()] param([string]$UserId, [string]$RunLevel)
+    [pscustomobject]@{ UserId = $UserId; RunLevel = $RunLevel }
+}
+
+function Register-ScheduledTask {
+    [CmdletBinding()] param([string]$TaskName, $Action, $Principal, [switch]$Force)
+    Use-Machine -Save {
+        param($m)
+        if (-not $Force -and @($m.tasks | Where-Object { $_.name -eq $TaskName }).Count) { Fail "The task '$TaskName' already exists." 'ResourceExists' }
+        $m.tasks = @($m.tasks | Where-Object { $_.name -ne $TaskName }) + @{ name = $TaskName; execute = $Action.Execute; arguments = $Action.Arguments; user = $Principal.UserId; runLevel = $Principal.RunLevel }
+    }
+    [pscustomobject]@{ TaskName = $TaskName; State = 'Ready' }
+}
+
+function Unregister-ScheduledTask {
+    [CmdletBinding()] param([string]$TaskName, [switch]$Confirm)
+    Use-Machine -Save {
+        param($m)
+        if (-not @($m.tasks | Where-Object { $_.name -eq $TaskName }).Count) { Fail "The task '$TaskName' was not found." }
+        $m.tasks = @($m.tasks | Where-Object { $_.name -ne $TaskName })
+    }
+}
+
+function Start-ScheduledTask {
+    [CmdletBinding()] param([string]$TaskName)
+    # The task's program really runs: a Windows program (.exe) under mono.
+    $task = Use-Machine {
+        param($m)
+        $t = @($m.tasks | Where-Object { $_.name -eq $TaskName })
+        if ($t.Count -eq 0) { Fail "The task '$TaskName' was not found." }
+        $t[0]
+    }
+    if (-not $task) { return }
+    $exe, $rest = if ($task.execute -like '*.exe') { 'mono', @($task.execute) } else { $task.execute, @() }
+    Start-Process -FilePath $exe -ArgumentList (@($rest) + @($task.arguments -split ' ')) | Out-Null
+}
