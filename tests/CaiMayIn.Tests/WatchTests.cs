@@ -95,7 +95,7 @@ namespace CaiMayIn.Tests
             // A printer that is only switched off is no notice while no job waits for it.
             Assert.Equal(new[] { "POS|offline" }, first.Select(n => n.Key));
             Assert.True(first[0].FixHere);
-            Assert.Equal(new[] { PrinterState.NeedsFix, PrinterState.Off }, PrinterWatch.Overview(_printers, _facts).Select(o => o.State));
+            Assert.Equal("NeedsFix Off", string.Join(" ", PrinterWatch.Overview(_printers, _facts).Select(o => o.State)));
             state.Seen("POS|offline");
             Assert.Empty(PrinterWatch.Notices(_printers, _facts, state, now));
             Assert.Single(PrinterWatch.Notices(_printers, _facts, new WatchState(), now));
