@@ -420,11 +420,44 @@ namespace SupportAgent.Core
             return _runner.RunAsync(script, args, notFoundCode);
         }
 
-        public Task<List<string>> ReadArpHostsAsync() => throw new NotImplementedException("lan");
-        public Task<WiredAdapter> ReadWiredAdapterAsync() => throw new NotImplementedException("lan");
-        public Task AddTemporaryAddressAsync(int adapterIndex, string address) => throw new NotImplementedException("lan");
-        public Task RemoveTemporaryAddressAsync(int adapterIndex, string address) => throw new NotImplementedException("lan");
-        public Task MovePrinterToAddressAsync(string queue, string address) => throw new NotImplementedException("lan");
+        /// <summary>The IPv4 neighbours Windows knows (the ARP table), unreachable ones left out.</summary>
+        public async Task<List<string>> ReadArpHostsAsync()
+        {
+            var rows = await RunAsync(
+                "ConvertTo-Json -Compress -InputObject @(Get-NetNeighbor -AddressFamily IPv4 | Where-Object { $_.State -ne 'Unreachable' } | ForEach-Object IPAddress)").ConfigureAwait(false);
+            return (rows ?? new JArray()).Select(r => (string)r).ToList();
+        }
+
+        /// <summary>The wired adapter that is up, with its IPv4 address; null when the PC has none.</summary>
+        public async Task<WiredAdapter> ReadWiredAdapterAsync()
+        {
+            var row = await RunAsync(
+                "$nic = Get-NetAdapter -Physical | Where-Object { $_.Status -eq 'Up' -and $_.MediaType -eq '802.3' } | Select-Object -First 1\n" +
+                "if ($nic) { $ip = Get-NetIPAddress -InterfaceIndex $nic.ifIndex -AddressFamily IPv4 | Select-Object -First 1\n" +
+                "  ConvertTo-Json -Compress -InputObject @{ Index = $nic.ifIndex; Name = $nic.Name; Address = $ip.IPAddress } }").ConfigureAwait(false);
+            return row?.ToObject<WiredAdapter>();
+        }
+
+        /// <summary>Borrows an address on another subnet for the wired adapter, to reach a printer left there.</summary>
+        public Task AddTemporaryAddressAsync(int adapterIndex, string address)
+        {
+            return RunAsync("New-NetIPAddress -InterfaceIndex $a.index -IPAddress $a.address -PrefixLength 24 -SkipAsSource $true | Out-Null",
+                new { index = adapterIndex, address });
+        }
+
+        public Task RemoveTemporaryAddressAsync(int adapterIndex, string address)
+        {
+            return RunAsync("Remove-NetIPAddress -InterfaceIndex $a.index -IPAddress $a.address -Confirm:$false", new { index = adapterIndex, address });
+        }
+
+        /// <summary>Points the queue at a TCP/IP port for the address (made when missing).</summary>
+        public Task MovePrinterToAddressAsync(string queue, string address)
+        {
+            return RunAsync(
+                "$port = 'IP_' + $a.address\n" +
+                "if (-not (Get-PrinterPort -Name $port -ErrorAction SilentlyContinue)) { Add-PrinterPort -Name $port -PrinterHostAddress $a.address }\n" +
+                "Set-Printer -Name $a.queue -PortName $port", new { queue, address }, "PRINTER_NOT_FOUND");
+        }
 
         public Task<JObject> InstallDriverInfAsync(string infPath) => throw new NotImplementedException("catalog");
         public Task<JObject> InstallPrinterDriverFromPackageAsync(string displayName, string url, string sha256, long sizeBytes, CancellationToken cancellationToken, string infName) => throw new NotImplementedException("catalog");

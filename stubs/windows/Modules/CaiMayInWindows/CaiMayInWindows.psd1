@@ -6,7 +6,8 @@
     FunctionsToExport = @('Get-Printer', 'Add-Printer', 'Remove-Printer', 'Rename-Printer', 'Set-Printer', 'Get-PrinterPort',
         'Add-PrinterPort', 'Get-PrintJob', 'Remove-PrintJob', 'Get-Service', 'Start-Service', 'Restart-Service', 'Get-PnpDevice',
         'Get-PnpDeviceProperty', 'Disable-PnpDevice', 'Enable-PnpDevice', 'Get-CimInstance', 'Set-CimInstance', 'Invoke-CimMethod',
-        'Get-NetAdapter', 'Get-PrintConfiguration', 'Set-PrintConfiguration', 'Out-Printer',
+ 'Get-NetAdapter', 'Get-NetIPAddress', 'New-NetIPAddress', 'Remove-NetIPAddress', 'Get-NetNeighbor',
+        'Get-PrintConfiguration', 'Set-PrintConfiguration', 'Out-Printer',
         'New-ScheduledTaskAction', 'New-ScheduledTaskPrincipal', 'Register-ScheduledTask', 'Unregister-ScheduledTask', 'Start-ScheduledTask')
     CmdletsToExport = @()
     AliasesToExport = @()

@@ -255,10 +255,48 @@ function Invoke-CimMethod {
 
 function Get-NetAdapter {
     [CmdletBinding()] param([switch]$Physical)
-    # The network namespace's own interfaces, loopback left out.
+    # The network namespace's own interfaces (a veth or ethernet link is wired), loopback left out.
     foreach ($l in (ip -j link show | ConvertFrom-Json)) {
         if ($l.ifname -eq 'lo') { continue }
-        [pscustomobject]@{ Name = $l.ifname; ifIndex = $l.ifindex; Status = $(if ($l.operstate -eq 'UP' -or $l.flags -contains 'UP') { 'Up' } else { 'Disconnected' }); MacAddress = $l.address }
+        [pscustomobject]@{ Name = $l.ifname; ifIndex = $l.ifindex; MediaType = '802.3'; MacAddress = $l.address
+                           Status = $(if ($l.operstate -eq 'UP' -or $l.flags -contains 'LOWER_UP') { 'Up' } else { 'Disconnected' }) }
+    }
+}
+
+function Get-NetIPAddress {
+    [CmdletBinding()] param([int]$InterfaceIndex, [string]$AddressFamily)
+    foreach ($l in (ip -j -4 addr show | ConvertFrom-Json)) {
+        if ($InterfaceIndex -and $l.ifindex -ne $InterfaceIndex) { continue }
+        foreach ($a in $l.addr_info) { [pscustomobject]@{ InterfaceIndex = $l.ifindex; IPAddress = $a.local; PrefixLength = $a.prefixlen } }
+    }
+}
+
+function Find-Link([int]$Index) {
+    $link = @(ip -j link show | ConvertFrom-Json | Where-Object { $_.ifindex -eq $Index })
+    if ($link.Count -eq 0) { Fail "No network adapter $Index." }
+    $link[0].ifname
+}
+
+function New-NetIPAddress {
+    [CmdletBinding()] param([int]$InterfaceIndex, [string]$IPAddress, [int]$PrefixLength, [bool]$SkipAsSource)
+    Use-Machine { param($m) $dev = Find-Link $InterfaceIndex; ip addr add "$IPAddress/$PrefixLength" dev $dev 2>&1 | Out-Null; if ($LASTEXITCODE) { Fail "The address $IPAddress could not be added." 'InvalidOperation' } }
+}
+
+function Remove-NetIPAddress {
+    [CmdletBinding()] param([int]$InterfaceIndex, [string]$IPAddress, [switch]$Confirm)
+    Use-Machine {
+        param($m)
+        $dev = Find-Link $InterfaceIndex
+        $prefix = @(Get-NetIPAddress -InterfaceIndex $InterfaceIndex | Where-Object IPAddress -eq $IPAddress)
+        if ($prefix.Count -eq 0) { Fail "The address $IPAddress is not on adapter $InterfaceIndex." }
+        ip addr del "$IPAddress/$($prefix[0].PrefixLength)" dev $dev 2>&1 | Out-Null
+    }
+}
+
+function Get-NetNeighbor {
+    [CmdletBinding()] param([string]$AddressFamily)
+    foreach ($n in (ip -j -4 neigh show | ConvertFrom-Json)) {
+        [pscustomobject]@{ IPAddress = $n.dst; State = $(if (@($n.state) -contains 'FAILED') { 'Unreachable' } else { 'Reachable' }) }
     }
 }
 
