@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -28,6 +32,14 @@ namespace SupportAgent.Core
         }
 
         public string ErrorCode { get; }
+
+        /// <summary>The code's text in the current language (key "error.CODE"; the code itself when there is none), with the detail after it.</summary>
+        public static CommandException Coded(string errorCode, string detail)
+        {
+            string text = CoreText.Translate("error." + errorCode);
+            if (string.IsNullOrEmpty(text)) text = errorCode;
+            return new CommandException(string.IsNullOrEmpty(detail) ? text : text + " (" + detail + ")", errorCode);
+        }
     }
 
     /// <summary>
@@ -158,6 +170,16 @@ namespace SupportAgent.Core
             "$serial = @(Get-PnpDevice -PresentOnly | Where-Object { $_.Class -eq 'Ports' -or ($_.Status -ne 'OK' -and $_.InstanceId -like 'USB\\*' -and @($_.CompatibleID) -notcontains 'USB\\Class_07') } | ForEach-Object {\n" +
             "  $port = if ($_.FriendlyName -match '\\((COM\\d+)\\)') { $Matches[1] } else { $null }\n" +
             "  [pscustomobject]@{ name = $_.FriendlyName; port = $port; hardwareIds = @($_.HardwareID); onboard = ($_.InstanceId -like 'ACPI\\*'); working = ($_.Status -eq 'OK' -and $port -ne $null) } })\n";
+
+        // pnputil adds the package to the driver store and installs it on the present devices it fits; the signer of
+        // its security catalogue is read; with a driver name, that printer driver is installed from the store, also
+        // when no device matched (259), so a printer can still be added with it.
+        private const string InstallInfScript =
+            "$out = @(pnputil /add-driver $a.inf /install); $code = $LASTEXITCODE\n" +
+            "$signer = if ($a.catalog) { $s = Get-AuthenticodeSignature -FilePath $a.catalog; [string]$s.SignerCertificate.Subject + ' (' + $s.Status + ')' } else { $null }\n" +
+            "$installed = $false\n" +
+            "if ($a.driver -and @(0, 259, 3010) -contains $code) { Add-PrinterDriver -Name $a.driver; $installed = [bool](Get-PrinterDriver -Name $a.driver -ErrorAction SilentlyContinue) }\n" +
+            "@{ exitCode = $code; signer = $signer; installed = $installed; output = ($out -join \"`n\") } | ConvertTo-Json -Compress";
 
         private readonly PowerShellRunner _runner;
 
@@ -399,9 +421,89 @@ namespace SupportAgent.Core
         public Task RemoveTemporaryAddressAsync(int adapterIndex, string address) => throw new NotImplementedException("lan");
         public Task MovePrinterToAddressAsync(string queue, string address) => throw new NotImplementedException("lan");
 
-        public Task<JObject> InstallDriverInfAsync(string infPath) => throw new NotImplementedException("catalog");
-        public Task<JObject> InstallPrinterDriverFromPackageAsync(string displayName, string url, string sha256, long sizeBytes, CancellationToken cancellationToken, string infName) => throw new NotImplementedException("catalog");
-        public Task<JObject> InstallPrinterDriverFromServerAsync(string displayName, string packageId, string grant, string baseUrl, CancellationToken cancellationToken) => throw new NotImplementedException("catalog");
+        /// <summary>
+        /// Adds the driver package to the driver store and installs it on the present devices it fits (pnputil):
+        /// <c>{exitCode, rebootRequired, note}</c>. DRIVER_INSTALL_FAILED when pnputil fails, with "(mã 259)" when
+        /// the package was stored but no present device matched it.
+        /// </summary>
+        public Task<JObject> InstallDriverInfAsync(string infPath)
+        {
+            return InstallInfAsync(infPath, null);
+        }
+
+        /// <summary>
+        /// Downloads a driver package from its maker's site, checks its size and SHA-256 (CHECKSUM_MISMATCH;
+        /// DOWNLOAD_FAILED when it cannot be fetched), installs the named .inf and adds the printer driver
+        /// <paramref name="displayName"/>: <c>{driverName, installed, rebootRequired, note, exitCode}</c>.
+        /// </summary>
+        public async Task<JObject> InstallPrinterDriverFromPackageAsync(string displayName, string url, string sha256, long sizeBytes,
+                                                                        CancellationToken cancellationToken, string infName)
+        {
+            byte[] zip = await DriverCloud.DownloadAsync(url, "DOWNLOAD_FAILED", cancellationToken).ConfigureAwait(false);
+            string hash;
+            using (SHA256 sha = SHA256.Create()) hash = string.Concat(sha.ComputeHash(zip).Select(b => b.ToString("x2")));
+            // A package without a known hash is refused like a changed one: nothing from a maker's site goes in unchecked.
+            if ((sizeBytes > 0 && zip.Length != sizeBytes) || !string.Equals(hash, sha256, StringComparison.OrdinalIgnoreCase))
+                throw CommandException.Coded("CHECKSUM_MISMATCH", zip.Length + " B, SHA-256 " + hash);
+            return await InstallZipAsync(displayName, zip, infName).ConfigureAwait(false);
+        }
+
+        /// <summary>The same as <see cref="InstallPrinterDriverFromPackageAsync"/> with a catalogue package and its grant (GRANT_REFUSED).</summary>
+        public async Task<JObject> InstallPrinterDriverFromServerAsync(string displayName, string packageId, string grant, string baseUrl,
+                                                                       CancellationToken cancellationToken)
+        {
+            byte[] zip = await DriverCloud.DownloadPackageAsync(baseUrl, packageId, grant, cancellationToken).ConfigureAwait(false);
+            return await InstallZipAsync(displayName, zip, null).ConfigureAwait(false);
+        }
+
+        // Unpacks the package to a folder of its own, installs its .inf (the named one, else the first) and removes
+        // the folder again: pnputil has copied what it needs into the driver store by then.
+        private async Task<JObject> InstallZipAsync(string displayName, byte[] zip, string infName)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "caimayin-driver-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                try
+                {
+                    using (var archive = new ZipArchive(new MemoryStream(zip))) archive.ExtractToDirectory(folder);
+                }
+                catch (Exception ex) when (ex is InvalidDataException || ex is IOException) { throw CommandException.Coded("DOWNLOAD_FAILED", ex.Message); }
+                string inf = Directory.GetFiles(folder, "*.inf", SearchOption.AllDirectories)
+                    .FirstOrDefault(f => infName == null || string.Equals(Path.GetFileName(f), infName, StringComparison.OrdinalIgnoreCase));
+                if (inf == null) throw CommandException.Coded("DRIVER_INSTALL_FAILED", infName ?? "*.inf");
+                JObject answer = await InstallInfAsync(inf, displayName).ConfigureAwait(false);
+                answer["driverName"] = displayName;
+                return answer;
+            }
+            finally
+            {
+                // Best effort: a folder left in the temp folder harms nothing.
+                try { Directory.Delete(folder, true); } catch (Exception) { }
+            }
+        }
+
+        private async Task<JObject> InstallInfAsync(string infPath, string driverName)
+        {
+            // The security catalogue the .inf names ([Version] CatalogFile=…) carries the package's signature.
+            Match named = File.Exists(infPath)
+                ? Regex.Match(File.ReadAllText(infPath), @"^\s*CatalogFile(\.\w+)?\s*=\s*([^\s;]+)", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+                : Match.Empty;
+            string catalog = named.Success ? Path.Combine(Path.GetDirectoryName(infPath), named.Groups[2].Value) : null;
+            var answer = (JObject)await RunAsync(InstallInfScript,
+                new { inf = infPath, catalog = File.Exists(catalog) ? catalog : null, driver = driverName }, "DRIVER_INSTALL_FAILED").ConfigureAwait(false);
+            int code = (int)answer["exitCode"];
+            if (answer["signer"]?.Type == JTokenType.String)
+                PublisherNotes.Add((driverName ?? Path.GetFileName(infPath)) + ": " + answer["signer"]);
+            // 3010 is success with a restart to come; 259 (stored, no device matched) is the code the callers look for.
+            if (code != 0 && code != 3010) throw CommandException.Coded("DRIVER_INSTALL_FAILED", "mã " + code);
+            return new JObject
+            {
+                ["exitCode"] = code,
+                ["rebootRequired"] = code == 3010,
+                ["installed"] = (bool)answer["installed"],
+                ["note"] = "pnputil " + code + " " + Regex.Match((string)answer["output"] ?? string.Empty, @"oem\d+\.inf", RegexOptions.IgnoreCase).Value,
+            };
+        }
 
         public Task<JObject> ListPaperSizesAsync(string printer) => throw new NotImplementedException("paper");
         public Task<JObject> SetPaperSizeAsync(string printer, string token, string feed = null, bool setMedia = false, double? margin = null, string orientation = null) => throw new NotImplementedException("paper");

@@ -15,6 +15,16 @@ namespace CaiMayIn.Tests
             return dir;
         }
 
+        /// <summary>The driver catalogue stand-in (stubs/Hosts, role servers) that ./test.sh starts and names in CAIMAYIN_CATALOG.</summary>
+        public static string Catalog
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("CAIMAYIN_CATALOG")
+                       ?? throw new InvalidOperationException("CAIMAYIN_CATALOG is not set: run the tests with ./test.sh, which starts the stand-in servers.");
+            }
+        }
+
         /// <summary>A fresh machine state from the seed; returns its path.</summary>
         public static string FreshMachine()
         {
@@ -23,7 +33,8 @@ namespace CaiMayIn.Tests
                 Environment.SetEnvironmentVariable("CAIMAYIN_POWERSHELL", Path.Combine(Root, ".tools", "pwsh"));
                 Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs", "windows", "Modules"));
             }
-            string path = Path.Combine(Path.GetTempPath(), "caimayin-test-machine.json");
+            // One file per test run, so runs of other checkouts on this machine do not overwrite it.
+            string path = Path.Combine(Path.GetTempPath(), "caimayin-test-machine-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".json");
             File.Copy(Path.Combine(Root, "stubs", "windows", "machine.json"), path, true);
             Environment.SetEnvironmentVariable("CAIMAYIN_STUB_MACHINE", path);
             return path;

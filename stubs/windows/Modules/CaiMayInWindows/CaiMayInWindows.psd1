@@ -6,7 +6,7 @@
     FunctionsToExport = @('Get-Printer', 'Add-Printer', 'Remove-Printer', 'Rename-Printer', 'Set-Printer', 'Get-PrinterPort',
         'Add-PrinterPort', 'Get-PrintJob', 'Remove-PrintJob', 'Get-Service', 'Start-Service', 'Restart-Service', 'Get-PnpDevice',
         'Get-PnpDeviceProperty', 'Disable-PnpDevice', 'Enable-PnpDevice', 'Get-CimInstance', 'Set-CimInstance', 'Invoke-CimMethod',
-        'Get-NetAdapter')
+        'Get-NetAdapter', 'Get-PrinterDriver', 'Add-PrinterDriver', 'pnputil', 'Get-AuthenticodeSignature')
     CmdletsToExport = @()
     AliasesToExport = @()
 }

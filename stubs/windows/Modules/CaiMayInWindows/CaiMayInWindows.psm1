@@ -1,6 +1,7 @@
 # Stand-in for the Windows cmdlets the program's scripts call (PrintManagement, PnpDevice, CIM, services,
-# NetAdapter), for machines without Windows (DESIGN §3.1). Each does the real thing on a JSON machine state:
-# the file named by CAIMAYIN_STUB_MACHINE. Only the called cmdlets and the parameters the scripts pass are here.
+# NetAdapter, pnputil, Authenticode), for machines without Windows (DESIGN §3.1). Each does the real thing on a
+# JSON machine state: the file named by CAIMAYIN_STUB_MACHINE. Only the called cmdlets and the parameters the
+# scripts pass are here.
 
 $script:Gate = [Threading.Mutex]::new($false, 'CaiMayInStubMachine')
 
@@ -111,6 +112,93 @@ function Set-Printer {
             $q.driver = $DriverName
         }
     }
+}
+
+function Get-PrinterDriver {
+    [CmdletBinding()] param([string]$Name)
+    Use-Machine {
+        param($m)
+        Need-Spooler $m
+        $drivers = @($m.drivers | Where-Object { -not $Name -or $_.name -eq $Name })
+        if ($Name -and $drivers.Count -eq 0) { Fail "The printer driver '$Name' was not found." }
+        foreach ($d in $drivers) { [pscustomobject]@{ Name = $d.name; InfPath = $d.inf } }
+    }
+}
+
+function Add-PrinterDriver {
+    [CmdletBinding()] param([string]$Name)
+    Use-Machine -Save {
+        param($m)
+        Need-Spooler $m
+        $package = @($m.driverStore | Where-Object { $_.models -contains $Name })
+        if ($package.Count -eq 0) { Fail "The specified driver '$Name' does not exist in the driver store." }
+        if (-not @($m.drivers | Where-Object { $_.name -eq $Name }).Count) { $m.drivers = @($m.drivers) + @{ name = $Name; inf = $package[-1].published } }
+    }
+}
+
+function Read-Inf([string]$Path) {
+    # The .inf's sections (comments dropped), its %strings% filled in, and the models its [Manufacturer] lists
+    # (every decorated models section) with their hardware IDs.
+    $sections = @{}; $section = $null
+    foreach ($line in Get-Content -LiteralPath $Path) {
+        $text = ($line -replace ';.*$', '').Trim()
+        if ($text -match '^\[(.+)\]$') { $section = $Matches[1].ToLower(); $sections[$section] = @() }
+        elseif ($text -and $section) { $sections[$section] += $text }
+    }
+    $strings = @{}
+    foreach ($text in $sections['strings']) { if ($text -match '^([^=]+?)\s*=\s*"?(.*?)"?$') { $strings[$Matches[1].ToLower()] = $Matches[2] } }
+    $fill = { param($value) [regex]::Replace($value.Trim().Trim('"'), '%([^%]+)%', { param($x) $strings[$x.Groups[1].Value.ToLower()] }) }
+    $models = @(); $ids = @()
+    foreach ($text in $sections['manufacturer']) {
+        $names = @(($text -split '=', 2)[1] -split ',' | ForEach-Object { $_.Trim().ToLower() })
+        foreach ($name in @($names[0]) + @($names | Select-Object -Skip 1 | ForEach-Object { $names[0] + '.' + $_ })) {
+            foreach ($model in $sections[$name]) {
+                $parts = @($model -split '[=,]' | ForEach-Object { $_.Trim() })
+                $models += & $fill $parts[0]
+                $ids += @($parts | Select-Object -Skip 2)
+            }
+        }
+    }
+    @{ original = (Split-Path -Leaf $Path); models = @($models | Select-Object -Unique); hardwareIds = @($ids | Select-Object -Unique) }
+}
+
+function pnputil {
+    # Only "pnputil /add-driver X.inf /install": the package goes into the driver store (the same file again
+    # replaces its earlier copy) and onto every present device whose hardware or compatible IDs it declares.
+    # A USB printer device that gets its driver so starts, and its USB port appears. The exit code is 0, or 259
+    # when no present device matched; 2 when the .inf is not there.
+    if ($args[0] -ne '/add-driver' -or $args.Count -lt 2) { 'Invalid command.'; $global:LASTEXITCODE = 87; return }
+    $path = [string]$args[1]
+    'Microsoft PnP Utility', '', "Adding driver package:  $(Split-Path -Leaf $path)"
+    if (-not (Test-Path -LiteralPath $path)) { 'Failed to add driver package: The system cannot find the file specified.'; $global:LASTEXITCODE = 2; return }
+    $package = Read-Inf $path
+    $install = $args -contains '/install'
+    $matched = Use-Machine -Save {
+        param($m)
+        $earlier = @($m.driverStore | Where-Object { $_.original -eq $package.original })
+        $package.published = if ($earlier.Count) { $earlier[0].published } else { 'oem' + (@($m.driverStore).Count + 1) + '.inf' }
+        $m.driverStore = @($m.driverStore | Where-Object { $_.original -ne $package.original }) + $package
+        $count = 0
+        foreach ($d in $m.devices) {
+            if ($install -and $d.present -and @(@($d.hardwareIds) + @($d.compatibleIds) | Where-Object { $package.hardwareIds -contains $_ }).Count) {
+                $d.driverInf = $package.published; $count++
+                $port = $d.properties['DEVPKEY_Device_LocationInfo']
+                if ($port -like 'USB*' -and -not @($m.ports | Where-Object { $_.name -eq $port }).Count) { $m.ports = @($m.ports) + @{ name = $port; host = $null } }
+            }
+        }
+        $count
+    }
+    'Driver package added successfully.', "Published Name:         $($package.published)"
+    if ($install -and $matched -eq 0) { 'No devices matched the driver package.'; $global:LASTEXITCODE = 259 }
+    else { "Driver package installed on $matched device(s)."; $global:LASTEXITCODE = 0 }
+}
+
+function Get-AuthenticodeSignature {
+    [CmdletBinding()] param([string]$FilePath)
+    # A package's security catalogue is text here; its "Signer:" line names who signed the package.
+    $signer = @(Get-Content -LiteralPath $FilePath | Where-Object { $_ -match '^Signer:\s*(.+)$' } | ForEach-Object { $Matches[1] })
+    $certificate = if ($signer.Count) { [pscustomobject]@{ Subject = $signer[0] } } else { $null }
+    [pscustomobject]@{ Path = $FilePath; Status = $(if ($signer.Count) { 'Valid' } else { 'NotSigned' }); SignerCertificate = $certificate }
 }
 
 function Get-PrinterPort {
