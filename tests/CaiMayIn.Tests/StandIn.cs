@@ -15,6 +15,16 @@ namespace CaiMayIn.Tests
             return dir;
         }
 
+        /// <summary>The driver catalogue stand-in (stubs/Hosts, role servers) that ./test.sh starts and names in CAIMAYIN_CATALOG.</summary>
+        public static string Catalog
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("CAIMAYIN_CATALOG")
+                       ?? throw new InvalidOperationException("CAIMAYIN_CATALOG is not set: run the tests with ./test.sh, which starts the stand-in servers.");
+            }
+        }
+
         /// <summary>A fresh machine state from the seed; returns its path.</summary>
         public static string FreshMachine()
         {
