@@ -9,7 +9,7 @@ dotnet build src -nologo -v q
 servers_up
 exe=src/bin/Debug/net48/CaiMayIn.exe
 if [ -n "${DISPLAY:-}" ]; then
-  mono "$exe" "$@"
+  in_pc mono "$exe" "$@"
 else
-  xvfb-run -a -s "-screen 0 1366x900x24" mono "$exe" "$@"
+  in_pc xvfb-run -a -s "-screen 0 1366x900x24" mono "$exe" "$@"
 fi

@@ -7,4 +7,4 @@ stubs/setup
 source stubs/env
 dotnet build tests/CaiMayIn.Tests -nologo -v q
 servers_up
-xvfb-run -a dotnet test tests/CaiMayIn.Tests --no-build -nologo
+in_pc xvfb-run -a dotnet test tests/CaiMayIn.Tests --no-build -nologo

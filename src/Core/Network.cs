@@ -116,7 +116,13 @@ namespace SupportAgent.Core
                            .Concat(arpHosts ?? new List<string>()).Distinct().Where(h => !own.Contains(h)).ToList();
             var found = new List<LanFound>();
             foreach (string host in await OpenOnAsync(hosts, RawPort, cancellationToken).ConfigureAwait(false))
-                found.Add(await ProbeHostAsync(host, cancellationToken).ConfigureAwait(false) ?? new LanFound(host, null, false, "sweep", null, false));
+            {
+                LanFound probed = await ProbeHostAsync(host, cancellationToken).ConfigureAwait(false);
+                // A device that gives no ESC/POS name may be an office printer that tells its model over IPP.
+                IppPrinter ipp = probed?.Name == null ? await IppProbe.ProbeAsync(host, cancellationToken).ConfigureAwait(false) : null;
+                found.Add(ipp?.MakeAndModel != null ? new LanFound(host, ipp.MakeAndModel, false, "sweep", ipp.Url, true)
+                          : probed ?? new LanFound(host, null, false, "sweep", null, false));
+            }
             return new LanScanResult(found, networks, hosts.Count, (arpHosts ?? new List<string>()).Where(h => !own.Contains(h)).ToList());
         }
 

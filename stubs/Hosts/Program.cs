@@ -2,6 +2,8 @@
 // run with mono, its role chosen by the first argument.
 //   servers URLFILE — on 127.0.0.1: the driver catalogue and the makers' download sites (Catalog.cs); writes
 //                     its base address (http://127.0.0.1:PORT) to URLFILE once it listens, then serves until stopped.
+//   printers LANJSON FOLDER — the shop's network devices (Printers.cs), run inside the caimayin-lan namespace;
+//                     their state and what they print live in FOLDER.
 using System;
 using System.IO;
 using System.Net;
@@ -16,7 +18,8 @@ namespace CaiMayIn.Hosts
         private static int Main(string[] args)
         {
             if (args.Length == 2 && args[0] == "servers") return Servers(args[1]);
-            Console.Error.WriteLine("usage: Hosts.exe servers URLFILE");
+            if (args.Length == 3 && args[0] == "printers") return new Printers(args[2]).Run(args[1]);
+            Console.Error.WriteLine("usage: Hosts.exe servers URLFILE | printers LANJSON FOLDER");
             return 2;
         }
 

@@ -19,9 +19,9 @@ namespace CaiMayIn.Tests
         public async Task DetectListsTheQueuesAndTheDualPairIsOnePrinter()
         {
             var rows = (await _handlers.DetectPrintersAsync())["printers"];
-            Assert.Equal(6, rows.Count());
+            Assert.Equal(7, rows.Count());
             var printers = InstalledPrinters.From(rows);
-            Assert.Equal(5, printers.Count);
+            Assert.Equal(6, printers.Count);
             var dual = printers.Single(p => p.IsDualPair);
             Assert.Equal("Xprinter XP-365B", dual.Name);
             Assert.Equal("Xprinter XP-365B (Tem)", dual.LabelQueue);
@@ -46,7 +46,7 @@ namespace CaiMayIn.Tests
             Assert.DoesNotContain(rows, r => (string)r["Name"] == name);
             await _handlers.RemovePrinterAsync(name + " 2");
             await _handlers.RemovePrinterAsync(name + " 3");
-            Assert.Equal(6, (await _handlers.DetectPrintersAsync())["printers"].Count());
+            Assert.Equal(7, (await _handlers.DetectPrintersAsync())["printers"].Count());
         }
 
         [Fact]
