@@ -402,6 +402,8 @@ namespace SupportAgent.Core
             var answer = await RunAsync(
                 "if ($a.portAddress -and -not (Get-PrinterPort -Name $a.port -ErrorAction SilentlyContinue)) { Add-PrinterPort -Name $a.port -PrinterHostAddress $a.portAddress }\n" +
                 "if (Get-Printer -Name $a.name -ErrorAction SilentlyContinue) { @{ alreadyPresent = $true } | ConvertTo-Json -Compress; return }\n" +
+                // A driver from a disk is in the driver store only; the spooler takes it in now.
+                "if (-not (Get-PrinterDriver -Name $a.driver -ErrorAction SilentlyContinue)) { Add-PrinterDriver -Name $a.driver }\n" +
                 "Add-Printer -Name $a.name -DriverName $a.driver -PortName $a.port\n" +
                 "@{ alreadyPresent = $false } | ConvertTo-Json -Compress",
                 new { name, port, driver = driverName, portAddress }, "DRIVER_NOT_FOUND").ConfigureAwait(false);

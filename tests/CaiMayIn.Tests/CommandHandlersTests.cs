@@ -93,7 +93,10 @@ namespace CaiMayIn.Tests
             Assert.Equal("usb", (string)unnamed["source"]);
             Assert.Null((string)unnamed["name"]);
             Assert.True((bool)candidates.Single(c => (string)c["port"] == "COM1")["onboard"]);
-            Assert.False((bool)candidates.Single(c => (string)c["port"] == "COM3")["onboard"]);
+            // The USB-serial cable has no driver yet: no COM port, a serial device that does not work.
+            Assert.DoesNotContain(candidates, c => (string)c["port"] == "COM3");
+            var cable = (await _handlers.ListSerialDevicesAsync()).Single(d => !d.Onboard);
+            Assert.Equal(("USB2.0-Serial", false), (cable.Name, cable.Working));
             Assert.Equal("USBPRINT\\XprinterXP-80C7A2B", (await _handlers.ReadPrinterHardwareIdsAsync())["USB005"][0]);
         }
     }

@@ -129,7 +129,8 @@ namespace CaiMayIn.Tests
             // As the window does: a USB port an installed printer was moved to brings no new printer.
             var moved = PrinterDoctor.MovedUsbTargets(InstalledPrinters.From(printers), health);
             var plan = StandaloneSetup.Plan(survey, inputs).Where(p => !moved.Contains(p.PortName)).ToList();
-            Assert.Equal(new[] { "USB005", "USB006", "USB007", "COM1:", "COM3:" }, plan.Select(p => p.PortName));
+            Assert.Equal(new[] { "USB005", "USB006", "USB007", "COM1:", null }, plan.Select(p => p.PortName));
+            Assert.Equal((SetupKind.SerialDriver, SetupState.NeedsDriver), (plan[4].Kind, plan[4].State));
             Assert.Equal(new[] { "Xprinter XP-80C", "TSC TTP-244 Pro", "[USB007]" }, plan.Take(3).Select(p => p.PrinterName));
             Assert.Equal(new[] { "USB002" }, moved);
         }

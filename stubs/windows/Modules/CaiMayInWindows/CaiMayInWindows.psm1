@@ -132,7 +132,14 @@ function Add-PrinterDriver {
         Need-Spooler $m
         $package = @($m.driverStore | Where-Object { $_.models -contains $Name })
         if ($package.Count -eq 0) { Fail "The specified driver '$Name' does not exist in the driver store." }
-        if (-not @($m.drivers | Where-Object { $_.name -eq $Name }).Count) { $m.drivers = @($m.drivers) + @{ name = $Name; inf = $package[-1].published } }
+        if (-not @($m.drivers | Where-Object { $_.name -eq $Name }).Count) {
+            # What the driver offers follows its kind: a label printer, a receipt printer, else an office page.
+            $sizes = if ($Name -match 'label|tem|tsc|godex|zebra|365b|420b|ttp') { @(@{ name = '108x297'; w = 108; h = 297 }, @{ name = '50x30'; w = 50; h = 30 }) }
+                     elseif ($Name -match 'pos|receipt|80|58|xp-|esc') { @(@{ name = '80x297'; w = 80; h = 297 }, @{ name = '58x297'; w = 58; h = 297 }) }
+                     else { @(@{ name = 'A4'; w = 210; h = 297 }) }
+            $m.drivers = @($m.drivers) + @{ name = $Name; inf = $package[-1].published; paperSizes = $sizes; customSizes = $true; margins = $true
+                                            orientations = @('Portrait', 'ReversePortrait', 'Landscape', 'ReverseLandscape'); mediaTypes = @('Label', 'Continuous', 'Plain') }
+        }
     }
 }
 
@@ -182,6 +189,8 @@ function pnputil {
         foreach ($d in $m.devices) {
             if ($install -and $d.present -and @(@($d.hardwareIds) + @($d.compatibleIds) | Where-Object { $package.hardwareIds -contains $_ }).Count) {
                 $d.driverInf = $package.published; $count++
+                # A device that was waiting for its driver starts as what the driver makes of it (a COM port for a serial cable).
+                if ($d.status -ne 'OK') { $d.status = 'OK'; if ($d.driverClass) { $d.class = $d.driverClass; $d.name = $d.driverName } }
                 $port = $d.properties['DEVPKEY_Device_LocationInfo']
                 if ($port -like 'USB*' -and -not @($m.ports | Where-Object { $_.name -eq $port }).Count) { $m.ports = @($m.ports) + @{ name = $port; host = $null } }
             }
