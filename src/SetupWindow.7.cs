@@ -309,6 +309,7 @@ namespace DriverSetup.App
             // Health is read again after the fix so the rebuilt card reflects the repaired state
             // before the report is shown.
             _health = await ReadHealthAsync(false);
+            await RefreshInstalledAsync();
             RebuildCards();
             if (report != null) Inform(report, printer.Name);
             ShowIdle();

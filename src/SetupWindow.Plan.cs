@@ -37,6 +37,8 @@ namespace DriverSetup.App
             ShowOnly(_cardsPanel);
             SetButtons(L.T("flow.xong"), CloseAsync, L.T("flow.them-may-in"), MoreAsync);
             OfferUpdateLater();
+            // A network result that arrived while the window was busy joins now.
+            if (_lanArrived != null && IsHandleCreated) BeginInvoke(new Action(async delegate { await MergeLanIfIdleAsync(); }));
             if (_devicePending && IsHandleCreated)
             {
                 _deviceTimer.Stop();
