@@ -22,6 +22,8 @@ namespace DriverSetup.App
             string first = args.Length > 0 ? args[0] : null;
             if (first == FixHelper.Arg && args.Length > 1) return FixHelper.Run(args[1]);
             if (first == AutoFixTask.Arg) return AutoFixTask.Run();
+            if (first == SelfUpdate.ReplaceArg && args.Length > 3)
+                return SelfUpdate.Replace(int.Parse(args[1]), args[2], args[3], Array.IndexOf(args, "--tray") > 0);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

@@ -54,6 +54,8 @@ namespace DriverSetup.App
                 {
                     _installId = Guid.NewGuid().ToString();
                     File.WriteAllText(IdPath, _installId);   // a random id, not a machine id
+                    // The first start says which download it came from.
+                    Record("first-start", new JObject { ["token"] = DownloadTokenOf(SelfUpdate.CurrentPath) });
                 }
                 if (_enabled && File.Exists(QueuePath))
                 {

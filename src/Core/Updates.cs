@@ -1,6 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -9,7 +15,12 @@ namespace SupportAgent.Core
     /// <summary>Facts for the usage funnel: which printers appeared, how they were connected, why an install ended.</summary>
     public static class SetupFunnel
     {
-        public static string DownloadToken(string zoneIdentifier) => throw new NotImplementedException("update");
+        /// <summary>The download token in a downloaded file's zone identifier (its HostUrl's <c>token</c>); null when none.</summary>
+        public static string DownloadToken(string zoneIdentifier)
+        {
+            var m = Regex.Match(zoneIdentifier ?? string.Empty, @"^HostUrl=\S*?[?&]token=([^&\s]+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            return m.Success ? Uri.UnescapeDataString(m.Groups[1].Value) : null;
+        }
 
         /// <summary>
         /// The printers that appeared since the last scan and that the app did not make: installed by hand or by
@@ -64,16 +75,87 @@ namespace SupportAgent.Core
         public string Failure { get; set; }
     }
 
-    /// <summary>Asks the update feed whether a newer build exists and downloads it.</summary>
+    /// <summary>
+    /// Asks the update feed (a JSON manifest: version, notes, required, offer, url, sizeBytes, sha256) whether a newer
+    /// build exists, and downloads it when asked, checked by size and SHA-256.
+    /// </summary>
     public sealed class UpdateClient : IDisposable
     {
-        public UpdateClient(int timeoutMs) => throw new NotImplementedException("update");
+        private readonly HttpClient _http;
 
-        public Task<UpdateCheck> CheckAsync(string currentVersion, bool download, CancellationToken cancellationToken, string manifestUrl,
-                                            string installerPrefix = null) => throw new NotImplementedException("update");
+        public UpdateClient(int timeoutMs)
+        {
+            _http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeoutMs) };
+        }
+
+        public async Task<UpdateCheck> CheckAsync(string currentVersion, bool download, CancellationToken cancellationToken, string manifestUrl,
+                                                  string installerPrefix = null)
+        {
+            JObject manifest;
+            try
+            {
+                using (var response = await _http.GetAsync(manifestUrl, cancellationToken).ConfigureAwait(false))
+                {
+                    response.EnsureSuccessStatusCode();
+                    manifest = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
+                }
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+            {
+                return Skip("check failed", ex.Message);
+            }
+            var decision = Decide(currentVersion, manifest);
+            var check = new UpdateCheck { Decision = decision };
+            if (decision.Action == UpdateAction.Skip) check.Failure = decision.Reason;
+            if (!download || !decision.HasDownload || (decision.Action != UpdateAction.Optional && decision.Action != UpdateAction.Required)) return check;
+            try
+            {
+                byte[] file = await _http.GetByteArrayAsync((string)manifest["url"]).ConfigureAwait(false);
+                string sha;
+                using (var hash = SHA256.Create()) sha = string.Concat(hash.ComputeHash(file).Select(b => b.ToString("x2")));
+                if (file.Length != decision.SizeBytes || !string.Equals(sha, (string)manifest["sha256"], StringComparison.OrdinalIgnoreCase))
+                {
+                    check.Failure = CoreText.Format("update.sai-ma", decision.Version);
+                    return check;
+                }
+                string path = Path.Combine(Path.GetTempPath(), (installerPrefix ?? "update-") + decision.Version + ".exe");
+                File.WriteAllBytes(path, file);
+                check.InstallerPath = path;
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is IOException)
+            {
+                check.Failure = ex.Message;
+            }
+            return check;
+        }
+
+        /// <summary>
+        /// Newer and required (or the running version is below the manifest's <c>minimum</c>): Required; newer: Optional;
+        /// not newer: UpToDate; no readable version, or a feed that says not to offer: Skip.
+        /// </summary>
+        internal static UpdateDecision Decide(string currentVersion, JObject manifest)
+        {
+            if (!Version.TryParse((string)manifest["version"], out Version offered) || !Version.TryParse(currentVersion, out Version current))
+                return Skip("bad manifest", "no version").Decision;
+            if ((bool?)manifest["offer"] == false) return Skip("not offered", null).Decision;
+            bool below = Version.TryParse((string)manifest["minimum"], out Version minimum) && current < minimum;
+            return new UpdateDecision
+            {
+                Action = offered <= current ? UpdateAction.UpToDate : (bool?)manifest["required"] == true || below ? UpdateAction.Required : UpdateAction.Optional,
+                HasDownload = manifest["url"]?.Type == JTokenType.String,
+                Version = offered.ToString(), Notes = (string)manifest["notes"], SizeBytes = (long?)manifest["sizeBytes"] ?? 0,
+                Reason = offered <= current ? "up to date" : "newer " + offered
+            };
+        }
+
+        private static UpdateCheck Skip(string reason, string failure)
+        {
+            return new UpdateCheck { Decision = new UpdateDecision { Action = UpdateAction.Skip, Reason = reason }, Failure = failure };
+        }
 
         public void Dispose()
         {
+            _http.Dispose();
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the servers and network devices these machines cannot reach (DESIGN §3.2): one console program
 // run with mono, its role chosen by the first argument.
-//   servers URLFILE — on 127.0.0.1: the driver catalogue and the makers' download sites (Catalog.cs); writes
-//                     its base address (http://127.0.0.1:PORT) to URLFILE once it listens, then serves until stopped.
+//   servers URLFILE INSTALLER — on 127.0.0.1: the driver catalogue and the makers' download sites (Catalog.cs),
+//                     the update feed serving INSTALLER and the telemetry sink (Updates.cs, state beside URLFILE);
+//                     writes its base address (http://127.0.0.1:PORT) to URLFILE once it listens, then serves.
 //   printers LANJSON FOLDER — the shop's network devices (Printers.cs), run inside the caimayin-lan namespace;
 //                     their state and what they print live in FOLDER.
 using System;
@@ -17,13 +18,13 @@ namespace CaiMayIn.Hosts
     {
         private static int Main(string[] args)
         {
-            if (args.Length == 2 && args[0] == "servers") return Servers(args[1]);
+            if (args.Length == 3 && args[0] == "servers") return Servers(args[1], args[2]);
             if (args.Length == 3 && args[0] == "printers") return new Printers(args[2]).Run(args[1]);
-            Console.Error.WriteLine("usage: Hosts.exe servers URLFILE | printers LANJSON FOLDER");
+            Console.Error.WriteLine("usage: Hosts.exe servers URLFILE INSTALLER | printers LANJSON FOLDER");
             return 2;
         }
 
-        private static int Servers(string urlFile)
+        private static int Servers(string urlFile, string installer)
         {
             // The system picks a free port, so several checkouts can run side by side.
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -31,6 +32,7 @@ namespace CaiMayIn.Hosts
             string root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             var catalog = new Catalog(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.json"), root);
+            var updates = new Updates(Path.GetDirectoryName(Path.GetFullPath(urlFile)), installer, root);
             var listener = new HttpListener();
             listener.Prefixes.Add(root + "/");
             listener.Start();
@@ -39,18 +41,23 @@ namespace CaiMayIn.Hosts
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(_ => Answer(context, catalog));
+                ThreadPool.QueueUserWorkItem(_ => Answer(context, catalog, updates));
             }
         }
 
-        private static void Answer(HttpListenerContext context, Catalog catalog)
+        private static void Answer(HttpListenerContext context, Catalog catalog, Updates updates)
         {
             HttpListenerRequest request = context.Request;
             (int Status, string Type, byte[] Body) reply;
             try
             {
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                    reply = catalog.Serve(request.HttpMethod, request.Url.AbsolutePath, request.QueryString["grant"], reader.ReadToEnd());
+                {
+                    string path = request.Url.AbsolutePath, body = reader.ReadToEnd();
+                    reply = path.StartsWith("/updates/") || path.StartsWith("/telemetry/")
+                        ? updates.Serve(request.HttpMethod, path, body)
+                        : catalog.Serve(request.HttpMethod, path, request.QueryString["grant"], body);
+                }
             }
             catch (Exception ex) { reply = (500, "text/plain", Encoding.UTF8.GetBytes(ex.ToString())); }
             Console.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery + " → " + reply.Status);

@@ -47,7 +47,7 @@ namespace CaiMayIn.Tests
             Assert.Equal(new[] { "192.168.1.0/24" }, result.Networks);
             var receipt = result.Found.Single(f => f.Address == "192.168.1.50");
             Assert.True(receipt.EscPos);
-            Assert.Equal("XP-80C", receipt.Name);
+            Assert.Equal("Xprinter XP-N160II", receipt.Name);
             Assert.Equal("HP LaserJet Pro M404dn", result.Found.Single(f => f.Address == "192.168.1.60").Name);
             var none = result.Found.Single(f => f.Address == "192.168.1.77");
             Assert.True(none.Name == null && !none.EscPos);
