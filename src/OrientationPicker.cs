@@ -21,6 +21,7 @@ namespace DriverSetup.App
             // option.
             _current = PrintOrientation.Parse(current);
             _height = height;
+            Height = height;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                         | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             BackColor = Color.White;

@@ -142,7 +142,8 @@ namespace SupportAgent.Core
             return new UpdateDecision
             {
                 Action = offered <= current ? UpdateAction.UpToDate : (bool?)manifest["required"] == true || below ? UpdateAction.Required : UpdateAction.Optional,
-                HasDownload = manifest["url"]?.Type == JTokenType.String,
+                // Only a newer build is there to take.
+                HasDownload = offered > current && manifest["url"]?.Type == JTokenType.String,
                 Version = offered.ToString(), Notes = (string)manifest["notes"], SizeBytes = (long?)manifest["sizeBytes"] ?? 0,
                 Reason = offered <= current ? "up to date" : "newer " + offered
             };

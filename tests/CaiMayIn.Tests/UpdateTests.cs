@@ -18,7 +18,8 @@ namespace CaiMayIn.Tests
         public void DecisionRules()
         {
             Assert.Equal(UpdateAction.UpToDate, UpdateClient.Decide("1.2.0", JObject.Parse("{\"version\":\"1.1.9\"}")).Action);
-            Assert.Equal(UpdateAction.UpToDate, UpdateClient.Decide("1.2.0", JObject.Parse("{\"version\":\"1.2.0\",\"url\":\"x\"}")).Action);
+            var same = UpdateClient.Decide("1.2.0", JObject.Parse("{\"version\":\"1.2.0\",\"url\":\"x\"}"));
+            Assert.Equal((UpdateAction.UpToDate, false), (same.Action, same.HasDownload));
             var optional = UpdateClient.Decide("1.2.0", JObject.Parse("{\"version\":\"1.3.0\",\"url\":\"x\",\"sizeBytes\":5}"));
             Assert.Equal((UpdateAction.Optional, true, 5L), (optional.Action, optional.HasDownload, optional.SizeBytes));
             Assert.Equal(UpdateAction.Required, UpdateClient.Decide("1.2.0", JObject.Parse("{\"version\":\"1.3.0\",\"required\":true}")).Action);
