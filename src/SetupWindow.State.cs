@@ -77,15 +77,5 @@ namespace DriverSetup.App
                                IEnumerable<string> failedCodes, bool? printOk, bool general) => throw new NotImplementedException("watch");
 
         private void SetWatch(bool on) => throw new NotImplementedException("watch");
-
-        private Task BluetoothMenuAsync() => throw new NotImplementedException("bt");
-
-        /// <summary>Pairs if needed and proves the COM port; null when the device is really a USB printer.</summary>
-        private Task<string> PrepareBluetoothAsync(SetupProposal proposal) => throw new NotImplementedException("bt");
-
-        private Task<bool?> ConfirmBluetoothMineAsync(SetupProposal proposal) => throw new NotImplementedException("bt");
-
-        /// <summary>Finds the device again, pairs it again and returns its new COM port.</summary>
-        private Task<string> RepairBluetoothAsync(string target) => throw new NotImplementedException("bt");
     }
 }

@@ -127,6 +127,8 @@ namespace SupportAgent.Core
     public sealed class SerialDevice
     {
         public string Name { get; set; }
+        /// <summary>The PnP instance ID; a Bluetooth link's carries the remote device's address.</summary>
+        public string Device { get; set; }
         /// <summary>The COM port ("COM3") when the device has one working.</summary>
         public string Port { get; set; }
         public List<string> HardwareIds { get; set; } = new List<string>();
@@ -164,7 +166,7 @@ namespace SupportAgent.Core
         private const string SerialScript =
             "$serial = @(Get-PnpDevice -PresentOnly | Where-Object { $_.Class -eq 'Ports' -or ($_.Status -ne 'OK' -and $_.InstanceId -like 'USB\\*' -and @($_.CompatibleID) -notcontains 'USB\\Class_07') } | ForEach-Object {\n" +
             "  $port = if ($_.FriendlyName -match '\\((COM\\d+)\\)') { $Matches[1] } else { $null }\n" +
-            "  [pscustomobject]@{ name = $_.FriendlyName; port = $port; hardwareIds = @($_.HardwareID); onboard = ($_.InstanceId -like 'ACPI\\*'); working = ($_.Status -eq 'OK' -and $port -ne $null) } })\n";
+            "  [pscustomobject]@{ name = $_.FriendlyName; device = $_.InstanceId; port = $port; hardwareIds = @($_.HardwareID); onboard = ($_.InstanceId -like 'ACPI\\*'); working = ($_.Status -eq 'OK' -and $port -ne $null) } })\n";
 
         private readonly PowerShellRunner _runner;
 
@@ -204,12 +206,13 @@ namespace SupportAgent.Core
         /// printer device — <c>source</c> "usb", <c>name</c> (the model the device reports, null when it reports
         /// none), <c>port</c> (its USB port, e.g. "USB002"), <c>hardwareIds</c>, <c>device</c> (the PnP instance) —
         /// and one per serial port — <c>source</c> "com", <c>name</c>, <c>port</c> ("COM1"), <c>hardwareIds</c>,
-        /// <c>onboard</c> (true for a COM port on the board). Network candidates are added later (AddLanPrinters).
+        /// <c>onboard</c> (true for a COM port on the board); a Bluetooth link's COM port is left to the Bluetooth path.
+        /// Network candidates are added later (AddLanPrinters).
         /// </summary>
         public async Task<JObject> DiscoverPrintersAsync()
         {
             var rows = (JArray)await RunAsync(UsbPrintersScript + SerialScript +
-                "ConvertTo-Json -Depth 4 -Compress -InputObject (@($usb | Select-Object source, name, port, hardwareIds, device) + @($serial | Where-Object port | ForEach-Object { [pscustomobject]@{ source = 'com'; name = $_.name; port = $_.port; hardwareIds = $_.hardwareIds; onboard = $_.onboard } }))").ConfigureAwait(false);
+                "ConvertTo-Json -Depth 4 -Compress -InputObject (@($usb | Select-Object source, name, port, hardwareIds, device) + @($serial | Where-Object { $_.port -and $_.device -notlike 'BTHENUM\\*' } | ForEach-Object { [pscustomobject]@{ source = 'com'; name = $_.name; port = $_.port; hardwareIds = $_.hardwareIds; onboard = $_.onboard } }))").ConfigureAwait(false);
             return new JObject { ["candidates"] = rows ?? new JArray() };
         }
 

@@ -31,5 +31,14 @@ namespace CaiMayIn.Tests
             Environment.SetEnvironmentVariable("CAIMAYIN_STUB_MACHINE", path);
             return path;
         }
+
+        /// <summary>A fresh Bluetooth state from the seed, beside the machine state; returns its path.</summary>
+        public static string FreshBluetooth()
+        {
+            string path = Path.Combine(Path.GetDirectoryName(FreshMachine()), "bluetooth.json");
+            File.Copy(Path.Combine(Root, "stubs", "Windows.Devices", "bluetooth.json"), path, true);
+            Environment.SetEnvironmentVariable("CAIMAYIN_STUB_BLUETOOTH", path);
+            return path;
+        }
     }
 }
