@@ -16,3 +16,5 @@ fi
 # Xvfb has no notification area: trayer gives the tray icon one (DESIGN §3.4).
 if [ "${1:-}" = "--tray" ]; then trayer --edge top --align right --widthtype request --height 32 --SetDockType true & fi
 in_pc mono "$exe" "$@"
+# An update restarts the program and watching starts the tray: the stand-ins stay up while any copy runs.
+while pgrep -f '^[^ ]*mono[^ ]* [^ ]*CaiMayIn\.exe' >/dev/null; do sleep 2; done

@@ -14,16 +14,17 @@ namespace DriverSetup.App
         [STAThread]
         private static int Main(string[] args)
         {
+            string first = args.Length > 0 ? args[0] : null;
+            // The replacing side runs from the downloaded file alone, before anything that needs the libraries beside the program.
+            if (first == SelfUpdate.ReplaceArg && args.Length > 3)
+                return SelfUpdate.Replace(int.Parse(args[1]), args[2], args[3], Array.IndexOf(args, "--tray") > 0);
             L.Init();
             Telemetry.Init();
             string telemetry = Environment.GetEnvironmentVariable("CAIMAYIN_TELEMETRY");
             if (!string.IsNullOrEmpty(telemetry)) Telemetry.Endpoint = telemetry;
 
-            string first = args.Length > 0 ? args[0] : null;
             if (first == FixHelper.Arg && args.Length > 1) return FixHelper.Run(args[1]);
             if (first == AutoFixTask.Arg) return AutoFixTask.Run();
-            if (first == SelfUpdate.ReplaceArg && args.Length > 3)
-                return SelfUpdate.Replace(int.Parse(args[1]), args[2], args[3], Array.IndexOf(args, "--tray") > 0);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
