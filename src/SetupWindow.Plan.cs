@@ -68,7 +68,8 @@ namespace DriverSetup.App
             _chosen.Clear();
             foreach (SetupProposal p in _plan)
             {
-                var item = new ListViewItem(p.Unidentified ? p.Address : p.PrinterName) { Tag = p };
+                // A device that gave no name shows as the cards show it.
+                var item = new ListViewItem(StandaloneSetup.IsUnidentified(p.PrinterName) ? p.Address ?? L.T("flow.may-chua-bao-ten") : p.PrinterName) { Tag = p };
                 item.SubItems.Add(ConnectionText(p));
                 item.SubItems.Add(DriverText(p));
                 item.SubItems.Add(StateText(p));
