@@ -257,7 +257,9 @@ namespace SupportAgent.Core
                 LanPrinter elsewhere = facts.Lan.FirstOrDefault(l => l.Name != null && l.Address != target.Item1
                     && (StandaloneSetup.NameScore(l.Name, printer.Name) >= 0.6 || StandaloneSetup.NameScore(l.Name, printer.Driver) >= 0.6));
                 deviceGone = elsewhere == null;
-                found.Add(elsewhere != null ? Make("lan-moved", FixKind.MoveToAddress, elsewhere.Address) : Make("lan-silent", FixKind.None, target.Item1));
+                // With no network at all on the PC, the printer is not what to look at.
+                found.Add(elsewhere != null ? Make("lan-moved", FixKind.MoveToAddress, elsewhere.Address)
+                          : facts.NetworkUp == false ? Make("pc-offline", FixKind.None, null) : Make("lan-silent", FixKind.None, target.Item1));
             }
             if (queues.Any(q => q.Offline)) found.Add(Make("offline", FixKind.SetOnline, null));
             if (queues.Any(q => q.Jobs > 0) && (deviceGone || found.Count > 0 || queues.Any(q => ((q.Status ?? 0) & ErrorBit) != 0)))
@@ -364,7 +366,7 @@ namespace SupportAgent.Core
         /// <summary>How long "để sau" keeps a notice quiet.</summary>
         internal static TimeSpan LaterFor { get; } = TimeSpan.FromHours(2);
         // Findings of a printer that is only switched off or unplugged: not a fault unless jobs wait for it.
-        private static readonly string[] OffCodes = { "usb-gone", "com-gone", "lan-silent" };
+        private static readonly string[] OffCodes = { "usb-gone", "com-gone", "lan-silent", "pc-offline" };
 
         /// <summary>The fixes the elevated helper (FixHelper) performs.</summary>
         public static bool FixableHere(FixKind fix)

@@ -60,6 +60,9 @@ namespace CaiMayIn.Tests
             Assert.Empty(Codes(printer, facts));
             facts.Reachable[PrinterDoctor.Key("192.168.10.50", 9100)] = false;
             Assert.Equal(new[] { "lan-silent>192.168.10.50", "jobs-stuck" }, Codes(printer, facts));
+            facts.NetworkUp = false;
+            Assert.Equal("pc-offline", Codes(printer, facts)[0]);
+            facts.NetworkUp = true;
             facts.Lan.Add(new LanPrinter("192.168.1.51", "POS-80"));
             Assert.Equal("lan-moved>192.168.1.51", Codes(printer, facts)[0]);
             Assert.Equal(("printer.local", 631), PrinterDoctor.ReachTarget(Printer("IPP", "http://printer.local:631/ipp/print"), facts));

@@ -355,7 +355,7 @@ function Get-NetAdapter {
     # The network namespace's own interfaces (a veth or ethernet link is wired), loopback left out.
     foreach ($l in (ip -j link show | ConvertFrom-Json)) {
         if ($l.ifname -eq 'lo') { continue }
-        [pscustomobject]@{ Name = $l.ifname; ifIndex = $l.ifindex; MediaType = '802.3'; MacAddress = $l.address
+        [pscustomobject]@{ Name = $l.ifname; ifIndex = $l.ifindex; MediaType = '802.3'
                            Status = $(if ($l.operstate -eq 'UP' -or $l.flags -contains 'LOWER_UP') { 'Up' } else { 'Disconnected' }) }
     }
 }
