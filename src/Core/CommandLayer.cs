@@ -202,16 +202,7 @@ namespace SupportAgent.Core
         /// <summary>True when a TCP connection to host:port opens within the time.</summary>
         public static async Task<bool> CanConnectAsync(string host, int port, int timeoutMs)
         {
-            using (var client = new TcpClient())
-            {
-                try
-                {
-                    Task connect = client.ConnectAsync(host, port);
-                    return await Task.WhenAny(connect, Task.Delay(timeoutMs)).ConfigureAwait(false) == connect
-                           && !connect.IsFaulted && client.Connected;
-                }
-                catch (Exception) { return false; }
-            }
+            using (TcpClient client = await PosPrinterScan.ConnectAsync(host, port, timeoutMs).ConfigureAwait(false)) return client != null;
         }
 
         /// <summary>The installed queues: <c>{"printers":[{Name, DriverName, PortName, PrinterStatus, JobCount}]}</c>.</summary>
