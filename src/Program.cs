@@ -14,10 +14,16 @@ namespace DriverSetup.App
         [STAThread]
         private static int Main(string[] args)
         {
-            string first = args.Length > 0 ? args[0] : null;
-            // The replacing side runs from the downloaded file alone, before anything that needs the libraries beside the program.
-            if (first == SelfUpdate.ReplaceArg && args.Length > 3)
+            // The replacing side runs from the downloaded file alone, without the libraries beside the program. The
+            // runtime loads every class a method names before the method runs, so Main names SelfUpdate only.
+            if (args.Length > 3 && args[0] == SelfUpdate.ReplaceArg)
                 return SelfUpdate.Replace(int.Parse(args[1]), args[2], args[3], Array.IndexOf(args, "--tray") > 0);
+            return Run(args);
+        }
+
+        private static int Run(string[] args)
+        {
+            string first = args.Length > 0 ? args[0] : null;
             L.Init();
             Telemetry.Init();
             string telemetry = Environment.GetEnvironmentVariable("CAIMAYIN_TELEMETRY");

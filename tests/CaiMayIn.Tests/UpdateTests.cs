@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -51,6 +52,32 @@ namespace CaiMayIn.Tests
                 }
             }
             finally { File.Delete(edited); }
+        }
+    }
+
+    public class ReplaceTests
+    {
+        [Fact]
+        public void DownloadedBuildAloneReplacesItsTarget()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "caimayin-replace-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // The downloaded build sits alone in the temp folder, without the libraries beside the program.
+                string program = typeof(SelfUpdate).Assembly.Location;
+                string installer = Path.Combine(folder, "PrileZa-Setup-1.0.1.exe"), target = Path.Combine(folder, "CaiMayIn.exe");
+                File.Copy(program, installer);
+                File.WriteAllText(target, "old build");
+                var start = new ProcessStartInfo(installer, SelfUpdate.ReplaceArg + " 999999 \"" + target + "\" 1.0.1")
+                {
+                    // The target it starts has no libraries beside it either and ends at once, saying so on this pipe.
+                    UseShellExecute = false, RedirectStandardError = true
+                };
+                using (Process side = Process.Start(start)) Assert.True(side.WaitForExit(60000));
+                Assert.Equal(File.ReadAllBytes(program), File.ReadAllBytes(target));
+            }
+            finally { Directory.Delete(folder, true); }
         }
     }
 
