@@ -81,7 +81,8 @@ namespace CaiMayIn.Hosts
         }
 
         // An exact hardware ID is certain; a name made only of receipt or label words gets a generic driver; else the
-        // closest model name, uncertain, with the other close models as choices; else the query has no entry.
+        // closest model name (with or without its maker's name), uncertain, with the other close models as choices;
+        // else the query has no entry.
         private JObject Lookup(JToken queries)
         {
             var matches = new JObject();
@@ -92,7 +93,7 @@ namespace CaiMayIn.Hosts
                 Package exact = _packages.FirstOrDefault(p => p.HardwareIds.Intersect(ids, StringComparer.OrdinalIgnoreCase).Any());
                 Package generic = exact == null ? Generic(name) : null;
                 var close = _packages.Where(p => name != null && p.Receipt == null && !p.Label)
-                    .Select(p => (Package: p, Score: Math.Round(Similarity(name, p.Name), 2)))
+                    .Select(p => (Package: p, Score: Math.Round(Math.Max(Similarity(name, p.Name), Similarity(name, Model(p))), 2)))
                     .Where(s => s.Score >= 0.5).OrderByDescending(s => s.Score).ToList();
                 JObject match = exact != null ? Match(exact, 1, true, new string[0])
                               : generic != null ? Match(generic, 0.5, false, new string[0])
@@ -125,6 +126,12 @@ namespace CaiMayIn.Hosts
             if (words.Any(LabelWords.Contains)) return _packages.FirstOrDefault(p => p.Label);
             int roll = words.Any(w => w.StartsWith("58")) ? 58 : 80;
             return words.Any(ReceiptWords.Contains) ? _packages.FirstOrDefault(p => p.Receipt == roll) : null;
+        }
+
+        // The catalogue name without the maker's name in front of it.
+        private static string Model(Package package)
+        {
+            return package.Name.StartsWith(package.Vendor + " ", StringComparison.OrdinalIgnoreCase) ? package.Name.Substring(package.Vendor.Length + 1) : package.Name;
         }
 
         // Dice's coefficient over the letter pairs of the two names (letters and digits only); a pair of the second
