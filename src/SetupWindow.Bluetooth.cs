@@ -140,6 +140,8 @@ namespace DriverSetup.App
             if (answer == 0)
             {
                 _btChoices.RememberQueue(proposal.PrinterName, proposal.Hint);
+                // No later plan of this run offers it again.
+                _btAlreadyInstalled.Add(BluetoothPrinters.CompactAddress(proposal.Hint));
                 return true;
             }
             BluetoothPrinterInfo device = await BluetoothRadio.FindAsync(proposal.Hint);
