@@ -364,7 +364,19 @@ namespace DriverSetup.App
             // is in Windows by the time the printer is created.
             if (proposal.InfPath != null)
             {
-                JObject result = await _handlers.InstallDriverInfAsync(proposal.InfPath);
+                JObject result;
+                try
+                {
+                    result = await _handlers.InstallDriverInfAsync(proposal.InfPath);
+                }
+                catch (CommandException exception)
+                    when (exception.ErrorCode == "DRIVER_INSTALL_FAILED"
+                          && exception.Message.Contains("(mã 259)"))
+                {
+                    // Stored in Windows with no device matched (a network printer has none): the
+                    // queue is added by the driver's name, as for a catalogue package.
+                    result = new JObject { ["exitCode"] = 259 };
+                }
                 Log("Đã nạp driver: " + proposal.InfPath + " · mã " + result["exitCode"]?.ToString());
                 // The reboot flag is read only when it is a real JSON boolean. A missing flag or
                 // one of another type means no reboot.

@@ -58,7 +58,9 @@ namespace DriverSetup.App
                     if (!_installRunning) { actionText = L.T("flow.cai-o-cong-nay"); action = () => InstallListAsync(new List<SetupProposal> { p }); }
                 }
                 else if (ReferenceEquals(p, _installingNow)) { chip = L.T("flow.dang-cai"); tone = CardTone.Busy; }
-                else if (IsAuto(p)) { chip = _installRunning ? L.T("flow.cho-cai") : L.T("flow.san-sang-cai"); tone = CardTone.Accent; if (!_installRunning) { actionText = L.T("flow.cai-ngay"); action = () => InstallListAsync(new List<SetupProposal> { p }); } }
+                // A sure driver that is not installed by itself (a network printer that may be an office
+                // one) waits for the user's click.
+                else if (p.State == SetupState.Ready) { chip = _installRunning ? L.T("flow.cho-cai") : L.T("flow.san-sang-cai"); tone = CardTone.Accent; if (!_installRunning) { actionText = L.T("flow.cai-ngay"); action = () => InstallListAsync(new List<SetupProposal> { p }); } }
                 else if (p.State == SetupState.Candidate)
                 {
                     chip = L.T("flow.chua-chac-driver"); tone = CardTone.Muted; subtitle = subtitle + " · " + L.F("flow.driver-gan-dung", p.Driver?.Driver ?? "?");

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using DriverSetup.App;
 using Newtonsoft.Json.Linq;
@@ -133,6 +135,27 @@ namespace CaiMayIn.Tests
             Assert.Equal((SetupKind.SerialDriver, SetupState.NeedsDriver), (plan[4].Kind, plan[4].State));
             Assert.Equal(new[] { "Xprinter XP-80C", "TSC TTP-244 Pro", "[USB007]" }, plan.Take(3).Select(p => p.PrinterName));
             Assert.Equal(new[] { "USB002" }, moved);
+        }
+
+        [Fact]
+        public async Task DiskDriverOfANetworkPrinterIsStoredThenItsQueueAdded()
+        {
+            string machine = StandIn.FreshMachine();
+            // The driver disk's .inf for the network printer matches no present device: pnputil stores it with 259.
+            var disk = LocalDriverScan.Scan(Path.Combine(StandIn.Root, "stubs", "drivers"), true);
+            var lan = new JObject { ["source"] = "lan", ["address"] = "192.168.1.200", ["name"] = "XP-Q200" };
+            SetupProposal proposal = StandaloneSetup.Plan(Survey(lan), new PlanInputs { Models = disk.Models }).Single();
+            var window = new SetupWindow(preview: true);
+            // Making the window gave this thread a WinForms context, whose awaits wait for a message loop no test runs.
+            SynchronizationContext.SetSynchronizationContext(null);
+            var install = (Task)typeof(SetupWindow).GetMethod("DoAsync", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(window, new object[] { proposal });
+            await install;
+            object outcome = install.GetType().GetProperty("Result").GetValue(install);
+            Assert.True((bool)outcome.GetType().GetProperty("Ok").GetValue(outcome));
+            var queue = (await new CommandHandlers(new PowerShellRunner()).DetectPrintersAsync())["printers"].Single(p => (string)p["Name"] == "XP-Q200");
+            Assert.Equal(("XP-Q200", "IP_192.168.1.200"), ((string)queue["DriverName"], (string)queue["PortName"]));
+            Assert.Contains(" · XP-Q200 · ", File.ReadAllText(Path.Combine(Path.GetDirectoryName(machine), "printed.txt")));
         }
     }
 }
