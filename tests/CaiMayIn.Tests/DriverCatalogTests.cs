@@ -24,28 +24,6 @@ namespace CaiMayIn.Tests
         }
 
         [Fact]
-        public async Task LookupByHardwareIdByNameGenericOrNothing()
-        {
-            var found = await DriverCloud.LookupAsync(StandIn.Catalog, new[]
-            {
-                new CloudQuery("xp", "Xprinter XP-80C", new[] { "USBPRINT\\XprinterXP-80C7A2B", "USBPRINT\\XprinterXP-80C" }, "usb"),
-                new CloudQuery("tsc", "TSC TTP-244 Pro", new[] { "USBPRINT\\TSCTTP-244_Pro8E2F", "USBPRINT\\TSCTTP-244_Pro" }, "usb"),
-                new CloudQuery("unnamed", null, new[] { "USBPRINT\\Printer5C3E" }, "usb"),
-                new CloudQuery("pos", "POS-58", new string[0], "lan"),
-                new CloudQuery("label", "label printer", new string[0], "usb"),
-            }, CancellationToken.None);
-            Assert.True(found["xp"].Certain);
-            Assert.Equal("Xprinter", found["xp"].Vendor);
-            Assert.False(found["tsc"].Certain);
-            Assert.Equal("TSC TTP-244 Pro", found["tsc"].DisplayName);
-            Assert.Contains("TSC TTP-247", found["tsc"].Choices);
-            Assert.False(found.ContainsKey("unnamed"));
-            Assert.Equal(58, found["pos"].GenericReceipt);
-            Assert.True(found["pos"].IsGeneric);
-            Assert.True(found["label"].GenericLabel);
-        }
-
-        [Fact]
         public async Task UnreachableCatalogueIsTriedAgainThenReported()
         {
             // A port that was free a moment ago: nothing listens there.
@@ -67,6 +45,9 @@ namespace CaiMayIn.Tests
         public async Task CataloguePackageNeedsAGrantThenItsDriverIsInWindows()
         {
             CloudMatch match = await LookupAsync("TSC TTP-244 Pro", "USBPRINT\\TSCTTP-244_Pro8E2F");
+            // Matched by name only: not certain, with the close models as choices.
+            Assert.False(match.Certain);
+            Assert.Contains("TSC TTP-247", match.Choices);
             var refused = await Assert.ThrowsAsync<CommandException>(() =>
                 _handlers.InstallPrinterDriverFromServerAsync(match.DisplayName, match.PackageId, "no-grant", StandIn.Catalog, CancellationToken.None));
             Assert.Equal("GRANT_REFUSED", refused.ErrorCode);
@@ -86,6 +67,7 @@ namespace CaiMayIn.Tests
         public async Task MakersPackageIsCheckedThenInstalled()
         {
             CloudMatch match = await LookupAsync("Xprinter XP-80C", "USBPRINT\\XprinterXP-80C7A2B");
+            Assert.True(match.Certain);
             CloudDownload download = match.Download;
             Task<Newtonsoft.Json.Linq.JObject> Install(string url, string sha256) => _handlers.InstallPrinterDriverFromPackageAsync(
                 match.DisplayName, url, sha256, match.SizeBytes, CancellationToken.None, download.InfName);

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using DriverSetup.App;
 using SupportAgent.Core;
 using Xunit;
 
@@ -80,10 +81,13 @@ namespace CaiMayIn.Tests
             Assert.Equal(4, (int)set["marginsApplied"]);
             Assert.Equal((105.0, 22.0), await _handlers.ReadCurrentPageMmAsync("Xprinter XP-420B"));
             Assert.Equal("ReversePortrait", (string)(await _handlers.ReadOrientationAsync("Xprinter XP-420B"))["current"]);
+            // The sample's texts come from the language files, as the program loads them.
+            L.Init();
+            L.UseForThisRun("vi");
             await _handlers.PrintSampleAsync("Xprinter XP-420B", "label", 3);
             string output = File.ReadAllText(printed);
             Assert.Contains("Xprinter XP-420B · 105 x 22 mm · ReversePortrait · Label", output);
-            Assert.Contains("mau.tem", output);
+            Assert.Contains("[Tem mẫu 1 · 25.000đ]   [Tem mẫu 2 · 25.000đ]   [Tem mẫu 3 · 25.000đ]", output);
         }
 
         [Fact]

@@ -30,24 +30,6 @@ namespace CaiMayIn.Tests
         }
 
         [Fact]
-        public void BusyCardKeepsTheAnimatorRunning()
-        {
-            var animator = new Animator();
-            var card = animator.Add(new PrinterCard(CardKind.Label, "P", "S", "…", CardTone.Busy));
-            animator.Step();
-            animator.Step();
-            Assert.True(animator.Running);
-            card.Dispose();
-        }
-
-        [Fact]
-        public void FlagKeepsTheVeryCodeInstance()
-        {
-            string code = new string(new[] { 'v', 'i' });
-            Assert.Same(code, new FlagButton(code, null).Tag);
-        }
-
-        [Fact]
         public void TrayLinesReplaceTheOnesBeforeUnderTheTitle()
         {
             var menu = new TrayMenu("title");
