@@ -40,7 +40,7 @@ namespace DriverSetup.App
                 if (process == null) return new JObject { ["fixed"] = false, ["error"] = "no process" };
                 // The wait of up to 120 seconds runs on a pool thread so the UI stays responsive.
                 // The method then resumes on the caller's context.
-                await Task.Run(() => process.WaitForExit(120000)).ConfigureAwait(true);
+                using (process) await Task.Run(() => process.WaitForExit(120000)).ConfigureAwait(true);
                 string answer = file + ".out";
                 // A missing answer file is reported as a failure rather than thrown.
                 return File.Exists(answer) ? JObject.Parse(File.ReadAllText(answer))

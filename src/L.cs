@@ -171,7 +171,7 @@ namespace DriverSetup.App
 
                     Image flag = null;
                     using (Stream s = asm.GetManifestResourceStream("lang." + code + ".png"))
-                        if (s != null) flag = new Bitmap(Image.FromStream(s));
+                        if (s != null) using (Image image = Image.FromStream(s)) flag = new Bitmap(image);
 
                     list.Add(new Language(
                         code,

@@ -62,9 +62,9 @@ namespace DriverSetup.App
             {
                 // Height is h - 1 so the bottom border line stays inside the control.
                 var item = new Rectangle(i * (w + margin), 0, w, h - 1);
-                // Raw option text is compared with the parsed current value, so an option only
-                // shows as selected when its spelling matches the parsed form, ignoring case.
-                bool selected = string.Equals(_options[i], _current, StringComparison.OrdinalIgnoreCase);
+                // Each option is parsed like the current value, so any spelling of the current
+                // orientation shows as selected; an option that does not parse keeps its own text.
+                bool selected = string.Equals(PrintOrientation.Parse(_options[i]) ?? _options[i], _current, StringComparison.OrdinalIgnoreCase);
                 using (var back = new SolidBrush(selected ? UiTheme.BrandSoft : UiTheme.Canvas))
                 using (var border = new Pen(selected ? UiTheme.Brand : UiTheme.Line, selected ? 2 : 1))
                 {

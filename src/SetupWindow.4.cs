@@ -272,6 +272,9 @@ namespace DriverSetup.App
                             var installNote = await ReinstallDriverAsync(printer);
                             reinstall = installNote;
                             SetBusy(true);
+                            // Declined, or no driver in the catalogue: nothing was installed, so
+                            // the reinstall is neither listed as done nor recorded as fixed.
+                            if (installNote == null || installNote == L.F("kho-prileza-chua-co-driver", printer.Driver)) continue;
                             break;
                         case FixKind.PairBluetooth:
                             var answer = await RepairBluetoothAsync(fix.Target);

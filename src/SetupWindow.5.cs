@@ -337,14 +337,17 @@ namespace DriverSetup.App
                 {
                     throw new CommandException(L.T("khong-mo-duoc-bo-cai"), "DRIVER_INSTALL_FAILED");
                 }
-                // Waiting for the external installer runs on a worker thread so the form stays
-                // responsive. There is no timeout.
-                await Task.Run(() => process.WaitForExit());
-                Log("Đã chạy bộ cài: " + proposal.InstallerPath + " · mã thoát " + process.ExitCode);
-                // The installer's exit code is only reported; a nonzero code is still counted as
-                // done.
-                return new Outcome(proposal.PrinterName, true,
-                    L.F("da-chay-bo-cai-ma-bam", process.ExitCode), false);
+                using (process)
+                {
+                    // Waiting for the external installer runs on a worker thread so the form stays
+                    // responsive. There is no timeout.
+                    await Task.Run(() => process.WaitForExit());
+                    Log("Đã chạy bộ cài: " + proposal.InstallerPath + " · mã thoát " + process.ExitCode);
+                    // The installer's exit code is only reported; a nonzero code is still counted as
+                    // done.
+                    return new Outcome(proposal.PrinterName, true,
+                        L.F("da-chay-bo-cai-ma-bam", process.ExitCode), false);
+                }
             }
 
             string port = proposal.PortName;

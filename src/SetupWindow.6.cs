@@ -427,7 +427,8 @@ namespace DriverSetup.App
             }
 
             _askPanel.Controls.Add(card);
-            _askPanel.Layout += (_, __) => LayoutCard();
+            LayoutEventHandler relayout = (_, __) => LayoutCard();
+            _askPanel.Layout += relayout;
             _askPanel.ResumeLayout();
 
             bool[] wasEnabled = new[] { _primary, _second, _third, _fourth }.Select(b => b.Enabled).ToArray();
@@ -454,6 +455,7 @@ namespace DriverSetup.App
             }
 
             _askOpen = false;
+            _askPanel.Layout -= relayout;
             if (IsDisposed) return -1;
             _askPanel.Visible = false;
             _askPanel.Controls.Clear();

@@ -214,15 +214,18 @@ namespace DriverSetup.App
         {
             SetBusy(true); Status(L.T("khong-ten.dang-tim"));
             CloudMatch cloud = null;
+            bool unreachable = false;
             try
             {
                 var hits = await DriverCloud.LookupAsync(CatalogBaseUrl,
                     new[] { new CloudQuery("typed", model, new string[0], "usb") }, CancellationToken.None);
                 hits.TryGetValue("typed", out cloud);
             }
-            catch (CommandException ex) { Log("Kho driver: " + ex.Message); }
+            catch (CommandException ex) { Log("Kho driver: " + ex.Message); unreachable = true; }
             finally { SetBusy(false); }
             Telemetry.Record("lan-unknown", new Newtonsoft.Json.Linq.JObject { ["action"] = "usb-typed", ["count"] = cloud != null ? 1 : 0 });
+            // A failed lookup says nothing about the model, so the user is told the catalogue was not reached.
+            if (unreachable) { Inform(L.T("flow.chua-ket-noi-kho"), null); return; }
             if (cloud == null) { Inform(L.F("khong-ten.chua-co", model), null); return; }
             // Đề xuất mới theo model đã gõ.
             var newP = new SetupProposal(SetupKind.Printer,

@@ -72,6 +72,7 @@ namespace DriverSetup.App
             ShowOnly(_cardsPanel);
             SetButtons(L.T("flow.dung-lai"), StopAsync);
             var done = 0;
+            int firstOutcome = _outcomes.Count;
             try
             {
                 foreach (var p in chosen)
@@ -126,8 +127,8 @@ namespace DriverSetup.App
                 _handlers.PublisherNotes.Clear();
             }
             Telemetry.FlushSoon();
-            // Máy in vừa cài xong có thể được đặt làm máy in mặc định.
-            var installedNow = _results.Values.Where(o => o.Ok && o.IsPrinter).Select(o => o.Printer)
+            // Máy in vừa cài xong (trong lượt này) có thể được đặt làm máy in mặc định.
+            var installedNow = _outcomes.Skip(firstOutcome).Where(o => o.Ok && o.IsPrinter).Select(o => o.Printer)
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             await AutoDefaultAsync(installedNow);
             // Bỏ khỏi kế hoạch những hàng đã cài thành công.

@@ -120,6 +120,7 @@ namespace DriverSetup.App
                 choices.Concat(new[] { L.T("flow.quay-lai") }).ToList());
             if (pick < 0 || pick >= choices.Count) return;
             CloudMatch match = null;
+            bool unreachable = false;
             SetBusy(true);
             Status(L.T("khong-ten.dang-tim"));
             try
@@ -128,8 +129,9 @@ namespace DriverSetup.App
                     new[] { new CloudQuery("chosen", choices[pick], new string[0], proposal.Connection) }, CancellationToken.None);
                 hits.TryGetValue("chosen", out match);
             }
-            catch (CommandException ex) { Log("Kho driver: " + ex.Message); }
+            catch (CommandException ex) { Log("Kho driver: " + ex.Message); unreachable = true; }
             finally { SetBusy(false); }
+            if (unreachable) { Inform(L.T("flow.chua-ket-noi-kho"), null); return; }
             if (match == null) { Inform(L.F("khong-ten.chua-co", choices[pick]), null); return; }
             Log("Khách chọn model " + choices[pick] + " cho " + proposal.PrinterName + ".");
             var chosen = new SetupProposal(proposal.Kind, proposal.PrinterName, proposal.Connection, proposal.Address, proposal.PortName,

@@ -22,6 +22,10 @@ namespace DriverSetup.App
     {
         [DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr handle);
         [DllImport("shell32.dll")] private static extern int SHQueryUserNotificationState(out int state);
+        [DllImport("user32.dll")] private static extern bool GetLastInputInfo(ref LastInputInfo info);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct LastInputInfo { public uint Size; public uint Time; }
 
         private readonly NotifyIcon _icon = new NotifyIcon();
         private readonly CommandHandlers _handlers = new CommandHandlers(new PowerShellRunner());
@@ -180,7 +184,7 @@ namespace DriverSetup.App
                 _nextNetwork = now + PrinterWatch.NetworkCheck;
                 // A network check also covers the plain check, so both deadlines move together. A
                 // local-only check pushes only its own deadline.
-                _nextCheck = now;
+                _nextCheck = _nextNetwork;
                 await CheckAsync(network: true);
             }
             else if (now >= _nextCheck)
@@ -215,7 +219,12 @@ namespace DriverSetup.App
                 _open = PrinterWatch.Notices(printers, facts, new WatchState(), DateTime.UtcNow);
                 var fresh = PrinterWatch.Notices(printers, facts, _state, DateTime.UtcNow);
 
-                var idle = TimeSpan.FromMilliseconds((uint)Environment.TickCount);
+                // The user's idle time is the tick count since the last keyboard or mouse input; when
+                // Windows cannot tell, the user counts as present.
+                var idle = TimeSpan.Zero;
+                var input = new LastInputInfo { Size = 8 };
+                try { if (GetLastInputInfo(ref input)) idle = TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - input.Time)); }
+                catch (Exception) { }
                 var quiet = PrinterWatch.ShouldStayQuiet(idle, FullScreen());
 
                 // Người dùng đã từng bấm Sửa luôn là Cho phép lần sau: chỉ sửa những thứ đã được đổi.
@@ -511,13 +520,16 @@ namespace DriverSetup.App
         /// <summary>Mở xong mà thoát liền là lỗi phải nói ra, không nói là mất hút.</summary>
         private async Task WatchOpenAsync(System.Diagnostics.Process process)
         {
-            // Waiting happens off the UI thread. Only a process that ends within 10 seconds with a
-            // nonzero code is reported. Slower exits are not.
-            var exited = await Task.Run(() => process.WaitForExit(10000));
-            if (exited && process.ExitCode != 0)
+            using (process)
             {
-                Log("Tray: app ended with " + process.ExitCode + " right after opening.");
-                Note(L.T("tray.ten"), L.T("tray.khong-mo-duoc"), ok: false);
+                // Waiting happens off the UI thread. Only a process that ends within 10 seconds with a
+                // nonzero code is reported. Slower exits are not.
+                var exited = await Task.Run(() => process.WaitForExit(10000));
+                if (exited && process.ExitCode != 0)
+                {
+                    Log("Tray: app ended with " + process.ExitCode + " right after opening.");
+                    Note(L.T("tray.ten"), L.T("tray.khong-mo-duoc"), ok: false);
+                }
             }
         }
 

@@ -381,10 +381,11 @@ namespace SupportAgent.Core
             return FixableHere(finding.Fix) && finding.Fix != FixKind.ClearJobs && finding.Fix != FixKind.RestartDevice;
         }
 
-        /// <summary>No box pops up over a full-screen program, nor in the first minutes after Windows starts (<paramref name="idle"/> is the time since).</summary>
+        /// <summary>No box pops up over a full-screen program, nor while the user is away (<paramref name="idle"/> is the time since the
+        /// last keyboard or mouse input), where it would time out unseen.</summary>
         public static bool ShouldStayQuiet(TimeSpan idle, bool fullScreen)
         {
-            return fullScreen || idle < TimeSpan.FromMinutes(2);
+            return fullScreen || idle >= TimeSpan.FromMinutes(2);
         }
 
         public static List<(InstalledPrinter Printer, PrinterState State)> Overview(List<InstalledPrinter> printers, HealthFacts facts)

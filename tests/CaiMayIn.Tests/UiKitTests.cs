@@ -42,5 +42,17 @@ namespace CaiMayIn.Tests
             var texts = menu.Strip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToList();
             Assert.Equal(new[] { "title", "c", "p2", "", "open" }, texts);
         }
+
+        [Fact]
+        public void OrientationPickerMarksTheCurrentOrientationInTheDriverSpelling()
+        {
+            var picker = new OrientationPicker(new[] { "psk:Portrait", "psk:Landscape" }, "Portrait", 60) { Width = 200 };
+            using (var shot = new Bitmap(200, 60))
+            {
+                picker.DrawToBitmap(shot, new Rectangle(0, 0, 200, 60));
+                Assert.Equal(UiTheme.BrandSoft.ToArgb(), shot.GetPixel(4, 4).ToArgb());
+                Assert.Equal(UiTheme.Canvas.ToArgb(), shot.GetPixel(196, 4).ToArgb());
+            }
+        }
     }
 }

@@ -117,9 +117,10 @@ namespace CaiMayIn.Tests
             Assert.True(PrinterWatch.AutoFixable(new Finding { Fix = FixKind.SetOnline }));
             Assert.False(PrinterWatch.AutoFixable(new Finding { Fix = FixKind.ClearJobs }));
             Assert.False(PrinterWatch.AutoFixable(new Finding { Fix = FixKind.PairBluetooth }));
-            Assert.True(PrinterWatch.ShouldStayQuiet(TimeSpan.FromMinutes(1), false));
-            Assert.True(PrinterWatch.ShouldStayQuiet(TimeSpan.FromHours(5), true));
-            Assert.False(PrinterWatch.ShouldStayQuiet(TimeSpan.FromHours(5), false));
+            // The user away from the keyboard for minutes would not see a box before it times out.
+            Assert.True(PrinterWatch.ShouldStayQuiet(TimeSpan.FromMinutes(5), false));
+            Assert.True(PrinterWatch.ShouldStayQuiet(TimeSpan.FromSeconds(10), true));
+            Assert.False(PrinterWatch.ShouldStayQuiet(TimeSpan.FromSeconds(10), false));
         }
 
         [Fact]
