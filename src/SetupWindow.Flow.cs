@@ -143,7 +143,7 @@ namespace DriverSetup.App
             // install-then-rescan chain.
             if (_stopRequested) { return; }
             // Vừa cài driver cáp/driver hãng thì thiết bị đang cắm mới hiện ra: tự quét lại rồi cài luôn.
-            if (_results.Values.Any(o => o.Ok && !o.IsPrinter))
+            if (_outcomes.Skip(firstOutcome).Any(o => o.Ok && !o.IsPrinter))
             {
                 Log("Đã cài driver cáp / bộ cài của hãng — tự quét lại để thêm máy in.");
                 await ScanAsync(true);
