@@ -292,7 +292,8 @@ namespace SupportAgent.Core
                 LocalModel local = byId ?? byName.Model;
                 double score = byId != null ? 1 : byName.Score;
                 bool sure = score >= SureScore;
-                return new SetupProposal(SetupKind.Printer, name, connection, address, port, local.InfPath,
+                // A printer that gave no name takes its driver's: a queue under the bracketed stand-in reads as a wrong install.
+                return new SetupProposal(SetupKind.Printer, IsUnidentified(name) ? local.Name : name, connection, address, port, local.InfPath,
                     new DriverCandidate(local.Name, local.Vendor, score, bundled: true), local.Source, null, null,
                     sure ? SetupState.Ready : SetupState.Candidate, sure, portAddress);
             }

@@ -45,6 +45,8 @@ namespace CaiMayIn.Tests
             Assert.Equal((SetupState.NeedsDriver, "[USB007]"), (plan[3].State, plan[3].PrinterName));
             Assert.True(StandaloneSetup.IsUnidentified(plan[3].PrinterName) && !plan[3].Unidentified);
             Assert.Equal(SetupState.NeedsPort, plan[4].State);
+            // A printer that gave no name, matched by its hardware ID, is installed under the driver's name.
+            Assert.Equal("Xprinter XP-80C", StandaloneSetup.Plan(Survey(Usb(null, "USB005", "USBPRINT\\XprinterXP-80C7A2B")), inputs).Single().PrinterName);
         }
 
         [Fact]
