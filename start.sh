@@ -13,7 +13,7 @@ if [ -z "${DISPLAY:-}" ]; then
   for _ in $(seq 50); do [ -s run/display ] && break; sleep 0.1; done
   export DISPLAY=":$(cat run/display)"
 fi
-# Xvfb has no notification area: trayer gives the tray icon one (DESIGN §3.4).
+# Xvfb has no notification area: trayer gives the tray icon one.
 if [ "${1:-}" = "--tray" ]; then trayer --edge top --align right --widthtype request --height 32 --SetDockType true & fi
 in_pc mono "$exe" "$@"
 # An update restarts the program and watching starts the tray: the stand-ins stay up while any copy runs.

@@ -9,7 +9,7 @@ using SupportAgent.Core;
 namespace DriverSetup.App
 {
     /// <summary>
-    /// Cửa sổ cài máy in (v3.0.23): mỗi máy một thẻ — bấm vào là có HẾT các lựa chọn.
+    /// Cửa sổ cài máy in: mỗi máy một thẻ — bấm vào là có HẾT các lựa chọn.
     /// Mọi nhãn/chữ/nút lấy từ L.T / L.F.
     /// </summary>
     internal sealed partial class SetupWindow : Form
@@ -330,7 +330,7 @@ namespace DriverSetup.App
             if (_plan.Count(p => !p.Onboard && !p.Unidentified) == 0 && _installed.Count == 0)
             { ShowNothingFound(); return; }
 
-            // v3.0.23: máy nào chắc ăn thì cài LUÔN, không bắt bấm nút.
+            // Máy nào chắc ăn thì cài LUÔN, không bắt bấm nút.
             var automatic = _plan.Cast<SetupProposal>().Where(IsAuto).ToList();
             // When there are auto-install proposals they install right away, and the idle view is
             // skipped on this path.

@@ -12,7 +12,7 @@ using SupportAgent.Core;
 
 namespace DriverSetup.App
 {
-    // Phase 4 — the whole story shown once, as rows of plain words, with a
+    // The whole story shown once, as rows of plain words, with a
     // checkbox per printer and a progress panel while the work happens.
     internal sealed partial class SetupWindow : Form
     {
@@ -483,7 +483,7 @@ namespace DriverSetup.App
                 _btChoices.RememberQueue(proposal.PrinterName, cached.Address);
             }
 
-            // Phase C: confirm it physically worked, chosen size, remembered (unless a
+            // Confirm it physically worked, chosen size, remembered (unless a
             // reboot is queued — a driver half-loaded for now must not be the test).
             if (rebootNote.Length == 0)
             {

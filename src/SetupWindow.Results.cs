@@ -24,7 +24,7 @@ namespace DriverSetup.App
             // Dual printer, both roll sizes: the CUSTOMER decides which size
             // comes off — we only treat and print. Knowing the roll the
             // printer really holds is exactly what fixes it; guessing here is
-            // what made a 72mm bill print on 80mm paper (issue #21).
+            // what made a 72mm bill print on 80mm paper.
             if ((object)dualExtent != null)
             {
                 var rolls = PrintSetup.RollsFor(dualExtent);
@@ -502,7 +502,7 @@ namespace DriverSetup.App
              : p.Connection == "file" ? L.T("flow.bo-cai-tren-o")
              : L.T("flow.cam-usb");
 
-        /// <summary>Work the printer's own data settles — no judgement for the customer (audit 01 #12, V3-01): one
+        /// <summary>Work the printer's own data settles — no judgement for the customer: one
         /// ringing USB office printer must not wait for an ASK the customer would have to answer mechanically.</summary>
         private static bool IsAuto(SetupProposal p)
         {

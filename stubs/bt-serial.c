@@ -1,4 +1,4 @@
-/* Stand-in for a serial line's modem signals (DESIGN §3.3), preloaded by stubs/env. The Bluetooth COM ports here are
+/* Stand-in for a serial line's modem signals, preloaded by stubs/env. The Bluetooth COM ports here are
    pseudo-terminals (stubs/bt-up): they have no DTR/RTS, so those ioctls fail and Mono's SerialPort.Open gives up.
    Where a terminal has no modem lines, this answers as a line with nothing connected: all low, setting accepted. */
 #define _GNU_SOURCE

@@ -1,4 +1,4 @@
-// Stand-in for the maker's driver catalogue and for the printer makers' own download sites (DESIGN §3.2), from
+// Stand-in for the maker's driver catalogue and for the printer makers' own download sites, from
 // catalog.json. Each package is a zip made at start from text: an .inf declaring its model and hardware IDs and a
 // text security catalogue (.cat) naming who signed it; the sizes and SHA-256 it hands out are those of the zips.
 //   POST /catalog/lookup {os, arch, queries:[{key, name, hardwareIds, medium}]} → {matches:{key: match}}

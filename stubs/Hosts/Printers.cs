@@ -1,4 +1,4 @@
-// Stand-in for the network devices of a shop's LAN (DESIGN §3.2), from lan.json, run inside the caimayin-lan
+// Stand-in for the network devices of a shop's LAN, from lan.json, run inside the caimayin-lan
 // namespace: each device takes its own address on lan1. ESC/POS printers listen on TCP 9100 and answer the
 // status queries (DLE EOT 1/2/4) and the model query (GS I 67), take print data (kept in lan-printed.txt) and
 // obey the set-address command (ESC GS 'I' 'P' a b c d: they re-address and listen there). Paper and cover come

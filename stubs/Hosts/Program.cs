@@ -1,4 +1,4 @@
-// Stand-in for the servers and network devices these machines cannot reach (DESIGN §3.2): one console program
+// Stand-in for the servers and network devices these machines cannot reach: one console program
 // run with mono, its role chosen by the first argument.
 //   servers URLFILE INSTALLER — on 127.0.0.1: the driver catalogue and the makers' download sites (Catalog.cs),
 //                     the update feed serving INSTALLER and the telemetry sink (Updates.cs, state beside URLFILE);

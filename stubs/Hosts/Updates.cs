@@ -1,4 +1,4 @@
-// Stand-in for the program's update feed and its telemetry sink (DESIGN §3.2), in the servers role.
+// Stand-in for the program's update feed and its telemetry sink, in the servers role.
 //   GET  /updates/manifest.json — the newest build: version, notes, required, offer from FOLDER/update.json (a person
 //        may edit it; any field there wins, a wrong sha256 too), url, size and SHA-256 of the installer
 //   GET  /updates/installer.exe — the installer: the program's own built exe

@@ -1,4 +1,4 @@
-// The Bluetooth stand-in's state (DESIGN §3.3): the JSON file named by CAIMAYIN_STUB_BLUETOOTH (seed: bluetooth.json
+// The Bluetooth stand-in's state: the JSON file named by CAIMAYIN_STUB_BLUETOOTH (seed: bluetooth.json
 // here). A person pairs or unpairs a device by editing its "paired". Each read also brings the Windows stand-in's
 // machine state (CAIMAYIN_STUB_MACHINE) in line: a paired device with a serial service has its outgoing COM port
 // there, a present PnP device of class Ports; any other device has none.

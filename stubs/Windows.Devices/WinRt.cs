@@ -1,6 +1,6 @@
 // Stand-in for the WinRT Bluetooth API (Windows.Devices.Radios, .Enumeration, .Bluetooth, .Bluetooth.Rfcomm)
-// that BluetoothRadio.cs calls. These machines have no Windows SDK contracts and no Bluetooth radio
-// (DESIGN §3.3). Only the called types and members are here; each *Async returns an awaitable Task and answers
+// that BluetoothRadio.cs calls. These machines have no Windows SDK contracts and no Bluetooth radio.
+// Only the called types and members are here; each *Async returns an awaitable Task and answers
 // from the stand-in's state (BluetoothState.cs).
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 # Stand-in for the Windows cmdlets the program's scripts call (PrintManagement, PnpDevice, CIM, services,
-# NetAdapter, pnputil, Authenticode), for machines without Windows (DESIGN §3.1). Each does the real thing on a
+# NetAdapter, pnputil, Authenticode), for machines without Windows. Each does the real thing on a
 # JSON machine state: the file named by CAIMAYIN_STUB_MACHINE. Only the called cmdlets and the parameters the
 # scripts pass are here.
 
