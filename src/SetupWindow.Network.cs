@@ -16,7 +16,7 @@ namespace DriverSetup.App
 {
     internal sealed partial class SetupWindow : Form
     {
-async Task AddFoundAsync(LanFound found, List<string> used)
+        async Task AddFoundAsync(LanFound found, List<string> used)
         {
             if (_survey == null || _inputs == null) return;
             if (StandaloneSetup.AddLanPrinters(_survey, new[] { found }, used) == 0)
@@ -67,8 +67,8 @@ async Task AddFoundAsync(LanFound found, List<string> used)
             }
         }
 
-/// <summary>Gỡ địa chỉ tạm còn sót từ lần trước nếu tiến trình bị diệt giữa chừng.</summary>
-async Task RemoveLeftoverAliasAsync()
+        /// <summary>Gỡ địa chỉ tạm còn sót từ lần trước nếu tiến trình bị diệt giữa chừng.</summary>
+        async Task RemoveLeftoverAliasAsync()
         {
             try
             {
@@ -89,7 +89,7 @@ async Task RemoveLeftoverAliasAsync()
         //  TÌM MÁY IN MẠNG KHI POS KHÔNG THẤY
         // ================================================================
 
-async Task FindFactoryPrinterAsync()
+        async Task FindFactoryPrinterAsync()
         {
             // Runs a scan first when no survey exists and gives up if that scan still produces
             // none.
@@ -116,14 +116,14 @@ async Task FindFactoryPrinterAsync()
             await SearchOffSubnetAsync(wired, targets, sameOld.Count > 0 ? "old-queue" : "factory");
         }
 
-static List<string> OwnAddresses(WiredAdapter wired)
+        static List<string> OwnAddresses(WiredAdapter wired)
         {
             var own = PosPrinterScan.LocalNetworks(3).Select(n => n.Key).ToList();
             if (wired != null) own.Add(wired.Address);
             return own;
         }
 
-async Task SearchOffSubnetAsync(WiredAdapter wired,
+        async Task SearchOffSubnetAsync(WiredAdapter wired,
                                         List<(string subnet, string near)> targets, string how)
         {
             _activity.Title = L.T("dang-tim-may-in-con-ip");
@@ -324,7 +324,7 @@ async Task SearchOffSubnetAsync(WiredAdapter wired,
             }
         }
 
-string HostOfPort(string port)
+        string HostOfPort(string port)
         {
             // Host data from the health snapshot wins; the port name is parsed only when that
             // snapshot has no host for this port.
@@ -334,7 +334,7 @@ string HostOfPort(string port)
             return match.Success ? NetworkAddress.Normalize(match.Groups[1].Value) : null;
         }
 
-async Task RemoveAliasAsync(int index, string alias)
+        async Task RemoveAliasAsync(int index, string alias)
         {
             if (alias == null) return;
             await _handlers.RemoveTemporaryAddressAsync(index, alias);
@@ -342,7 +342,7 @@ async Task RemoveAliasAsync(int index, string alias)
             Log("Đã gỡ địa chỉ mạng tạm " + alias + ".");
         }
 
-static async Task<bool> AnswersAsync(string address)
+        static async Task<bool> AnswersAsync(string address)
         {
             // A printer port answering is tried first; ping is a fallback, and any ping exception
             // counts as no answer.
@@ -356,18 +356,18 @@ static async Task<bool> AnswersAsync(string address)
             catch (Exception) { return false; }
         }
 
-static string LocalHint()
+        static string LocalHint()
         {
             var n = PosPrinterScan.LocalNetworks(1).FirstOrDefault().Key;
             return n != null ? n.Substring(0, n.LastIndexOf('.') + 1) + "x" : "192.168.1.x";
         }
 
-string AskIp()
+        string AskIp()
         {
             return AskText(L.T("nhap-ip-may-in"), L.T("xem-ip-tren-trang-tu-kiem"), L.T("dia-chi-ip-cua-may-in"), L.T("ket-noi-thu"));
         }
 
-LabelLayout AskSingleLabel(string printer, PrinterExtent extent)
+        LabelLayout AskSingleLabel(string printer, PrinterExtent extent)
         {
             var sizes = PrintSetup.SingleLabelsFor(extent);
             if (sizes.Count == 0)
@@ -399,7 +399,7 @@ LabelLayout AskSingleLabel(string printer, PrinterExtent extent)
             return null;
         }
 
-string AskText(string title, string hintText, string labelText, string okText)
+        string AskText(string title, string hintText, string labelText, string okText)
         {
             var box = new TextBox();
             var pick = Ask(title, labelText, new[] { okText, L.T("flow.quay-lai") }, hintText, box);
@@ -409,7 +409,7 @@ string AskText(string title, string hintText, string labelText, string okText)
             return pick == 0 && value.Length > 0 ? value : null;
         }
 
-async Task PickFolderAsync()
+        async Task PickFolderAsync()
         {
             using (var dialog = new FolderBrowserDialog
             {
@@ -423,7 +423,7 @@ async Task PickFolderAsync()
             await ScanAsync(false);
         }
 
-void RedrawPlan()
+        void RedrawPlan()
         {
             // ShowPlan đặt lại danh sách, mất cả chọn cả tích vừa sửa → giữ lại.
             var wasChecked = new HashSet<int>(_list.CheckedIndices.Cast<int>());
