@@ -19,79 +19,78 @@ namespace DriverSetup.App
         {
             for (int attempt = 0; attempt < 3; attempt++)
             {
-            string describe = L.T("giay-hoa-don");
-            string token = null;
-            // Dual printer, both roll sizes: the CUSTOMER decides which size
-            // comes off — we only treat and print. Knowing the roll the
-            // printer really holds is exactly what fixes it; guessing here is
-            // what made a 72mm bill print on 80mm paper.
-            if ((object)dualExtent != null)
-            {
-                var rolls = PrintSetup.RollsFor(dualExtent);
-                if (rolls.Count == 0) rolls = PrintSetup.ReceiptRolls.ToList();
-
-                int pick = Ask(L.F("kho-hoa-don", printer), L.T("cuon-giay-hoa-don-cua-anh"),
-                    rolls.Select(r => r.Button).ToList());
-                if (pick < 0) return L.T("chua-dat-kho-hoa-don-anh");
-
-                // A VARIABLE-height roll, never the driver's fixed cut page: a
-                // fixed page puts its form feed AFTER the fixed length on every
-                // cut, ejecting the printer's whole leader — "ra thêm vài
-                // dòng". A cursor-stopping roll ends every bill where its text
-                // ends; what a bill carries past 3 inches is already what a
-                // letter rides on (3.0.11+).
-                Status(L.F("dang-dat-cho", rolls[pick].Describe, printer));
-                var roll = rolls[pick];
-                NotePaperResult(await _handlers.SetPaperSizeAsync(printer, roll.Token,
-                    "variable", true, 0.2, _orientations.Get(printer)));
-                // One read, nothing more: a printer still standing sideways
-                // after the set signals rotate and settles a second later,
-                // and the read that guarded this cost the customer ten
-                // seconds at every dual printer (3.0.20). Whatever that read
-                // would have flipped is caught by the check the readback
-                // REQUIRES before any judged page (ensure-turned-gate).
-                await EnsureTurnedAsync(printer, () => _handlers.SetPaperSizeAsync(printer, roll.Token,
-                    "variable", true, 0.2, _orientations.Get(printer)));
-                describe = rolls[pick].Describe;
-                token = rolls[pick].Token;
-            }
-            else if (attempt == 0)
-            {
-                // Single printer: report the size its paper is ACTUALLY cut to
-                // when it is a bill size we know (50/57/76/80 mm) — 203 DPI, or
-                // 152 DPI only when the printer itself reports it — and only
-                // keep its own driver size when it is something we can't name.
-                string roll = PrintSetup.ReceiptRollToken(printer, _paperDriver);
-                try
+                string describe = L.T("giay-hoa-don");
+                string token = null;
+                // Dual printer, both roll sizes: the CUSTOMER decides which size
+                // comes off — we only treat and print. Knowing the roll the
+                // printer really holds is exactly what fixes it; guessing here is
+                // what made a 72mm bill print on 80mm paper.
+                if (dualExtent != null)
                 {
-                    await _handlers.SetPaperSizeAsync(printer, roll);
-                    token = roll;
-                    Log("Bill roll: " + printer + " set to " + roll + " (cut at the end of the bill).");
-                }
-                catch (CommandException cex)
-                {
-                    Log("Bill roll: " + printer + " kept the driver's size (" + cex.Message + ").");
-                }
-            }
-            // Print and ASK, until the customer says the paper is out or
-            // goes back and changes something. "Mất chữ" / "lệch" are not "ON
-            // ROI" and are not "HỦY": they open the existing paper-help
-            // screen, answer it, and print another sample under the same gate.
+                    var rolls = PrintSetup.RollsFor(dualExtent);
+                    if (rolls.Count == 0) rolls = PrintSetup.ReceiptRolls.ToList();
 
-                int choice = 0;
+                    int pick = Ask(L.F("kho-hoa-don", printer), L.T("cuon-giay-hoa-don-cua-anh"),
+                        rolls.Select(r => r.Button).ToList());
+                    if (pick < 0) return L.T("chua-dat-kho-hoa-don-anh");
+
+                    // A VARIABLE-height roll, never the driver's fixed cut page: a
+                    // fixed page puts its form feed AFTER the fixed length on every
+                    // cut, ejecting the printer's whole leader — "ra thêm vài
+                    // dòng". A cursor-stopping roll ends every bill where its text
+                    // ends; what a bill carries past 3 inches is already what a
+                    // letter rides on.
+                    Status(L.F("dang-dat-cho", rolls[pick].Describe, printer));
+                    var roll = rolls[pick];
+                    NotePaperResult(await _handlers.SetPaperSizeAsync(printer, roll.Token,
+                        "variable", true, 0.2, _orientations.Get(printer)));
+                    // One read, nothing more: a printer still standing sideways
+                    // after the set signals rotate and settles a second later,
+                    // and the read that guarded this cost the customer ten
+                    // seconds at every dual printer. Whatever that read
+                    // would have flipped is caught by the check the readback
+                    // REQUIRES before any judged page.
+                    await EnsureTurnedAsync(printer, () => _handlers.SetPaperSizeAsync(printer, roll.Token,
+                        "variable", true, 0.2, _orientations.Get(printer)));
+                    describe = rolls[pick].Describe;
+                    token = rolls[pick].Token;
+                }
+                else if (attempt == 0)
+                {
+                    // Single printer: report the size its paper is ACTUALLY cut to
+                    // when it is a bill size we know (50/57/76/80 mm) — 203 DPI, or
+                    // 152 DPI only when the printer itself reports it — and only
+                    // keep its own driver size when it is something we can't name.
+                    string roll = PrintSetup.ReceiptRollToken(printer, _paperDriver);
+                    try
+                    {
+                        await _handlers.SetPaperSizeAsync(printer, roll);
+                        token = roll;
+                        Log("Bill roll: " + printer + " set to " + roll + " (cut at the end of the bill).");
+                    }
+                    catch (CommandException cex)
+                    {
+                        Log("Bill roll: " + printer + " kept the driver's size (" + cex.Message + ").");
+                    }
+                }
+                // Print and ASK, until the customer says the paper is out or
+                // goes back and changes something. "Mất chữ" / "lệch" are not "ON
+                // ROI" and are not "HỦY": they open the existing paper-help
+                // screen, answer it, and print another sample under the same gate.
+
+                int helpRounds = 0;
                 while (true)
                 {
                     await PaperGateAsync(printer, _paperDriver);
                     Status(L.F("dang-in-hoa-don-mau-tren", printer));
-                    string titleAt;
                     await _handlers.PrintSampleAsync(printer, "receipt", 1,
-                        _sampleTitles.TryGetValue(printer, out titleAt) ? titleAt : null);
+                        _sampleTitles.TryGetValue(printer, out var title) ? title : null);
                     _samples[printer] = ("receipt", 1);
                     Log("Hóa đơn mẫu: " + printer + " · " + describe);
                     int answer = Ask(L.F("hoa-don-mau-2", printer), L.T("may-vua-in-mot-hoa-don"),
                         new[] { L.T("on-roi"), L.T("flow.khong-ra-giay"),
                             dualExtent != null ? L.T("chua-on-chon-kho-khac") : L.T("flow.mat-chu-lech") });
-                    if (answer != 1 || choice >= 2)
+                    if (answer != 1 || helpRounds >= 2)
                     {
                         if (answer == 0) { _paperConfirmed = true; }
                         if (answer == 0 || answer == 2)
@@ -107,11 +106,12 @@ namespace DriverSetup.App
                         break;
                     }
                     await PaperHelpAsync(printer, _paperDriver, L.T("flow.to-mau-chua-ra"), false);
-                    choice++;
+                    helpRounds++;
                 }
             }
             return L.T("da-thu-3-kho-hoa-don");
         }
+
         private void ShowResults()
         {
             _redraw = ShowResults;
@@ -181,12 +181,11 @@ namespace DriverSetup.App
             SetBusy(true);
             try
             {
-                ValueTuple<string, int> sample;
                 string what;
-                if (_samples.TryGetValue(outcome.Printer, out sample))
+                if (_samples.TryGetValue(outcome.Printer, out var sample))
                 {
-                    await _handlers.PrintSampleAsync(outcome.Printer, sample.Item1, sample.Item2);
-                    what = sample.Item1 == "label" ? L.T("tem-mau-2") : L.T("hoa-don-mau");
+                    await _handlers.PrintSampleAsync(outcome.Printer, sample.Kind, sample.Count);
+                    what = sample.Kind == "label" ? L.T("tem-mau-2") : L.T("hoa-don-mau");
                 }
                 else
                 {
@@ -313,7 +312,7 @@ namespace DriverSetup.App
             _cardsHost.Dock = DockStyle.Fill;
             _cardsHost.AutoScroll = true;
             // A right margin, so a walkthrough card's picture does not run
-            // flush against the card edge (3.0.12).
+            // flush against the card edge.
             _cardsHost.Padding = new Padding(0, S(4), S(4), 0);
             _cardsPanel.Controls.Add(_cardsHost);
             _cardsPanel.Controls.Add(_cardsText);
@@ -513,7 +512,7 @@ namespace DriverSetup.App
 
             // A network socket says nothing about what the printer does, and
             // an office driver in its place is how a receipt printer ended
-            // up printing forms (28/05/2026). A cable is different —
+            // up printing forms. A cable is different —
             // the operator plugged it in.
             if (p.Connection == "lan"
                 && PrintSetup.UseOf(p.PrinterName, p.Driver?.Driver) == PrinterUse.Office)

@@ -43,7 +43,7 @@ namespace DriverSetup.App
         private readonly HashSet<string> _outcomeSent = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private List<SetupProposal> _plan = new List<SetupProposal>();
         private string _paperDriver = string.Empty;
-        private readonly Dictionary<string, (string Title, int Count)> _samples = new Dictionary<string, (string, int)>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (string Kind, int Count)> _samples = new Dictionary<string, (string, int)>(StringComparer.OrdinalIgnoreCase);
         private readonly Panel _cardsPanel = new Panel();
         private readonly Label _cardsTitle = new Label();
         private readonly Label _cardsText = new Label();
