@@ -96,9 +96,9 @@ namespace DriverSetup.App
             {
                 // Dual-use pairs get a suffix on the title only. KindOf and the results lookup
                 // still use the plain name and MainQueue.
-                var pn = printer.Name + (printer.IsDualPair ? L.T("in-tem-in-hoa-don") : string.Empty);
+                var cardTitle = printer.Name + (printer.IsDualPair ? L.T("in-tem-in-hoa-don") : string.Empty);
                 var kind = KindOf(printer.Name, printer.Driver);
-                var conn = InstalledPrinters.PortText(printer.Port);
+                var subtitle = InstalledPrinters.PortText(printer.Port);
                 string chip; CardTone tone; string actionText = null; Func<Task> action = null;
                 var health = HealthNote(printer);
                 // The unidentified check comes first, so a wrong install never reaches the fix or
@@ -108,7 +108,7 @@ namespace DriverSetup.App
                 {
                     // Cài nhầm driver: không chữa — cho gỡ rồi quét lại.
                     chip = L.T("flow.cai-nham"); tone = CardTone.Error;
-                    conn = L.F("flow.cai-nham-y", printer.Driver);
+                    subtitle = L.F("flow.cai-nham-y", printer.Driver);
                     if (!_installRunning)
                     {
                         actionText = L.T("flow.go-may-nay");
@@ -119,21 +119,21 @@ namespace DriverSetup.App
                 {
                     chip = NeedsRestart(o) ? L.T("flow.can-khoi-dong-lai") : (printer.Queues.Any(q => q == _madeDefault) ? L.T("flow.san-sang-mac-dinh") : L.T("flow.san-sang"));
                     tone = NeedsRestart(o) ? CardTone.Warn : CardTone.Ok;
-                    conn = o.Detail;
+                    subtitle = o.Detail;
                 }
                 else if (health == null && DualUseChoices.NeedsUse(printer, dualNames))
                 {
-                    chip = L.T("flow.chon-cach-dung"); tone = CardTone.Warn; conn = L.T("flow.chon-cach-dung-y");
+                    chip = L.T("flow.chon-cach-dung"); tone = CardTone.Warn; subtitle = L.T("flow.chon-cach-dung-y");
                     if (!_installRunning) { actionText = L.T("flow.chon-ngay"); action = () => ChooseUseAsync(printer); }
                 }
                 else if (health == null && DualUseChoices.PaperUnset(printer, dualNames))
                 {
-                    chip = L.T("flow.chua-dat-kho"); tone = CardTone.Muted; conn = L.T("flow.chua-dat-kho-y");
+                    chip = L.T("flow.chua-dat-kho"); tone = CardTone.Muted; subtitle = L.T("flow.chua-dat-kho-y");
                     if (!_installRunning) { actionText = L.T("flow.dat-kho-giay"); action = () => ChooseUseAsync(printer); }
                 }
                 else if (health != null)
                 {
-                    chip = L.T("flow.can-sua"); tone = CardTone.Warn; conn = health;
+                    chip = L.T("flow.can-sua"); tone = CardTone.Warn; subtitle = health;
                     if (!_installRunning)
                     {
                         actionText = L.T("flow.sua-ngay");
@@ -141,7 +141,7 @@ namespace DriverSetup.App
                     }
                 }
                 else { chip = L.T("flow.dang-chay-tot"); tone = CardTone.Ok; }
-                cards.Add(NewCard(kind, pn, conn, chip, tone, actionText, action, () => PrinterOptionsAsync(printer)));
+                cards.Add(NewCard(kind, cardTitle, subtitle, chip, tone, actionText, action, () => PrinterOptionsAsync(printer)));
             }
             // Cards[0] read first → insert bottom-up so the first proposal ends up on top.
             for (var i = cards.Count - 1; i >= 0; i--)
@@ -178,7 +178,7 @@ namespace DriverSetup.App
                 runAction = () => { _guideDone = true; return Task.CompletedTask; };
             }
             var card = new PrinterCard(kind, title, subtitle, chip, tone, actionText, runAction,
-                                       guide?.kind ?? default(PaperLoadKind), guide?.path, guide?.previewGif, openAction);
+                                       guide?.kind ?? default(PaperLoadKind), guide?.title, guide?.text, openAction);
             _cardTips.SetToolTip(card, title + "\n" + subtitle);
             _animator.Add(card);
             if (card.Guide != null) _animator.Add(card.Guide);
@@ -331,7 +331,7 @@ namespace DriverSetup.App
             { ShowNothingFound(); return; }
 
             // Máy nào chắc ăn thì cài LUÔN, không bắt bấm nút.
-            var automatic = _plan.Cast<SetupProposal>().Where(IsAuto).ToList();
+            var automatic = _plan.Where(IsAuto).ToList();
             // When there are auto-install proposals they install right away, and the idle view is
             // skipped on this path.
             if (automatic.Count > 0) { await InstallListAsync(automatic); AskWatchOnce(); return; }

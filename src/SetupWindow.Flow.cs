@@ -349,7 +349,7 @@ namespace DriverSetup.App
         private void CardsNote(bool warn)
         {
             _cardsText.Height = S(warn ? 46 : 30);
-            _cardsText.ForeColor = warn ? SupportAgent.App.UiTheme.Warn : SupportAgent.App.UiTheme.Muted;
+            _cardsText.ForeColor = warn ? UiTheme.Warn : UiTheme.Muted;
         }
     }
 }

@@ -75,11 +75,11 @@ namespace DriverSetup.App
                     // step after a test print in Portrait.
                     if (what == "rotate")
                         Ask(L.F("xoay.tieu-de", "Xprinter XP-365B"), L.T("xoay.chon-huong"),
-                            all.Select(o => OrientationPicker.Caption(o) + (o == "ReversePortrait" ? L.T("xoay.dang-dung") : string.Empty))
-                               .Concat(new[] { L.T("flow.quay-lai") }).ToList(), null, new OrientationPicker(all, "ReversePortrait", S(82)));
+                            all.Select(o => OrientationPicker.Caption(o) + (o == PrintOrientation.ReversePortrait ? L.T("xoay.dang-dung") : string.Empty))
+                               .Concat(new[] { L.T("flow.quay-lai") }).ToList(), null, new OrientationPicker(all, PrintOrientation.ReversePortrait, S(82)));
                     else
-                        Ask(L.F("xoay.tieu-de", "Xprinter XP-365B"), L.F("xoay.vua-in", OrientationPicker.Caption("Portrait")),
-                            new List<string> { L.T("xoay.dung-roi"), L.T("xoay.xoay-tiep"), L.T("flow.quay-lai") }, null, new OrientationPicker(all, "Portrait", S(82)));
+                        Ask(L.F("xoay.tieu-de", "Xprinter XP-365B"), L.F("xoay.vua-in", OrientationPicker.Caption(PrintOrientation.Portrait)),
+                            new List<string> { L.T("xoay.dung-roi"), L.T("xoay.xoay-tiep"), L.T("flow.quay-lai") }, null, new OrientationPicker(all, PrintOrientation.Portrait, S(82)));
                 }));
             }
             if (what == "unknown" || what == "unknown-list")

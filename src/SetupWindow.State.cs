@@ -65,7 +65,7 @@ namespace DriverSetup.App
         private SetupProposal _installingNow;
         private string _madeDefault;
         /// <summary>The paper guide on screen: printer, kind, title and instruction.</summary>
-        private (string printer, PaperLoadKind kind, string path, string previewGif)? _guide;
+        private (string printer, PaperLoadKind kind, string title, string text)? _guide;
         private string _updatedTo;
         private LanScanResult _lanArrived;
         private readonly bool _preview;
