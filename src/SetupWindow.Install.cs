@@ -455,10 +455,10 @@ namespace DriverSetup.App
                 await _handlers.EnsureComPortAsync(port);
             }
             Status(L.T("dang-them-may-in"));
-            JObject result2 = await _handlers.AddPrinterAsync(
+            JObject addResult = await _handlers.AddPrinterAsync(
                 proposal.PrinterName, port, driverName, proposal.PortAddress);
             // A queue that already existed still counts as success. Only the wording changes.
-            bool existed = result2["alreadyPresent"]?.Type == JTokenType.Boolean && (bool)result2["alreadyPresent"];
+            bool existed = addResult["alreadyPresent"]?.Type == JTokenType.Boolean && (bool)addResult["alreadyPresent"];
             Log("Đã cài: " + proposal.PrinterName + " · " + driverName + " · " + port);
             string detail = (existed ? L.T("da-co-san-tren-may") : L.T("da-cai-xong"));
             if (proposal.DriverSource != "cloud")

@@ -68,7 +68,7 @@ namespace DriverSetup.App
 
         string TurnHint(string printer)
         {
-            var want = _orientations.Get(printer) ?? "ReversePortrait";
+            var want = _orientations.Get(printer) ?? PrintOrientation.ReversePortrait;
             // No hint once the user has confirmed the paper, when the orientation was never read,
             // or when it already matches the wanted one, compared case-insensitively.
             if (_paperConfirmed || _paperTurned == null || string.Equals(_paperTurned, want, StringComparison.OrdinalIgnoreCase)) return string.Empty;
@@ -81,7 +81,7 @@ namespace DriverSetup.App
 
         async Task EnsureTurnedAsync(string printer, Func<Task<JObject>> setSizeAgain)
         {
-            var want = _orientations.Get(printer) ?? "ReversePortrait";
+            var want = _orientations.Get(printer) ?? PrintOrientation.ReversePortrait;
             // Cleared before reading so that a CommandException leaves both fields null. TurnHint
             // and RecordPaper then report nothing instead of stale values from another printer.
             _paperTurned = null;
@@ -269,19 +269,18 @@ namespace DriverSetup.App
                             // The reinstall shows its own dialogs, so the busy state is dropped
                             // around it.
                             SetBusy(false);
-                            var installNote = await ReinstallDriverAsync(printer);
-                            reinstall = installNote;
+                            reinstall = await ReinstallDriverAsync(printer);
                             SetBusy(true);
                             // Declined, or no driver in the catalogue: nothing was installed, so
                             // the reinstall is neither listed as done nor recorded as fixed.
-                            if (installNote == null || installNote == L.F("kho-prileza-chua-co-driver", printer.Driver)) continue;
+                            if (reinstall == null || reinstall == L.F("kho-prileza-chua-co-driver", printer.Driver)) continue;
                             break;
                         case FixKind.PairBluetooth:
-                            var answer = await RepairBluetoothAsync(fix.Target);
-                            // The port name is the Bluetooth answer with a colon appended. The
+                            var comPort = await RepairBluetoothAsync(fix.Target);
+                            // The port name is the COM port with a colon appended. The
                             // port is ensured before the queues are rebound, the same order as
                             // MovePort.
-                            var portName = answer + ":";
+                            var portName = comPort + ":";
                             await _handlers.EnsureComPortAsync(portName);
                             foreach (var queue in printer.Queues)
                                 await _handlers.ChangePrinterPortAsync(queue, portName);
