@@ -157,16 +157,16 @@ namespace DriverSetup.App
                     // A name like lang.vi.json loses the 5-char prefix and 5-char suffix, leaving
                     // the code "vi".
                     string code = resName.Substring(5, resName.Length - 10);
-                    Newtonsoft.Json.Linq.JObject obj;
+                    JObject obj;
                     using (Stream s = asm.GetManifestResourceStream(resName))
                     using (var r = new StreamReader(s, System.Text.Encoding.UTF8))
-                        obj = Newtonsoft.Json.Linq.JObject.Parse(r.ReadToEnd());
+                        obj = JObject.Parse(r.ReadToEnd());
 
                     // Keys starting with "_" hold metadata such as _name and _order, and
                     // non-string values are dropped, so only text entries are translatable.
                     var texts = obj.Properties()
                                    .Where(p => !p.Name.StartsWith("_", StringComparison.Ordinal)
-                                               && p.Value.Type == Newtonsoft.Json.Linq.JTokenType.String)
+                                               && p.Value.Type == JTokenType.String)
                                    .ToDictionary(p => p.Name, p => p.Value.ToString());
 
                     Image flag = null;
@@ -176,7 +176,7 @@ namespace DriverSetup.App
                     list.Add(new Language(
                         code,
                         obj["_name"] == null ? code : obj["_name"].ToString(),
-                        obj["_order"] != null && obj["_order"].Type == Newtonsoft.Json.Linq.JTokenType.Integer
+                        obj["_order"] != null && obj["_order"].Type == JTokenType.Integer
                             ? obj["_order"].Value<int>() : 99,
                         texts, flag));
                 }

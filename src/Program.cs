@@ -7,7 +7,7 @@ namespace DriverSetup.App
     internal static class Program
     {
         /// <summary>The mutex the tray looks for to know the window is open.</summary>
-        private const string WindowMutex = @"Local\PrileZaAI.HardwareManager";
+        internal const string WindowMutex = @"Local\PrileZaAI.HardwareManager";
         /// <summary>The tray's quit event: one tray per session, and Disable signals it.</summary>
         internal const string TrayQuitEvent = @"Local\PrileZaAI.CaiMayIn.TrayQuit";
 

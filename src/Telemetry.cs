@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -141,7 +140,7 @@ namespace DriverSetup.App
         }
 
         /// <summary>Sends the queue in the background; never blocks, never throws.</summary>
-        public static void FlushSoon() { var ignored = FlushAsync(10000); }
+        public static void FlushSoon() { _ = FlushAsync(10000); }
 
         public static async Task FlushAsync(int timeoutMs = 10000)
         {

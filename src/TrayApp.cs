@@ -111,7 +111,7 @@ namespace DriverSetup.App
             new Thread(delegate()
             {
                 _quit.WaitOne();
-                Post(new Action(ExitThread));
+                Post(ExitThread);
             }) { IsBackground = true }.Start();
         }
 
@@ -207,7 +207,7 @@ namespace DriverSetup.App
 
                 if (network) await KnockAsync(printers, facts);
                 // Kiểm mạng xong mới nhớ: kiểm chỉ chạy khi máy in ĐỔI trạng thái, mạng
-                // bận sẽ trả DangKiem và kiểm xong mới biết là Mat hay Khoe.
+                // bận sẽ trả Unknown và kiểm xong mới biết là Off hay Ready.
                 foreach (var reach in facts.Reachable) _reachable[reach.Key] = reach.Value;
                 foreach (var reach in _reachable)
                     if (!facts.Reachable.ContainsKey(reach.Key)) facts.Reachable[reach.Key] = reach.Value;
@@ -247,11 +247,11 @@ namespace DriverSetup.App
         }
 
         /// <summary>
-        /// Con đường ngắn: tự nối đến mạng đang NOI. Không biết thiết bị lạ.
+        /// Con đường ngắn: tự nối đến mạng đang nối. Không biết thiết bị lạ.
         /// </summary>
         private async Task KnockAsync(List<InstalledPrinter> printers, HealthFacts facts)
         {
-            var silent = false; // có máy không NOI được mà nó ĐANG chờ lệnh?
+            var silent = false; // có máy không nối được mà nó ĐANG chờ lệnh?
             foreach (var printer in printers)
             {
                 var target = PrinterDoctor.ReachTarget(printer, facts);
@@ -418,7 +418,7 @@ namespace DriverSetup.App
             // Success notes close after 8 seconds and failure notes after 20, so failures stay up
             // longer.
             var box = new CornerBox(title, message, buttons, ok ? 8 : 20,
-                delegate(int choice) { if (choice == 0) Post(new Action(OpenApp)); }, ok);
+                delegate(int choice) { if (choice == 0) Post(OpenApp); }, ok);
             box.Show();
         }
 
@@ -494,7 +494,7 @@ namespace DriverSetup.App
             // If the window's mutex exists, the app window is open. Access being denied still
             // proves the mutex exists, so that also counts as open. Any other failure, including a
             // missing mutex, counts as closed.
-            try { using (System.Threading.Mutex.OpenExisting(@"Local\PrileZaAI.HardwareManager")) return true; }
+            try { using (Mutex.OpenExisting(Program.WindowMutex)) return true; }
             catch (UnauthorizedAccessException) { return true; }
             catch (Exception) { return false; }
         }
