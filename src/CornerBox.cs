@@ -30,15 +30,15 @@ namespace DriverSetup.App
             BackColor = UiTheme.Line;
             Padding = new Padding(1);
             float scale = UiFit.Dpi / 96f;
-            // H scales 96-dpi pixel sizes, so at 144 dpi H(380) = 570.
-            int H(int px) => (int)Math.Round(px * scale);
-            Width = H(380);
+            // Px scales 96-dpi pixel sizes, so at 144 dpi Px(380) = 570.
+            int Px(int px) => (int)Math.Round(px * scale);
+            Width = Px(380);
 
-            var inner = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.CardSurface, Padding = new Padding(H(16), H(12), H(12), H(12)) };
-            var stripe = new Panel { Dock = DockStyle.Left, Width = H(4), BackColor = ok ? UiTheme.Ok : UiTheme.Brand };
+            var inner = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.CardSurface, Padding = new Padding(Px(16), Px(12), Px(12), Px(12)) };
+            var stripe = new Panel { Dock = DockStyle.Left, Width = Px(4), BackColor = ok ? UiTheme.Ok : UiTheme.Brand };
 
-            var header = new Panel { Dock = DockStyle.Top, Height = H(26) };
-            var close = new Label { Text = "×", Dock = DockStyle.Right, Width = H(24), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 12f), ForeColor = UiTheme.Muted, Cursor = Cursors.Hand };
+            var header = new Panel { Dock = DockStyle.Top, Height = Px(26) };
+            var close = new Label { Text = "×", Dock = DockStyle.Right, Width = Px(24), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 12f), ForeColor = UiTheme.Muted, Cursor = Cursors.Hand };
             close.Click += (_, __) => Answer(-1);
             var titleLabel = new Label { Text = title, Dock = DockStyle.Fill, Font = UiTheme.Strong, ForeColor = UiTheme.Ink, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
             header.Controls.Add(titleLabel); header.Controls.Add(close);
@@ -47,15 +47,15 @@ namespace DriverSetup.App
             // The 2 accounts for the 1-pixel border on each side.
             int contentWidth = Width - inner.Padding.Horizontal - stripe.Width - 2;
             var measured = TextRenderer.MeasureText(message, UiTheme.Body, new Size(contentWidth, int.MaxValue), TextFormatFlags.WordBreak);
-            body.Height = measured.Height + H(6);
+            body.Height = measured.Height + Px(6);
 
             // With no buttons the row has zero height and the box shows only the title and
             // message.
-            var buttonRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = buttons.Count > 0 ? H(40) : 0, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, H(6), 0, 0), WrapContents = false };
+            var buttonRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = buttons.Count > 0 ? Px(40) : 0, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, Px(6), 0, 0), WrapContents = false };
             for (int i = 0; i < buttons.Count; i++)
             {
                 int index = i;
-                var b = new Button { Text = buttons[i], AutoSize = true, Height = H(30), FlatStyle = FlatStyle.Flat, Font = UiTheme.Body, Margin = new Padding(H(8), 0, 0, 0), Padding = new Padding(H(8), 0, H(8), 0), Cursor = Cursors.Hand };
+                var b = new Button { Text = buttons[i], AutoSize = true, Height = Px(30), FlatStyle = FlatStyle.Flat, Font = UiTheme.Body, Margin = new Padding(Px(8), 0, 0, 0), Padding = new Padding(Px(8), 0, Px(8), 0), Cursor = Cursors.Hand };
                 // The first button is the primary one. With right-to-left flow it ends up
                 // rightmost.
                 if (i == 0) { b.BackColor = UiTheme.Brand; b.ForeColor = Color.White; b.FlatAppearance.BorderSize = 0; }
@@ -75,7 +75,7 @@ namespace DriverSetup.App
             var wa = Screen.PrimaryScreen.WorkingArea;
             // The box sits 16 from the bottom-right of the working area, which excludes the
             // taskbar.
-            Location = new Point(wa.Right - Width - H(16), wa.Bottom - Height - H(16));
+            Location = new Point(wa.Right - Width - Px(16), wa.Bottom - Height - Px(16));
 
             // With zero or negative seconds there is no timeout, and the box stays until it is
             // answered.

@@ -118,7 +118,7 @@ namespace DriverSetup.App
                 string main = queues[0];
                 // A sample at the printer’s current page size where one exists, else the test page.
                 var page = await handlers.ReadCurrentPageMmAsync(main).ConfigureAwait(false);
-                var sample = SupportAgent.Core.PrintSetup.SampleFor(main, driver, page?.WidthMm, page?.HeightMm);
+                var sample = PrintSetup.SampleFor(main, driver, page?.WidthMm, page?.HeightMm);
                 if (sample is null) await handlers.PrintTestPageAsync(main).ConfigureAwait(false);
                 else await handlers.PrintSampleAsync(main, sample.Value.text, sample.Value.copies).ConfigureAwait(false);
                 printOk = true;

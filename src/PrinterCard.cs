@@ -71,7 +71,7 @@ namespace DriverSetup.App
         public PaperGuideArt Guide { get { return _guide; } }
 
         /// <summary>Runs when the card’s title row is clicked; null for a card that opens nothing.</summary>
-        private readonly System.Func<System.Threading.Tasks.Task> _open;
+        private readonly Func<System.Threading.Tasks.Task> _open;
         private bool _opening;
         private bool _hover;
 
@@ -91,9 +91,9 @@ namespace DriverSetup.App
         /// <summary>
         /// Only cards with an opener take the hover look (brand border and chevron).
         /// </summary>
-        protected override void OnMouseEnter(System.EventArgs e) { base.OnMouseEnter(e); _hover = _open != null; Invalidate(); }
+        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); _hover = _open != null; Invalidate(); }
 
-        protected override void OnMouseLeave(System.EventArgs e) { base.OnMouseLeave(e); _hover = false; Invalidate(); }
+        protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); _hover = false; Invalidate(); }
 
         /// <summary>Room kept clear at the right for the chevron — only openers have one.</summary>
         private float ChevronRoom { get { return _open == null ? 0f : Px(26f); } }
