@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,8 +22,8 @@ namespace DriverSetup.App
             var printers = (JArray)_survey["candidates"];
             // AddLanPrinters returned a non-zero count, and the new candidate is taken to be the
             // last entry of the array.
-            var pick = printers.Last as JObject;
-            var name = pick?["name"]?.ToString();
+            var candidate = printers.Last as JObject;
+            var name = candidate?["name"]?.ToString();
 
             // Hỏi riêng kho driver cho đúng máy mới, gộp với kết quả đã có.
             var qs = StandaloneSetup.CloudQueries(_survey);
@@ -100,20 +98,20 @@ namespace DriverSetup.App
 
             // Địa chỉ cố định cũ mà hàng in đang trỏ tới nhưng nằm ngoài mạng
             // hiện tại: thử dải của chúng trước, rồi tới các dải thường gặp.
-            var sameOld = PosNetSet.OldFixedHosts(UsedHosts(_usedPrinters), own);
+            var oldHosts = PosNetSet.OldFixedHosts(UsedHosts(_usedPrinters), own);
             // Subnets of old fixed addresses come first, each with its host as the probe target;
             // common subnets are added after, skipping any already in the list.
-            var targets = sameOld.Select(h => (subnet: PosNetSet.SubnetOf(h), near: (string)h)).ToList();
+            var targets = oldHosts.Select(h => (subnet: PosNetSet.SubnetOf(h), near: h)).ToList();
             targets.AddRange(PosNetSet.SubnetsToTry(own)
                 .Where(s => targets.All(t => t.subnet != s))
                 .Select(s => (subnet: s, near: (string)null)));
 
-            var where = sameOld.Count > 0
-                ? L.F("may-in-ip-co-dinh-cu", string.Join(", ", sameOld), LocalHint())
+            var question = oldHosts.Count > 0
+                ? L.F("may-in-ip-co-dinh-cu", string.Join(", ", oldHosts), LocalHint())
                 : L.F("may-in-mang-moi-thuong-con", LocalHint());
-            if (Ask(L.T("tim-may-in-mang-moi-cam"), where,
+            if (Ask(L.T("tim-may-in-mang-moi-cam"), question,
                     new[] { L.T("tim-ngay"), L.T("de-sau") }) != 0) return;
-            await SearchOffSubnetAsync(wired, targets, sameOld.Count > 0 ? "old-queue" : "factory");
+            await SearchOffSubnetAsync(wired, targets, oldHosts.Count > 0 ? "old-queue" : "factory");
         }
 
         static List<string> OwnAddresses(WiredAdapter wired)
@@ -207,13 +205,13 @@ namespace DriverSetup.App
                         try { Process.Start(new ProcessStartInfo(
                                   "http://" + printer.Address + "/") { UseShellExecute = true }); }
                         catch (Exception e) { Log("Mở trang quản lý máy in lỗi: " + e.Message); }
-                        var done = Ask(L.T("doi-ip-tren-trang-may-in"),
+                        var answer = Ask(L.T("doi-ip-tren-trang-may-in"),
                             L.F("doi-ip-xong-chua", printer.Address, LocalHint()), new[] { L.T("doi-xong-quet-lai"), L.T("de-sau") });
                         // The alias is dropped before rescanning, so the scan sees only the PC's
                         // real networks.
                         await RemoveAliasAsync(wired.Index, alias);
                         alias = null;
-                        if (done == 0) await ScanAsync(false);
+                        if (answer == 0) await ScanAsync(false);
                     }
                     return;
                 }
@@ -289,13 +287,12 @@ namespace DriverSetup.App
                 var queues = _installed.Where(p => HostOfPort(p.Port) == oldAddress)
                                        .SelectMany(p => p.Queues).Distinct().ToList();
                 var repointed = new List<string>();
-                foreach (var q in queues)
+                foreach (var queue in queues)
                 {
-                    var pick = q;
                     // A failure on one queue is logged and the loop goes on, so the other queues
                     // are still repointed.
-                    try { await _handlers.MovePrinterToAddressAsync(pick, moveTo); repointed.Add(pick); }
-                    catch (CommandException e) { Log("Trỏ " + pick + " sang " + moveTo + " lỗi: " + e.Message); }
+                    try { await _handlers.MovePrinterToAddressAsync(queue, moveTo); repointed.Add(queue); }
+                    catch (CommandException e) { Log("Trỏ " + queue + " sang " + moveTo + " lỗi: " + e.Message); }
                 }
                 report["repointed"] = repointed.Count;
                 SetBusy(false);
@@ -380,21 +377,21 @@ namespace DriverSetup.App
             // running out of tries.
             for (var tried = 0; tried < 3; tried++)
             {
-                var touched = AskText(L.F("co-tem-khac", printer),
+                var typed = AskText(L.F("co-tem-khac", printer),
                     L.F("nhap-rong-cao-cua-mot-con", 15d, 110d,
                         extent.MaxWidthMm != null ? L.F("may-nay-toi-da-mm", extent.MaxWidthMm.Value.ToString("0")) : string.Empty),
                     L.T("co-tem-rong-x-cao-mm"), L.T("dung-co-nay"));
-                if (touched == null) return null;
-                var size = PrintSetup.ParseLabelSize(touched);
+                if (typed == null) return null;
+                var size = PrintSetup.ParseLabelSize(typed);
                 // Allows 0.5 mm over the printer's max width for rounding in user input. No width
                 // limit applies when the maximum is unknown.
                 if (size != null && (extent.MaxWidthMm == null || size.Value.w <= extent.MaxWidthMm + 0.5))
                 {
-                    Log("Cỡ tem khách nhập: " + touched + " → " + size.Value.w + " × " + size.Value.h + " mm");
+                    Log("Cỡ tem khách nhập: " + typed + " → " + size.Value.w + " × " + size.Value.h + " mm");
                     return PrintSetup.SingleLabel(size.Value.w, size.Value.h);
                 }
-                Inform(L.F("chua-dung-nhap-hai-so-rong", touched,
-                                                                   size != null ? L.F("may-nay-khong-in-duoc-tem", size.Value.w) : string.Empty));
+                Inform(L.F("chua-dung-nhap-hai-so-rong", typed,
+                    size != null ? L.F("may-nay-khong-in-duoc-tem", size.Value.w) : string.Empty));
             }
             return null;
         }
@@ -429,11 +426,11 @@ namespace DriverSetup.App
             var wasChecked = new HashSet<int>(_list.CheckedIndices.Cast<int>());
             // Only the first selected row is restored, and checks are restored by index, which
             // assumes ShowPlan keeps row order.
-            var still = _list.SelectedIndices.Count > 0 ? _list.SelectedIndices[0] : -1;
+            var wasSelected = _list.SelectedIndices.Count > 0 ? _list.SelectedIndices[0] : -1;
             ShowPlan();
             for (var i = 0; i < _list.Items.Count; i++)
                 _list.Items[i].Checked = wasChecked.Contains(i);
-            if (still >= 0 && still < _list.Items.Count) _list.Items[still].Selected = true;
+            if (wasSelected >= 0 && wasSelected < _list.Items.Count) _list.Items[wasSelected].Selected = true;
         }
     }
 }
