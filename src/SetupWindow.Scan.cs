@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SupportAgent.App;
 using SupportAgent.Core;
@@ -134,13 +131,13 @@ namespace DriverSetup.App
             var hardwareIds = idsTask.Result;
             _health = healthTask.Result;
             var usedHosts = UsedHosts(existingTask.Result["printers"]);
-            bool usbPending = (surveyTask.Result["candidates"] as JArray ?? new JArray())
+            bool hasUsb = (surveyTask.Result["candidates"] as JArray ?? new JArray())
                 .OfType<JObject>().Any(c => c["source"]?.ToString() == "usb");
             // When a USB candidate exists and the network search is still running, the results are
             // shown without it and the network printers are merged in later by JoinLanLaterAsync;
             // with no USB candidate the scan waits for the network so the list is not empty at
             // first.
-            bool lanLate = usbPending && !lanTask.IsCompleted;
+            bool lanLate = hasUsb && !lanTask.IsCompleted;
             if (!lanLate)
             {
                 var found = await lanTask;
@@ -169,7 +166,6 @@ namespace DriverSetup.App
                 .OfType<JObject>()
                 .Select(p => p["PortName"]?.Type == JTokenType.String ? p["PortName"].Value<string>() : null)
                 .Where(p => p != null)
-                .Select(p => p)
                 .ToList();
             var queries = StandaloneSetup.CloudQueries(surveyTask.Result, hardwareIds);
             foreach (var query in queries)
@@ -319,11 +315,11 @@ namespace DriverSetup.App
         {
             // Any failure, including while reading the ARP table, gives an empty result instead of
             // an exception, so the scan goes on without network printers.
-            try { return await PosPrinterScan.FindLanPrintersAsync((await _handlers.ReadArpHostsAsync()), CancellationToken.None); }
+            try { return await PosPrinterScan.FindLanPrintersAsync(await _handlers.ReadArpHostsAsync(), CancellationToken.None); }
             catch (Exception err)
             {
                 Log("Dò máy in mạng lỗi: " + err.Message);
-                return new LanScanResult(new System.Collections.Generic.List<LanFound>(), new System.Collections.Generic.List<string>(), 0, new System.Collections.Generic.List<string>());
+                return new LanScanResult(new List<LanFound>(), new List<string>(), 0, new List<string>());
             }
         }
 
@@ -356,12 +352,12 @@ namespace DriverSetup.App
                 if (_survey == null || _inputs == null) return;
             }
 
-            string old = AskIp();
-            if (old == null) return;
-            string address = NetworkAddress.Normalize(old);
+            string typed = AskIp();
+            if (typed == null) return;
+            string address = NetworkAddress.Normalize(typed);
             if (address == null)
             {
-                Inform(L.F("khong-phai-dia-chi-ip-vi", old), null);
+                Inform(L.F("khong-phai-dia-chi-ip-vi", typed), null);
                 return;
             }
 

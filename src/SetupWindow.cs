@@ -87,7 +87,7 @@ namespace DriverSetup.App
             MaximizeBox = false;
             ClientSize = new Size(S(940), S(700));
             Icon applicationIcon = null;
-            using (System.IO.Stream iconStream =
+            using (Stream iconStream =
                        typeof(SetupWindow).Assembly.GetManifestResourceStream("app.ico"))
                 if (iconStream != null) applicationIcon = new Icon(iconStream);
             if (applicationIcon != null) Icon = applicationIcon;
@@ -293,7 +293,7 @@ namespace DriverSetup.App
                 if (!_preview) { SelfUpdate.InstallWatcherTask(); AskWatchOnce(); }
                 if (!string.IsNullOrWhiteSpace(updatedTo))
                 {
-                    var _ = DriverSetup.App.SelfUpdate.NoteSucceededAsync(updatedTo);
+                    var _ = SelfUpdate.NoteSucceededAsync(updatedTo);
                 }
             };
         }
@@ -528,8 +528,8 @@ namespace DriverSetup.App
         private static string Err(Exception error)
         {
             if (L.Current == "vi") return error.Message;
-            string code = L.T("error." + (((error as CommandException)?.ErrorCode) ?? "UNKNOWN_ERROR"));
-            return code.Length > 0 ? code : L.T("error.generic");
+            string text = L.T("error." + ((error as CommandException)?.ErrorCode ?? "UNKNOWN_ERROR"));
+            return text.Length > 0 ? text : L.T("error.generic");
         }
     }
 }
